@@ -1,0 +1,34 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace WELRORA.CondorSimulator
+{
+    /// <summary>
+    /// Interaction logic for UserControlDualStageSimulator.xaml
+    /// </summary>
+    public partial class UserControlDualStageSimulator : UserControl
+    {
+        public UserControlDualStageSimulator()
+        {
+            InitializeComponent();
+            // When the DataContext changes, the two axis views are re-pointed at the new stage's
+            // axes.
+            this.DataContextChanged += new DependencyPropertyChangedEventHandler(UserControlDualStageSimulator_DataContextChanged);
+        }
+
+        /// <summary>
+        /// Only a SimulateControllerBoardDualStage DataContext changes anything; any other value
+        /// leaves both axis views bound as before.
+        /// </summary>
+        void UserControlDualStageSimulator_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            SimulateControllerBoardDualStage d = this.DataContext as SimulateControllerBoardDualStage;
+            if (d != null)
+            {
+                // Expects axisParameters to hold at least two entries.
+                axis0.DataContext = d.axisParameters[0];
+                axis1.DataContext = d.axisParameters[1];
+            }
+        }
+    }
+}
