@@ -250,6 +250,8 @@ namespace WELRORA.CondorCommunicationShared
         NODE_BUS0 = 1,
         NODE_BUS1 = 2,
         NODE_BUS2 = 3,
+        Bus1 = NODE_BUS0,
+        Bus2 = NODE_BUS1,
     }
 
     /// <summary>
@@ -258,10 +260,23 @@ namespace WELRORA.CondorCommunicationShared
     [Flags]
     public enum EnCondorCommunicationStatus : byte
     {
+        Ok = 0x00,
         Checksum = 0x01,
         Timeout = 0x02,
         ProtectionError = 0x04,
         VoltageError = 0x08,
+    }
+
+    /// <summary>
+    /// The board types as the boards name themselves in reply to CTRL_TYPE.
+    /// </summary>
+    public static class ControllerHardwareTypesBase
+    {
+        public const string XYZGWAY = "XYZGWAY";
+        public const string XYZJOYST = "XYZJOYST";
+        public const string XYZSTP = "XYZSTP";
+        public const string XYZAD = "XYZAD";
+        public const string XYZDHEAD = "XYZDHEAD";
     }
 
     public class ManagedSendReceivePackage
