@@ -8,19 +8,10 @@ namespace WELRORA.Tests
 {
     public class ResultCodesTests
     {
-        static ResultCodesTests()
-        {
-            // WPF registers the pack scheme of resource URIs; the tests run without WPF.
-            if (!UriParser.IsKnownScheme("pack"))
-            {
-                UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
-            }
-        }
-
         [Fact]
         public void GeneratedGroupsLoadBackEqualInContent()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            string dir = TestEnvironment.NewFolder();
             ResultCodeGroup.GenerateResultCodeGroupsIfNeeded(dir);
 
             var expected = ExampleData.GenerateSampleResultCodeGroup();
