@@ -1,46 +1,21 @@
 using System;
 using System.Diagnostics;
-using System.Drawing.Imaging;
-using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows;
-using System.Xml;
-using System.Xml.Serialization;
+using System.Windows.Threading;
 
 namespace WELRORA.UtilsManaged
 {
     /// <summary>
-    /// Helpers shared by all parts: tracing, exception reports, XML files, byte dumps and small
-    /// WPF conveniences. The WPF ones run only where WPF is loaded.
+    /// Helpers shared by all parts: tracing, exception reports, folders, XML files, byte dumps,
+    /// USB events, images and small WPF conveniences. The WPF ones run only where WPF is loaded.
+    /// This file holds the exception handling and the WPF helpers; the other Utils.*.cs files
+    /// hold the rest.
     /// </summary>
-    public static class Utils
+    public static partial class Utils
     {
-        #region logging
-
-        public static string Timestamp
-        {
-            get { return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ", System.Globalization.CultureInfo.InvariantCulture); }
-        }
-
-        public static void DisplayHeader(string header)
-        {
-            Trace.WriteLine(Timestamp + "==== " + header + " ====");
-        }
-
-        public static string GetFunctionCallDescription(object sender, string methodName)
-        {
-            return (sender == null ? "" : sender.GetType().Name + ".") + methodName;
-        }
-
-        public static void LogFunctionCall(object sender, string methodName)
-        {
-            Trace.WriteLine(Timestamp + GetFunctionCallDescription(sender, methodName));
-        }
-
-        #endregion
-
         #region exceptions
 
         public static event EventHandler<ApplicationExceptionEventArgs> ApplicationExceptionOccurred;
@@ -75,12 +50,34 @@ namespace WELRORA.UtilsManaged
             }
         }
 
+        /// <summary>
+        /// For exceptions the caller anticipates: traces the short description and, when asked and
+        /// in a WPF application, shows the message. ApplicationExceptionOccurred is not raised.
+        /// </summary>
+        public static void HandleExpectedException(Exception ex, bool showMessage)
+        {
+            Trace.WriteLine(Timestamp + DescribeExpectedException(ex));
+            if (showMessage && WpfLoaded)
+            {
+                ShowExpectedException(ex);
+            }
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void ShowException(Exception ex)
         {
             if (Application.Current != null)
             {
                 MessageBox.Show(ex.Message, ex.GetType().Name, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void ShowExpectedException(Exception ex)
+        {
+            if (Application.Current != null)
+            {
+                MessageBox.Show(ex.Message, ex.GetType().Name, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -94,98 +91,56 @@ namespace WELRORA.UtilsManaged
 
         #endregion
 
-        #region XML
+        #region numbers
 
-        public static void XmlWrite(XmlSerializer xmlSerializer, string path, object data, string comment)
+        public static int clip(int value, int min, int max)
         {
-            var settings = new XmlWriterSettings { Indent = true };
-            using (XmlWriter writer = XmlWriter.Create(path, settings))
-            {
-                writer.WriteStartDocument();
-                if (!string.IsNullOrEmpty(comment))
-                {
-                    writer.WriteComment(comment);
-                }
-                xmlSerializer.Serialize(writer, data);
-            }
-        }
-
-        #endregion
-
-        #region bytes
-
-        public static string byteArray2a(byte[] data)
-        {
-            return data == null ? "null" : byteArray2a(data, 0, data.Length);
-        }
-
-        public static string byteArray2a(byte[] data, int offset, int count)
-        {
-            return string.Join(" ", data.Skip(offset).Take(count).Select(b => b.ToString("X2")));
-        }
-
-        public static string byteArray2aWithExplicitLength(byte[] data, int length)
-        {
-            return string.Format("[{0}] {1}", length, byteArray2a(data, 0, Math.Min(length, data.Length)));
-        }
-
-        /// <summary>
-        /// Writes the ASCII characters of s into dest[offset..offset+count), padding the rest.
-        /// </summary>
-        public static void string2bytes(byte[] dest, int offset, int count, string s, byte pad)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                dest[offset + i] = s != null && i < s.Length ? (byte)s[i] : pad;
-            }
-        }
-
-        #endregion
-
-        #region images
-
-        /// <summary>
-        /// Saves the image in the format its file extension names (jpg, png, bmp, gif, wmf).
-        /// </summary>
-        public static void SaveImage(string path, System.Drawing.Image image)
-        {
-            switch (Path.GetExtension(path).ToLowerInvariant())
-            {
-                case ".png": image.Save(path, ImageFormat.Png); break;
-                case ".bmp": image.Save(path, ImageFormat.Bmp); break;
-                case ".gif": image.Save(path, ImageFormat.Gif); break;
-                case ".wmf": image.Save(path, ImageFormat.Wmf); break;
-                default: image.Save(path, ImageFormat.Jpeg); break;
-            }
-        }
-
-        /// <summary>
-        /// Loads an image from a WPF resource; throws IOException when there is none.
-        /// </summary>
-        public static System.Drawing.Image GetImageFromResource(Uri uri)
-        {
-            if (!WpfLoaded)
-            {
-                throw new IOException("No WPF resources in this process: " + uri);
-            }
-            return ImageFromWpfResource(uri);
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        static System.Drawing.Image ImageFromWpfResource(Uri uri)
-        {
-            var info = Application.GetResourceStream(uri);
-            if (info == null)
-            {
-                throw new IOException("No resource " + uri);
-            }
-            return System.Drawing.Image.FromStream(info.Stream);
+            return value < min ? min : (value > max ? max : value);
         }
 
         #endregion
 
         #region WPF
 
+        /// <summary>
+        /// Traces the message and shows it in a message box on the owner's thread; the owner may be
+        /// null.
+        /// </summary>
+        public static MessageBoxResult MessageBoxShow(Window owner, string message, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult)
+        {
+            Trace.WriteLine(Timestamp + "MessageBox: " + message);
+            Func<MessageBoxResult> show = () => owner != null
+                ? MessageBox.Show(owner, message, owner.Title, button, icon, defaultResult)
+                : MessageBox.Show(message, "", button, icon, defaultResult);
+            MessageBoxResult result = owner != null && !owner.CheckAccess() ? owner.Dispatcher.Invoke(show) : show();
+            Trace.WriteLine(Timestamp + "MessageBox answer: " + result);
+            return result;
+        }
+
+        public static MessageBoxResult MessageBoxShow(Window owner, string message, MessageBoxButton button, MessageBoxImage icon)
+        {
+            return MessageBoxShow(owner, message, button, icon, MessageBoxResult.None);
+        }
+
+        public static MessageBoxResult MessageBoxShow(string message, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult)
+        {
+            return MessageBoxShow(null, message, button, icon, defaultResult);
+        }
+
+        public static void MessageBoxFail(Window owner, string message)
+        {
+            MessageBoxShow(owner, message, MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK);
+        }
+
+        public static void MessageBoxNotYetImplemented(Window owner)
+        {
+            MessageBoxShow(owner, "Not yet implemented", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK);
+        }
+
+        /// <summary>
+        /// Makes a dialog look like and belong to the window that opens it: the source becomes its
+        /// owner (so WindowStartupLocation CenterOwner works) once the source is on screen.
+        /// </summary>
         public static void CopyWindowStyle(Window target, Window source)
         {
             if (source == null)
@@ -196,6 +151,51 @@ namespace WELRORA.UtilsManaged
             target.Style = source.Style;
             target.FontFamily = source.FontFamily;
             target.FontSize = source.FontSize;
+            if (source != target && PresentationSource.FromVisual(source) != null)
+            {
+                target.Owner = source;
+            }
+        }
+
+        /// <summary>
+        /// Dims the window's content while another window (a dialog) is in front of it and
+        /// restores it when the window is active again.
+        /// </summary>
+        public static void IndicateShowingDialog(Window window, bool showingDialog)
+        {
+            UIElement content = window.Content as UIElement;
+            if (content != null)
+            {
+                content.Opacity = showingDialog ? 0.6 : 1.0;
+            }
+        }
+
+        public static Window GetParentWindow(this DependencyObject element)
+        {
+            return Window.GetWindow(element);
+        }
+
+        /// <summary>
+        /// Queues the action on the object's UI thread and returns at once.
+        /// </summary>
+        public static void QueueInvoke(this DispatcherObject target, Action action)
+        {
+            target.Dispatcher.BeginInvoke(action);
+        }
+
+        /// <summary>
+        /// Runs the action on the object's UI thread and waits for it.
+        /// </summary>
+        public static void Invoke(this DispatcherObject target, Action action)
+        {
+            if (target.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                target.Dispatcher.Invoke(action);
+            }
         }
 
         #endregion
