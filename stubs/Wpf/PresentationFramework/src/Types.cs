@@ -1,0 +1,15 @@
+// Stand-in for WPF's PresentationFramework assembly, copied beside the tests only. Mono has no WPF,
+// and it cannot load a class whose fields or overridden members name a WPF type (a unit returns its
+// UserControl and Window, for example) unless an assembly of that name holds the type. These empty
+// types let such classes load; the WPF code itself never runs in the tests. The program is built
+// against the real WPF and never ships this.
+
+namespace System.Windows
+{
+    public class Window { }
+}
+
+namespace System.Windows.Controls
+{
+    public class UserControl { }
+}
