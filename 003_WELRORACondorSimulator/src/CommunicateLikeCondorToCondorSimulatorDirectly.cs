@@ -8,7 +8,8 @@ namespace WELRORA.CondorSimulator
 {
     /// <summary>
     /// Lets the control software talk to an in-process CondorSimulator instead of real hardware.
-    /// Every send path ends in the same frame builder, and every status query reports success.
+    /// Every send path ends in the same frame builder. A lock lets several threads share the
+    /// simulator, which is brought to the present before each frame and status query.
     /// </summary>
     public class CommunicateLikeCondorToCondorSimulatorDirectly : ICommunicateLikeCondorBase, ICommunicateLikeCondorForClarion
     {
@@ -22,9 +23,12 @@ namespace WELRORA.CondorSimulator
 
         public bool GetCommunicationStatus(out bool toolProtectionError)
         {
-            // The simulator never reports a tool protection error, so callers never take that
-            // branch.
-            toolProtectionError = false;
+            // The ProtectionError status: the simulated ADC holds the axes stopped.
+            lock (condorSimulator)
+            {
+                condorSimulator.Advance();
+                toolProtectionError = condorSimulator.boardAdc.ToolProtectionError;
+            }
             return true;
         }
 
@@ -148,7 +152,11 @@ namespace WELRORA.CondorSimulator
                     cmds.Add(0);
                 }
             }
-            return condorSimulator.Parse(cmds.ToArray(), cmds.Count);
+            lock (condorSimulator)
+            {
+                condorSimulator.Advance();
+                return condorSimulator.Parse(cmds.ToArray(), cmds.Count);
+            }
         }
     }
 }

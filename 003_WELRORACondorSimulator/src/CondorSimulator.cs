@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 
 using WELRORA.CondorDevices;
 using WELRORA.UtilsManaged;
@@ -21,8 +22,21 @@ namespace WELRORA.CondorSimulator
         int condorId = Properties.Settings.Default.condorId;
         int condorType = Properties.Settings.Default.condorType;
 
+        /// <summary>
+        /// The simulator made last, for tests that set its boards (surface, joysticks, unit).
+        /// </summary>
+        public static CondorSimulator Current { get; private set; }
+
+        /// <summary>
+        /// Time is followed in steps of 1 ms while something moves or samples.
+        /// </summary>
+        private const double timeStep = 0.001;
+        private readonly Stopwatch clock = Stopwatch.StartNew();
+        private double simulatedTime;
+
         public CondorSimulator()
         {
+            Current = this;
             Trace.WriteLine("CondorSimulator");
             Trace.WriteLine(string.Format("Expecting config at '{0}'", AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
             Trace.WriteLine("condorId      = " + Properties.Settings.Default.condorId);
@@ -42,6 +56,10 @@ namespace WELRORA.CondorSimulator
         { get; set; }
         public SimulateControllerBoardDualStage boardStageT
         { get; set; }
+        public SimulateControllerBoardJoystick boardJoystick
+        { get; set; }
+        public SimulateControllerBoardAdc boardAdc
+        { get; set; }
         private SimulateControllerBoard[] controllerBoardSimulators;
         private string serialnr;
 
@@ -60,18 +78,48 @@ namespace WELRORA.CondorSimulator
             }
             boardHead = new SimulateControllerBoardHead(96, "XYZDHEAD", "v1.23", "03082004", serialnr);
             boardHead.ImageFile = imageFile;
+            boardJoystick = new SimulateControllerBoardJoystick(32, "XYZJOYST", "v1.22", "02082004", serialnr);
+            boardAdc = new SimulateControllerBoardAdc(80, "XYZAD", "v1.28", "12122007", serialnr);
+            boardAdc.StageZP = boardStageZP;
             // Parse uses the first board whose node address matches, so node addresses must stay
             // distinct.
             controllerBoardSimulators = new SimulateControllerBoard[]
             {
                 new SimulateControllerBoardGateway(0, "XYZGWAY", "v1.21", "02082004", serialnr, condorId, condorType),
-                new SimulateControllerBoardJoystick(32, "XYZJOYST", "v1.22", "02082004", serialnr),
+                boardJoystick,
                 boardStageXY,
                 boardStageZP,
                 boardStageT,
                 boardHead,
-                new SimulateControllerBoardAdc(80, "XYZAD", "v1.28", "12122007", serialnr),
+                boardAdc,
             };
+        }
+
+        /// <summary>
+        /// Brings the boards to the present: axes move and the ADC samples and watches its limits
+        /// in steps of timeStep; when it trips, the stages stop. Idle time passes in one step.
+        /// </summary>
+        public void Advance()
+        {
+            double now = clock.Elapsed.TotalSeconds;
+            var stages = new[] { boardStageXY, boardStageZP, boardStageT }.Where(s => s != null).ToArray();
+            while (simulatedTime < now)
+            {
+                bool busy = boardAdc.IsBusy || stages.Any(s => s.IsMoving);
+                double dt = busy ? Math.Min(timeStep, now - simulatedTime) : now - simulatedTime;
+                simulatedTime += dt;
+                foreach (var stage in stages)
+                {
+                    stage.Advance(dt);
+                }
+                if (boardAdc.Advance(simulatedTime))
+                {
+                    foreach (var stage in stages)
+                    {
+                        stage.StopByToolProtection();
+                    }
+                }
+            }
         }
 
         /// <summary>

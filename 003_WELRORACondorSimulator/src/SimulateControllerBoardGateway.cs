@@ -4,8 +4,6 @@ using System.Windows;
 using System.Diagnostics;
 using WELRORA.UtilsManaged;
 
-using WELRORA.CondorCommunication;
-using WELRORA.CondorCommunication.CondorException;
 using WELRORA.CondorDevices;
 using WELRORA.CondorSimulator;
 

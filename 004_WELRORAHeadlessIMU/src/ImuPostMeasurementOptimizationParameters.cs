@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using WELRORA.Dsp;
 using WELRORA.Lib;
-using WELRORA.Xtec.Lib.Imu;
 
 namespace WELRORA.HeadlessIMU {
 
@@ -29,6 +28,11 @@ namespace WELRORA.HeadlessIMU {
         public override void ClearIntermediateResults() {}
 
         public override void CalculateAndDraw(Grid grid, ref int row, bool showAllSteps, MeasurementImpact measurement) {}
+
+        // Legacy holder, replaced by ImuPostMeasurementOptimizationParameters2 on load: it calculates as its conversion.
+        public override void Calculate(MeasurementImpact measurement, out IntermediateResultsImpact intermediateResults) { new ImuPostMeasurementOptimizationParameters2(this).Calculate(measurement, out intermediateResults); }
+        public override Point[] GetForcePositionData(MeasurementImpact measurement) { return new ImuPostMeasurementOptimizationParameters2(this).GetForcePositionData(measurement); }
+        public override Point[] GetEnergyPositionData(MeasurementImpact measurement) { return new ImuPostMeasurementOptimizationParameters2(this).GetEnergyPositionData(measurement); }
 
         //
         // cloning

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 
 using WELRORA.Dsp;
 using WELRORA.UtilsManaged;
-using WELRORA.Utils;
 
 namespace WELRORA.HeadlessIMU
 {

@@ -412,10 +412,12 @@ namespace WELRORA.HeadlessIMU
             {
               double sampleFrequency = measurement.SamplingFrequencyForceSamples;
               intermediateResults.forceSamples = filter.Apply(intermediateResults.forceSamples, sampleFrequency);
-              // The force-position points take the filtered force values. With no filter, or after
-              // a caught cutoff error, they stay the unfiltered points even when the offset was
-              // removed.
+              // The force-position points take the filtered force values, which have the offset
+              // removed already, so no offset is left to subtract from them. With no filter, or
+              // after a caught cutoff error, they stay the unfiltered points even when the offset
+              // was removed.
               intermediateResults.ptsForcePosition = FilterUtils.ApplyFilteredValues(intermediateResults.ptsForcePositionUnfiltered, intermediateResults.forceSamples);
+              intermediateResults.offset = 0.0;
             }
             catch (CutoffFrequencyTooLargeException ex)
             {
@@ -433,8 +435,8 @@ namespace WELRORA.HeadlessIMU
           {
             FilterUtils.determineMaxValue(intermediateResults.forceSamples, out intermediateResults.indexPeakForce, out intermediateResults.peakForce);
           }
-          // The window search gets the offset separately because the force-position points do not
-          // have it subtracted.
+          // The window search gets the offset the force-position points still hold: the raw
+          // points are not offset-compensated.
           if (this.DetectImpactWindow)
           {
             FilterUtils.GetIndicesValuesToDisplay(intermediateResults.ptsForcePosition, intermediateResults.indexPeakForce, intermediateResults.applicationWidth, intermediateResults.offset, out intermediateResults.indexImpactStart, out intermediateResults.indexImpactEnd);

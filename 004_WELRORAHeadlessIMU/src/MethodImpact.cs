@@ -17,15 +17,6 @@ using WELRORA.Dsp;
 
 namespace WELRORA.HeadlessIMU
 {
-    #region Exceptions
-
-    public class TimoutWaitingForBrakeException : ExceptionForUI
-    {
-        public TimoutWaitingForBrakeException(string msg) : base(msg) { }
-    }
-
-    #endregion Exceptions
-
     #region Method
 
     /// <summary>

@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.Windows;
 using WELRORA.CommunicationsManaged;
 using WELRORA.UtilsManaged;
-using ImuConstants;
 using WELRORA.Lib;
 
 namespace WELRORA.HeadlessIMU

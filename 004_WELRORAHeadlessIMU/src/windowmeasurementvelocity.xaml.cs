@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ImuConstants;
 using WELRORA.Wpf.ControlLibrary;
 using WELRORA.UtilsManaged;
 

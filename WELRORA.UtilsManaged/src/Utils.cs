@@ -82,11 +82,12 @@ namespace WELRORA.UtilsManaged
         }
 
         /// <summary>
-        /// True in a process that has loaded WPF; tests under Mono have none.
+        /// True in a process that has loaded WPF; tests under Mono have none (their stand-in of
+        /// PresentationFramework holds no Application).
         /// </summary>
         static bool WpfLoaded
         {
-            get { return AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework"); }
+            get { return AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework" && a.GetType("System.Windows.Application") != null); }
         }
 
         #endregion

@@ -13,3 +13,8 @@ namespace System.Windows.Controls
 {
     public class UserControl { }
 }
+
+namespace System.Windows.Controls
+{
+    public class Grid { }
+}
