@@ -13,7 +13,6 @@ using WELRORA.CondorCommunication;
 using WELRORA.Interfaces;
 using WELRORA.Lib;
 using WELRORA.UtilsManaged;
-using WELRORA.UtilsLegacy;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using WELRORA.TesterCondor.Properties;
