@@ -203,7 +203,9 @@ namespace WELRORA.HeadlessIMU
 		{
 			// no ts.Trace here, since this is repeatedly called from PauseSequenceInSecondRound
 
-			if (muRequirements.MuType.HasValue && (muRequirements.MuType != MuType))
+			// The unit makes impact, fatigue and velocity measurements, the kinds its methods ask for.
+			if (muRequirements.MuType.HasValue && muRequirements.MuType != MeasurementUnitType.Impact
+				&& muRequirements.MuType != MeasurementUnitType.ImpactFatigue && muRequirements.MuType != MeasurementUnitType.IMU_Velocity)
 				return false;
 
 			SensorRequirements sr = muRequirements.PreferredSensor;
@@ -589,9 +591,9 @@ namespace WELRORA.HeadlessIMU
 
 		public EnFatigueTestState SingleImpactForFatigueMeasurementFinished()
 		{
-			bool pendleMotorEnabled, clutchEnabled, measurementIsFinished, positioningPendle, positioningSpring, measuring, homeDetected, firstTimePowerOn;
+			bool pendleMotorEnabled, springMotorEnabled, clutchEnabled, positioningPendle, positioningSpring, measuring, homeDetected, firstTimePowerOn;
 			
-			GetState(out pendleMotorEnabled, out clutchEnabled, out measurementIsFinished, out positioningPendle, out positioningSpring, out measuring, out homeDetected, out firstTimePowerOn);
+			GetState(out pendleMotorEnabled, out springMotorEnabled, out clutchEnabled, out positioningPendle, out positioningSpring, out measuring, out homeDetected, out firstTimePowerOn);
 
 			// The home flag is checked first, so a detected home takes precedence over any other
 			// result.
@@ -601,7 +603,7 @@ namespace WELRORA.HeadlessIMU
 				return EnFatigueTestState.CompleteTestFinished;
 			}
 
-			if (measurementIsFinished)
+			if (!measuring)
 			{
 				Trace.WriteLine("  ->SingleImpactFinished!");
 				return EnFatigueTestState.SingleImpactFinished;

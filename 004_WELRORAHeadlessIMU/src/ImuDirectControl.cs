@@ -154,6 +154,10 @@ namespace WELRORA.HeadlessIMU {
 			Trace.WriteLine(string.Format("{0}.{1}('{2}')", GetType().Name, MethodInfo.GetCurrentMethod().Name,
 				requestedSerialNumber));
 			this.channel = new NamedPipeClientCommunicator(".", "simimu", 64);
+			// The revision is read as UsbCommunicator reads it on opening, so the firmware version is known here too.
+			revisionReply = channel.WriteFile(new byte[] { (byte)UsbDeviceCommands.PASSTHRU_READ_REVISION }, true);
+			if (ParseRevisionReply(revisionReply))
+				versionFirmware = (revisionReply[3] << 8) + revisionReply[4];
 		}
 
 		private void InitCommunicationUsb(string requestedSerialNumber) {

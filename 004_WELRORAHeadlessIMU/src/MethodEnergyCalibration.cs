@@ -126,9 +126,9 @@ namespace WELRORA.HeadlessIMU
 
             Trace.WriteLine(measurement);
 
-            // Uses a fixed directory; the per-test XML files go to the calibration subfolder of
-            // the same path.
-            string file = measurement.SuggestFilename("c:\\tmp", "VelocityCalibration");
+            // Goes to the temp folder, where exports go without a configured folder; the per-test
+            // XML files go to its calibration subfolder.
+            string file = measurement.SuggestFilename(System.IO.Path.GetTempPath(), "VelocityCalibration");
             measurement.SaveAsCsvFile(file);
 
             return true;
@@ -184,7 +184,7 @@ namespace WELRORA.HeadlessIMU
                 // the requested angle cut to an int, e.g. 47.5 becomes 47.
                 measurement.MeasurementNr = i;
                 measurement.CalculateDerivedResults();
-                measurement.Write("c:\\tmp\\calibration");
+                measurement.Write(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "calibration"));
 
                 measurement.MeasurementNr = (int) angle;
 

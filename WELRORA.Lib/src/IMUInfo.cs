@@ -16,7 +16,8 @@ namespace WELRORA.Lib
         public double mountlen { get; set; }
 
         /// <summary>
-        /// Angle of the home position.
+        /// Angle of the mechanical stop above the rest angle, where the sample is: homing drives
+        /// to the stop and back by this angle, which becomes 0.
         /// </summary>
         public double refAngle { get; set; }
 
@@ -26,7 +27,8 @@ namespace WELRORA.Lib
         public double calibrationfactorAngle { get; set; }
 
         /// <summary>
-        /// m per encoder pulse at the tool mount.
+        /// m per encoder pulse at the tool mount; negative, since the linear position grows toward
+        /// the sample while the angle shrinks.
         /// </summary>
         public double calibrationfactorPosition { get; set; }
 
@@ -56,9 +58,9 @@ namespace WELRORA.Lib
         public IMUInfo()
         {
             mountlen = 0.1;
-            refAngle = 0;
+            refAngle = 135 * Math.PI / 180;
             calibrationfactorAngle = 2 * Math.PI / 4096;
-            calibrationfactorPosition = 2e-5;
+            calibrationfactorPosition = -mountlen * calibrationfactorAngle;
             calibrationFactorSpringForce = 1;
             MaxSpringForce = 50;
             adjustmentLimitPositionEncoderLow = -16;

@@ -22,26 +22,13 @@ namespace WELRORA.Stubs
     /// </summary>
     public class ImuSimulator : IDisposable
     {
-        public const string DefaultPipeName = "simimu";
-        public const int DefaultPacketSize = 64;
+        public const string PipeName = "simimu";
+        public const int PacketSize = 64;
 
-        private readonly string pipeName;
-        private readonly int packetSize;
         private readonly SimulatedImu device = new SimulatedImu();
         private readonly List<NamedPipeServerStream> pipes = new List<NamedPipeServerStream>();
         private Thread listener;
         private volatile bool stopping;
-
-        public ImuSimulator()
-            : this(DefaultPipeName, DefaultPacketSize)
-        {
-        }
-
-        public ImuSimulator(string pipeName, int packetSize)
-        {
-            this.pipeName = pipeName;
-            this.packetSize = packetSize;
-        }
 
         /// <summary>
         /// Starts serving the pipe; every client that connects is served on its own thread.
@@ -50,13 +37,13 @@ namespace WELRORA.Stubs
         {
             // The first instance exists when Start returns, so a client can connect at once.
             NamedPipeServerStream pipe = NewPipe();
-            listener = new Thread(() => Listen(pipe)) { IsBackground = true, Name = "ImuSimulator " + pipeName };
+            listener = new Thread(() => Listen(pipe)) { IsBackground = true, Name = "ImuSimulator " + PipeName };
             listener.Start();
         }
 
         private NamedPipeServerStream NewPipe()
         {
-            NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut,
+            NamedPipeServerStream pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut,
                 NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.None);
             lock (pipes)
                 pipes.Add(pipe);
@@ -107,7 +94,7 @@ namespace WELRORA.Stubs
                     byte[] reply = device.Execute(command);
                     if (reply != null)
                     {
-                        int n = Math.Min(reply.Length, packetSize);
+                        int n = Math.Min(reply.Length, PacketSize);
                         byte[] frame = new byte[1 + n];
                         frame[0] = (byte)n;
                         Array.Copy(reply, 0, frame, 1, n);

@@ -21,7 +21,7 @@ namespace WELRORA.Stubs
                     stop.Set();
                 };
                 simulator.Start();
-                Console.WriteLine("Impact measurement unit stand-in serving pipe '{0}'; Ctrl+C stops it.", ImuSimulator.DefaultPipeName);
+                Console.WriteLine("Impact measurement unit stand-in serving pipe '{0}'; Ctrl+C stops it.", ImuSimulator.PipeName);
                 stop.WaitOne();
             }
         }
