@@ -81,6 +81,7 @@ namespace WELRORA.CondorSimulator
             boardJoystick = new SimulateControllerBoardJoystick(32, "XYZJOYST", "v1.22", "02082004", serialnr);
             boardAdc = new SimulateControllerBoardAdc(80, "XYZAD", "v1.28", "12122007", serialnr);
             boardAdc.StageZP = boardStageZP;
+            boardAdc.StageXY = boardStageXY;
             // Parse uses the first board whose node address matches, so node addresses must stay
             // distinct.
             controllerBoardSimulators = new SimulateControllerBoard[]

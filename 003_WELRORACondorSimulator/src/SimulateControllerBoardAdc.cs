@@ -14,7 +14,8 @@ namespace WELRORA.CondorSimulator
     /// difference detection when it drops below its highest value by the set difference;
     /// either stops the stages (CondorSimulator.Advance) and shows as the channel's
     /// ProtectionError status. Samples are recorded at the sample frequency, through a moving
-    /// average.
+    /// average. A bond placed on the surface (ShearBondStrength, PullBondStrength) adds the force
+    /// of a shear or pull test until it breaks.
     /// </summary>
     public class SimulateControllerBoardAdc : SimulateControllerBoard
     {
@@ -42,6 +43,8 @@ namespace WELRORA.CondorSimulator
         private bool differenceDetected;
         private double differenceDetectedTime;
         private bool differenceStop;
+        private double pullBondStrength;
+        private bool hooked;
         private bool sampling;
         private double nextSampleTime;
         private readonly List<double> samples = new List<double>();
@@ -53,6 +56,7 @@ namespace WELRORA.CondorSimulator
         {
             SurfaceHeight = 0.02;
             Stiffness = 1e5;
+            BondHeight = 50e-6;
         }
 
         /// <summary>
@@ -69,6 +73,44 @@ namespace WELRORA.CondorSimulator
         /// The board whose axis 0 is Z.
         /// </summary>
         public SimulateControllerBoardDualStage StageZP { get; set; }
+
+        /// <summary>
+        /// The board whose axis 1 is Y.
+        /// </summary>
+        public SimulateControllerBoardDualStage StageXY { get; set; }
+
+        /// <summary>
+        /// Height in m of the bonds above the surface.
+        /// </summary>
+        public double BondHeight { get; set; }
+
+        /// <summary>
+        /// Y position in m of the side of the ball bond that the tool shears.
+        /// </summary>
+        public double BondY { get; set; }
+
+        /// <summary>
+        /// A ball bond to shear, its strength in N; setting it places one, 0 (the default) is
+        /// none. While the tool is lower than the bond's top, Y beyond BondY presses the bond with
+        /// Stiffness, until the force reaches the strength and the bond shears off (back to 0).
+        /// </summary>
+        public double ShearBondStrength { get; set; }
+
+        /// <summary>
+        /// A wire bond to pull, its strength in N; setting it places one, 0 (the default) is none.
+        /// Once the hook has been lower than the loop's top (BondHeight above the surface), lifting
+        /// it above the top stretches the wire with Stiffness, until the force reaches the
+        /// strength and the wire breaks (back to 0).
+        /// </summary>
+        public double PullBondStrength
+        {
+            get { return pullBondStrength; }
+            set
+            {
+                pullBondStrength = value;
+                hooked = false;
+            }
+        }
 
         /// <summary>
         /// The force in N, after nulling.
@@ -105,7 +147,7 @@ namespace WELRORA.CondorSimulator
         /// </summary>
         internal bool IsBusy
         {
-            get { return sampling || (differenceDetected && !differenceStop); }
+            get { return sampling || (differenceDetectionEnabled && differenceDetected && !differenceStop); }
         }
 
         /// <summary>
@@ -115,6 +157,7 @@ namespace WELRORA.CondorSimulator
         internal bool Advance(double t)
         {
             time = t;
+            UpdateBonds();
             double force = Force;
             while (sampling && nextSampleTime <= t)
             {
@@ -140,7 +183,9 @@ namespace WELRORA.CondorSimulator
                 }
                 if (differenceDetected && !differenceStop && t >= differenceDetectedTime + differenceTimeout)
                 {
+                    // One stop per SetDifferenceDetection: clearing the error does not bring it back.
                     differenceStop = true;
+                    differenceDetectionEnabled = false;
                     stop = true;
                 }
             }
@@ -183,7 +228,9 @@ namespace WELRORA.CondorSimulator
                     }
                     break;
                 case CommandsAdc.DisableToolProtection:
+                    // Off entirely: neither the limit nor difference detection stops the axes.
                     armed = false;
+                    differenceDetectionEnabled = false;
                     break;
                 case CommandsAdc.ClearToolProtectionError:
                     tripped = false;
@@ -249,9 +296,53 @@ namespace WELRORA.CondorSimulator
         {
             if (StageZP == null)
                 return 0;
-            int stepsPerMetre = StageZP.axisParameters[0].ScntAxis;
-            double z = StageZP.GetPosition(0) / (stepsPerMetre > 0 ? stepsPerMetre : defaultStepsPerMetre);
-            return Stiffness * Math.Max(0, z - SurfaceHeight);
+            double z = GetZ();
+            return Stiffness * Math.Max(0, z - SurfaceHeight) + GetShearLoad(z) + GetPullLoad(z);
+        }
+
+        /// <summary>
+        /// The hook catches the wire when it goes lower than the loop's top; a bond breaks when
+        /// its load reaches its strength.
+        /// </summary>
+        private void UpdateBonds()
+        {
+            if (StageZP == null)
+                return;
+            double z = GetZ();
+            if (pullBondStrength > 0 && z > SurfaceHeight - BondHeight)
+                hooked = true;
+            if (ShearBondStrength > 0 && GetShearLoad(z) >= ShearBondStrength)
+                ShearBondStrength = 0;
+            if (pullBondStrength > 0 && GetPullLoad(z) >= pullBondStrength)
+            {
+                pullBondStrength = 0;
+                hooked = false;
+            }
+        }
+
+        private double GetShearLoad(double z)
+        {
+            if (ShearBondStrength <= 0 || StageXY == null || z <= SurfaceHeight - BondHeight)
+                return 0;
+            return Stiffness * Math.Max(0, ToMetres(StageXY, 1) - BondY);
+        }
+
+        private double GetPullLoad(double z)
+        {
+            if (pullBondStrength <= 0 || !hooked)
+                return 0;
+            return Stiffness * Math.Max(0, SurfaceHeight - BondHeight - z);
+        }
+
+        private double GetZ()
+        {
+            return ToMetres(StageZP, 0);
+        }
+
+        private static double ToMetres(SimulateControllerBoardDualStage stage, int axis)
+        {
+            int stepsPerMetre = stage.axisParameters[axis].ScntAxis;
+            return stage.GetPosition(axis) / (stepsPerMetre > 0 ? stepsPerMetre : defaultStepsPerMetre);
         }
 
         private StateBits GetState()

@@ -1681,6 +1681,17 @@ namespace WELRORA.TesterCondor
             }
         }
 
+        /// <summary>
+        /// The limit that recovery tries to return to: the default, or the head's own when no
+        /// default was set (0), as SetToolProtectionLimit takes it.
+        /// </summary>
+        private double GetDefaultToolProtectionLimit()
+        {
+            if (defaultToolProtectionLimit == 0 && iHead != null)
+                return iHead.GetOptimalToolProtectionForce();
+            return defaultToolProtectionLimit;
+        }
+
         public void EnableToolprotectionDestructiveTesting()
         {
             Trace.WriteLine("EnableToolprotectionDestructiveTesting()");
@@ -1879,7 +1890,7 @@ namespace WELRORA.TesterCondor
                         // Dit hoeft niet op elke 1/4 seconde, maar elke 50 ms is snel genoeg
                         Thread.Sleep(pollTimeMainLoop); // controller loop of toolprotection pauzes voor bestaande toolprotection
 
-                        if (iAdc != null && iAdc.TrySetToolProtectionLimit(defaultToolProtectionLimit))
+                        if (iAdc != null && iAdc.TrySetToolProtectionLimit(GetDefaultToolProtectionLimit()))
                         {                           
                             MoveAxesWithLogging(0, 0, 0, 0);
                             ReportProgressChange(0, "Toolprotection error cleared");
@@ -1952,7 +1963,7 @@ namespace WELRORA.TesterCondor
             }
             if (iAdc != null)
             {
-                iAdc.TrySetToolProtectionLimit(defaultToolProtectionLimit);
+                iAdc.TrySetToolProtectionLimit(GetDefaultToolProtectionLimit());
             }
         }
 

@@ -58,6 +58,10 @@ namespace WELRORA.CondorDevices
 
         void ClearToolProtectionError();
 
+        /// <summary>
+        /// Off entirely: neither the limit nor difference detection stops the axes until one is
+        /// set again.
+        /// </summary>
         void DisableToolProtection();
 
         /// <summary>
@@ -67,7 +71,7 @@ namespace WELRORA.CondorDevices
 
         /// <summary>
         /// Stops the axes overtravelTimeout seconds after the force dropped by forceDifference
-        /// below its highest value since this call.
+        /// below its highest value since this call; once, clearing the error does not repeat it.
         /// </summary>
         void SetDifferenceDetection(double forceDifference, double overtravelTimeout);
 
