@@ -225,6 +225,15 @@ namespace WELRORA.BondTests
                 if (machineParameters != null)
                 {
                     ReportProgressChange(86, "Reading available methods");
+                    // An empty methods folder gets the example methods, as an empty users folder
+                    // gets the example users.
+                    if (Directory.GetFiles(machineParameters.dirForMethods, "*.xml").Length == 0)
+                    {
+                        foreach (BaseMethod method in TesterCondor.Factories.GetExampleMethods())
+                        {
+                            method.Save(Path.Combine(machineParameters.dirForMethods, Utils.mkValidFileName(method.Name) + ".xml"));
+                        }
+                    }
                     listOfMethods.Init(machineParameters.dirForMethods);
                 }
 
@@ -262,6 +271,9 @@ namespace WELRORA.BondTests
                     Trace.WriteLine("Selecting WELRORA Joystick");
                     iHidSelected = iHidCondorControllerBoardJoystickABCD;
                 }
+
+                // The input devices the configuration view offers.
+                inputDevices = new List<IHumanInputDevice> { iHidCondorControllerBoardJoystickABCD };
 
                 UpdateTesterState();
 

@@ -76,6 +76,11 @@ namespace WELRORA.BondTests
 
 		#endregion
 
+		private void cbInputDevice_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			SelectedInputDevice = cbInputDevice.SelectedItem as IHumanInputDevice;
+		}
+
 		#region Measurement Units
 
 		private void MenuItemMeasurementUnit_Click(object sender, RoutedEventArgs e)

@@ -85,7 +85,7 @@ namespace WELRORA.BondTests
                 }
                 if ( !mayOperateMUs )
                 {
-                    menu.Items.Remove( MenuItem_FileProgramMeasurementUnit );
+                    MenuItem_FileProgramMeasurementUnit.Visibility = Visibility.Collapsed;
                 }
 
                 // The dynamic config stores the last method index per unit; it is read here and
@@ -177,7 +177,7 @@ namespace WELRORA.BondTests
                 {
                     switch ( e.enError )
                     {
-                        case EnError.FaultyTesterStatus:
+                        case EnError.CommunicationError:
                             {
                                 MessageBoxResult mbr = Utils.MessageBoxShow( this, "The Condor does not seem to respond. Please check the cables and/or powercycle the Condor. Retry?", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes );
                                 if ( mbr == MessageBoxResult.Yes )
@@ -191,7 +191,7 @@ namespace WELRORA.BondTests
                             }
                             break;
 
-                        case EnError.ToolProtectionError:
+                        case EnError.ToolProtectionForceChangeError:
                             {
                                 if ( tester != null )
                                 {
@@ -706,7 +706,7 @@ namespace WELRORA.BondTests
                     }
                     else // new MU --> program new MU
                     {
-                        Window w = new WELRORA.CondorDevices.WindowEditMuInfo(
+                        Window w = new WELRORA.HeadlessIMU.WindowEditMuInfo(
                                         null,
                                         null,
                                         saver,
@@ -804,7 +804,7 @@ namespace WELRORA.BondTests
                     {
                         ResultCodes = new ObservableCollection<ResultCodes.ResultCode>()
                              {
-                                 new ResultCodes.ResultCode() { IndexResultCode = 0, FailCode = ResultCodes.ENFailCodes.NotePassNegative, Description ="", UsePercentage = false },
+                                 new ResultCodes.ResultCode() { IndexResultCode = 0, FailCode = ResultCodes.ENFailCodes.None, Description ="", UsePercentage = false },
                              }
                     };
 

@@ -14,11 +14,6 @@ using WELRORA.CommunicationsManaged;
 using WELRORA.CondorDevices;
 using WELRORA.HeadlessIMU;
 
-using WELRORA.XLogFile;
-using WELRORA.TesterCondor.ML;
-using WELRORA.TesterCondor.Devices;
-using WELRORA.TesterCondor.Definitions;
-using WELRORA.TesterCondor.Axes;
 
 using WELRORA.Wpf.ControlLibrary;
 

@@ -9,11 +9,6 @@ using WELRORA.CommunicationsManaged;
 using WELRORA.CondorDevices;
 using WELRORA.HeadlessIMU;
 
-using WELRORA.XLogFile;
-using WELRORA.TesterCondor.ML;
-using WELRORA.TesterCondor.Devices;
-using WELRORA.TesterCondor.Definitions;
-using WELRORA.TesterCondor.Axes;
 
 using WELRORA.Wpf.ControlLibrary;
 
@@ -26,9 +21,23 @@ namespace WELRORA.BondTests
     public partial class WindowFreeRun : Window
     {
         /// <summary>
-        /// Stays null unless assigned elsewhere; the home and disable handlers then do nothing.
+        /// When null, the home and disable handlers do nothing.
         /// </summary>
         private TesterCondorWithUI tester = null;
+
+        public WindowFreeRun(TesterCondorWithUI tester, Lib.MachineParameters machineParameters, Lib.IBaseMeasurementUnit mu)
+        {
+            InitializeComponent();
+            this.tester = tester;
+            if (tester != null)
+            {
+                tester.AddDualStageUserControlsToPlaceholder(placeHolderUserControlDualStages);
+            }
+            if (mu != null)
+            {
+                placeHolderMeasurementUnit.Content = mu.GetUserControlManualControl(machineParameters);
+            }
+        }
 
         /// <summary>
         /// Pressing the close button simply close the window.

@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Reflection;
 
 using WELRORA.UtilsManaged;
-using WELRORA.TesterCondor.Devices;
 
 using WELRORA.Wpf.ControlLibrary;
 

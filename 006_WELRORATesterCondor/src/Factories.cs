@@ -71,7 +71,10 @@ namespace WELRORA.TesterCondor
 
         public static Lib.BaseSample XmlReadSample(string fileName)
         {
-            return UtilsManaged.XmlUtils.XmlRead<Lib.BaseSample>(fileName, GetAllSampleTypes()); 
+            // The file's type is found here; its own XmlRead then reads the method it holds (and,
+            // for impact samples, the sample's measurement files).
+            Lib.BaseSample sample = UtilsManaged.XmlUtils.XmlRead<Lib.BaseSample>(fileName, GetAllSampleTypes()); 
+            return sample == null ? null : (Lib.BaseSample)sample.XmlRead(fileName);
         }
 
         public static Lib.IMeasurementUnit XmlReadMu(string fileName)
@@ -104,7 +107,9 @@ namespace WELRORA.TesterCondor
 
         public static Lib.BaseMeasurement XmlReadMeasurement(string fileName)
         {
-            return UtilsManaged.XmlUtils.XmlRead<Lib.BaseMeasurement>(fileName, GetAllMeasurementTypes());
+            // As for samples: the measurement's own XmlRead reads the method it holds.
+            Lib.BaseMeasurement measurement = UtilsManaged.XmlUtils.XmlRead<Lib.BaseMeasurement>(fileName, GetAllMeasurementTypes());
+            return measurement == null ? null : (Lib.BaseMeasurement)measurement.XmlRead(fileName);
         }
 
         public static Lib.BaseMethod XmlReadMethod(string fileName)

@@ -18,3 +18,33 @@ namespace System.Windows.Controls
 {
     public class Grid { }
 }
+
+namespace System.Windows
+{
+    public enum MessageBoxResult { }
+
+    public enum MessageBoxButton { }
+
+    public enum MessageBoxImage { }
+}
+
+namespace System.Windows.Controls
+{
+    public class Border { }
+
+    public class Button { }
+
+    public class ComboBox { }
+
+    public class GroupBox { }
+
+    public class ListView { }
+
+    public class Menu { }
+
+    public class MenuItem { }
+
+    public class ProgressBar { }
+
+    public class TextBlock { }
+}

@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using WELRORA.BondTests;
+using WELRORA.CondorDevices;
+using WELRORA.HeadlessIMU;
+using WELRORA.Lib;
+using Xunit;
+using AppSettings = WELRORA.BondTests.Properties.Settings;
+using FactoriesTesterCondor = WELRORA.TesterCondor.Factories;
+using CondorSim = WELRORA.CondorSimulator.CondorSimulator;
+using TesterSettings = WELRORA.TesterCondor.Properties.Settings;
+
+namespace WELRORA.Tests
+{
+    /// <summary>
+    /// The application's tester as the main window starts it, with its configuration in the given
+    /// folder, on a new board simulator (its head carries a shear unit) and without the impact
+    /// unit. The tests compile against the WPF stand-in, so members that name Window are reached
+    /// by reflection.
+    /// </summary>
+    static class TesterWithUIOnSimulator
+    {
+        public static TesterCondorWithUI Start(string folder, MachineParameters machineParameters)
+        {
+            TesterSettings.Default.PortIODriverIndex = 2;
+            TesterSettings.Default.dirConfigurationDataV3x = folder;
+            TesterSettings.Default.AlwaysCalibrateAtPowerOn = false;
+            AppSettings.Default.supportHeadlessImu = false;
+            var tester = (TesterCondorWithUI)Activator.CreateInstance(typeof(TesterCondorWithUI), null, machineParameters);
+            typeof(TesterCondor.TesterCondor).GetField("configDir", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(tester, folder);
+            tester.Initialize();
+            return tester;
+        }
+
+        public static bool LoadSensorAndTool(ITester tester, BaseMethod method, IMeasurementUnit mu)
+        {
+            return (bool)typeof(ITester).GetMethod(nameof(ITester.LoadSensorAndTool)).Invoke(tester, new object[] { null, method, mu });
+        }
+    }
+
+    /// <summary>
+    /// The application's testers and the impact unit's stand-in serving its pipe run after all
+    /// other tests, since the testers change the method types all measurements are written with
+    /// and the stand-in takes the pipe.
+    /// </summary>
+    [CollectionDefinition(Collection, DisableParallelization = true)]
+    public class BondTestsAppCollection
+    {
+        public const string Collection = "The application on the board simulator";
+    }
+
+    /// <summary>
+    /// The application's jobs below its windows.
+    /// </summary>
+    [Collection(BondTestsAppCollection.Collection)]
+    public class BondTestsAppTests : IClassFixture<HeadlessImuFixture>
+    {
+        readonly HeadlessImuFixture imuFixture;
+
+        public BondTestsAppTests(HeadlessImuFixture imuFixture)
+        {
+            this.imuFixture = imuFixture;
+        }
+
+        static MachineParameters NewMachineParameters(string folder)
+        {
+            var machineParameters = new MachineParameters(folder);
+            machineParameters.CreateDirectories();
+            return machineParameters;
+        }
+
+        [Fact]
+        public void StartListsTheUnitOnTheHeadWithTheExampleMethodsItCanRun()
+        {
+            string folder = TestEnvironment.NewFolder();
+            MachineParameters machineParameters = NewMachineParameters(folder);
+            using (var tester = TesterWithUIOnSimulator.Start(folder, machineParameters))
+            {
+                Assert.Same(tester, machineParameters.tester);
+                string[] methodFiles = Directory.GetFiles(machineParameters.dirForMethods, "*.xml");
+                Assert.Equal(FactoriesTesterCondor.GetExampleMethods().Length, methodFiles.Length);
+                Assert.All(methodFiles, f => Assert.NotNull(FactoriesTesterCondor.XmlReadMethod(f)));
+
+                MUAndMethods unit = tester.GetMUsAndMethods().Single();
+                Assert.Equal("Shear unit", unit.BaseMu.Name);
+                Assert.Equal(new[] { "Sheartest destructive", "Sheartest non-destructive" }, unit.Methods.Select(m => m.Name).OrderBy(n => n));
+            }
+        }
+
+        /// <summary>
+        /// The main window's own steps at its start: example users into an empty users folder,
+        /// the users read, the last user looked up by the saved name.
+        /// </summary>
+        [Fact]
+        public void ExampleUsersAreWrittenOnceAndTheLastUserIsFoundWithTheRightsOfItsLevel()
+        {
+            string users = TestEnvironment.NewFolder();
+            MethodInfo generate = typeof(WindowMain).GetMethod("GenerateUsersIfNeeded", BindingFlags.Static | BindingFlags.NonPublic);
+            MethodInfo read = typeof(WindowMain).GetMethod("GetUsers", BindingFlags.Static | BindingFlags.NonPublic);
+
+            generate.Invoke(null, new object[] { users });
+            File.Delete(Path.Combine(users, "Operator2.xml"));
+            generate.Invoke(null, new object[] { users });
+            var all = (List<User>)read.Invoke(null, new object[] { users });
+
+            Assert.Equal(new[] { "Administrator", "Operator1", "Service" }, all.Select(u => u.Name).OrderBy(n => n));
+            User last = User.GetUserByName(all, "Service");
+            Assert.Equal(EnOperatorLevel.Service, last.Level);
+            Assert.True(last.UserRights.MayManuallyControlMeasurementUnits);
+            Assert.False(User.GetUserByName(all, "Operator1").UserRights.MayManuallyControlMeasurementUnits);
+        }
+
+        [Fact]
+        public void TheMethodLastChosenForEachUnitIsRememberedForTheNextStart()
+        {
+            string file = Path.Combine(TestEnvironment.NewFolder(), "DynamicConfig.xml");
+            var shear = new SMU(new MUInfoSMU { Name = "Shear unit" }, null, null);
+            var other = new SMU(new MUInfoSMU { Name = "Other unit" }, null, null);
+
+            DynamicConfig config = DynamicConfig.fromFile(file);
+            Assert.Equal(-1, config.GetLastIndex(shear));
+            config.update(shear, 2);
+            config.update(other, 1);
+            config.update(shear, 3);
+            config.Write(file);
+
+            DynamicConfig next = DynamicConfig.fromFile(file);
+            Assert.Equal(3, next.GetLastIndex(new SMU(new MUInfoSMU { Name = "Shear unit" }, null, null)));
+            Assert.Equal(1, next.GetLastIndex(other));
+        }
+
+        [Fact]
+        public void EachTestIsWrittenNumberedInItsSampleAndANewSampleTakesTheNextNumber()
+        {
+            string folder = TestEnvironment.NewFolder();
+            string measurementData = Path.Combine(folder, "MeasurementData");
+            MachineParameters machineParameters = NewMachineParameters(folder);
+            machineParameters.currentUser = new User { Name = "Operator1" };
+            using (var tester = TesterWithUIOnSimulator.Start(folder, machineParameters))
+            {
+                // A bond on a surface 1 mm below home, the tool just above it.
+                var adc = CondorSim.Current.boardAdc;
+                adc.SurfaceHeight = 1e-3;
+                adc.BondY = 20e-6;
+                adc.ShearBondStrength = 3;
+                tester.HomeAllAxes();
+                tester.iAxisZ.SetAbsPositionLinear(1e-3 - 50e-6);
+                MUAndMethods unit = tester.GetMUsAndMethods().Single();
+                var mu = (IMeasurementUnit)unit.BaseMu;
+                var method = (MethodShear)unit.Methods.Single(m => m.Name == "Sheartest destructive");
+                method.TestVelocity = 1e-3;
+                method.touchdownParameters.velocityMovingToSurface = 0.5e-3;
+                Assert.True(TesterWithUIOnSimulator.LoadSensorAndTool(tester, method, mu));
+
+                var run = new TestRun(method, mu, tester, machineParameters, measurementData);
+                BaseMeasurement first = run.Measure();
+                run.AddToSample(first);
+                BaseMeasurement second = run.Measure();
+                run.NewSample();
+                BaseMeasurement third = run.Measure();
+
+                Assert.Equal(new[] { (1, 1), (1, 2), (2, 1) }, new[] { first, second, third }.Select(m => (m.SampleNr, m.MeasurementNr)));
+                Assert.Equal(new[] { first.PathName, second.PathName }, BaseMeasurement.GetFilenames(measurementData, first.Prefix, 1));
+                var read = (MeasurementForce)FactoriesTesterCondor.XmlReadMeasurement(first.PathName);
+                Assert.Equal(((MeasurementForce)first).PeakForce, read.PeakForce);
+                Assert.True(read.PeakForce > 0);
+                Assert.Equal("Operator1", read.User.Name);
+                Assert.Equal(method.Name, read.Method.Name);
+            }
+        }
+
+        [Fact]
+        public void TheImpactsOfASampleAreSavedWithItsStatisticsAndOpenAgainAsTheSample()
+        {
+            string folder = TestEnvironment.NewFolder();
+            string measurementData = Path.Combine(folder, "MeasurementData");
+            MachineParameters machineParameters = NewMachineParameters(folder);
+            imuFixture.Homed();
+            SampleImpact saved;
+            using (var tester = TesterWithUIOnSimulator.Start(folder, machineParameters))
+            {
+                // Z where the impact's stand-by move (2 mm up) stays in the work area.
+                tester.HomeAllAxes();
+                tester.iAxisZ.SetAbsPositionLinear(0.002);
+                var run = new TestRun(MethodImpact.GetExampleMethod("Impact"), imuFixture.Imu, tester, machineParameters, measurementData);
+
+                run.AddToSample(run.Measure());
+                run.AddToSample(run.Measure());
+                saved = (SampleImpact)run.Sample;
+            }
+
+            var opened = (SampleImpact)FactoriesTesterCondor.XmlReadSample(saved.PathName);
+            Assert.Equal(2, opened.Measurements.Count);
+            Assert.Equal(2, opened.StatsForce.Count);
+            Assert.Equal(saved.StatsForce.Mean, opened.StatsForce.Mean, 9);
+            Assert.Equal(saved.Measurements.Average(m => m.PeakForce), opened.StatsForce.Mean, 9);
+            Assert.Equal("Impact", opened.Method.Name);
+        }
+    }
+}
