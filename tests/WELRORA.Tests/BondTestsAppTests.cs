@@ -18,8 +18,7 @@ namespace WELRORA.Tests
     /// <summary>
     /// The application's tester as the main window starts it, with its configuration in the given
     /// folder, on a new board simulator (its head carries a shear unit) and without the impact
-    /// unit. The tests compile against the WPF stand-in, so members that name Window are reached
-    /// by reflection.
+    /// unit.
     /// </summary>
     static class TesterWithUIOnSimulator
     {
@@ -29,24 +28,14 @@ namespace WELRORA.Tests
             TesterSettings.Default.dirConfigurationDataV3x = folder;
             TesterSettings.Default.AlwaysCalibrateAtPowerOn = false;
             AppSettings.Default.supportHeadlessImu = false;
-            var tester = (TesterCondorWithUI)Activator.CreateInstance(typeof(TesterCondorWithUI), null, machineParameters);
+            var tester = new TesterCondorWithUI(null, machineParameters);
             typeof(TesterCondor.TesterCondor).GetField("configDir", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(tester, folder);
             tester.Initialize();
             return tester;
         }
-
-        public static bool LoadSensorAndTool(ITester tester, BaseMethod method, IMeasurementUnit mu)
-        {
-            return (bool)typeof(ITester).GetMethod(nameof(ITester.LoadSensorAndTool)).Invoke(tester, new object[] { null, method, mu });
-        }
     }
 
-    /// <summary>
-    /// The application's testers and the impact unit's stand-in serving its pipe run after all
-    /// other tests, since the testers change the method types all measurements are written with
-    /// and the stand-in takes the pipe.
-    /// </summary>
-    [CollectionDefinition(Collection, DisableParallelization = true)]
+    [CollectionDefinition(Collection)]
     public class BondTestsAppCollection
     {
         public const string Collection = "The application on the board simulator";
@@ -153,7 +142,7 @@ namespace WELRORA.Tests
                 var method = (MethodShear)unit.Methods.Single(m => m.Name == "Sheartest destructive");
                 method.TestVelocity = 1e-3;
                 method.touchdownParameters.velocityMovingToSurface = 0.5e-3;
-                Assert.True(TesterWithUIOnSimulator.LoadSensorAndTool(tester, method, mu));
+                Assert.True(tester.LoadSensorAndTool(null, method, mu));
 
                 var run = new TestRun(method, mu, tester, machineParameters, measurementData);
                 BaseMeasurement first = run.Measure();

@@ -120,7 +120,11 @@ namespace WELRORA.Tests
             {
                 list.Init(dir);
 
-                MethodShear.GetFastTestSampleNonDestructive("new").Save(Path.Combine(dir, "new.xml"));
+                // Written beside the folder and moved in: under Mono a file being created can
+                // clash with the watcher reading it.
+                string written = Path.Combine(TestEnvironment.NewFolder(), "new.xml");
+                MethodShear.GetFastTestSampleNonDestructive("new").Save(written);
+                File.Move(written, Path.Combine(dir, "new.xml"));
 
                 DateTime end = DateTime.Now.AddSeconds(20);
                 while (list.KnownMethods.Count == 0 && DateTime.Now < end)
