@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using WELRORA.HeadlessIMU;
 using WELRORA.ImuConstants;
 using WELRORA.Lib;
@@ -197,6 +198,11 @@ namespace WELRORA.Tests
             Assert.InRange(measurement.TotalEnergy, 0.8 * work, 1.2 * work);
             Assert.Equal(measurement.TotalEnergy, measurement.PrePeakEnergy + measurement.PostPeakEnergy, 12);
             Assert.Equal(0.0, unit.Angle(), 1);  // stand-by at the rest position
+
+            // exported as a workbook
+            string sheet = Path.Combine(TestEnvironment.NewFolder(), "impact.xml");
+            measurement.SaveAsSpreadSheet(sheet);
+            Assert.Contains("PeakForce [N]", XDocument.Load(sheet).ToString());
         }
 
         [Fact]
