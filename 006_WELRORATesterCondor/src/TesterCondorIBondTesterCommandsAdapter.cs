@@ -1410,9 +1410,10 @@ namespace WELRORA.TesterCondor
 				StartMonitorTesterThread();
 
 				// Leaves MustBeInitialized unchanged when any step above throws, so moves stay
-				// blocked after a failed initialization.
+				// blocked after a failed initialization. base.Initialize reports its failures as
+				// errors and returns: without a channel or a head the tester is not initialized.
 				TesterStateStruct.MustBeHomed = !CheckHomingStateAxes();
-				TesterStateStruct.MustBeInitialized = false;
+				TesterStateStruct.MustBeInitialized = m_channel == null || iHead == null;
 			}
 			catch(ExceptionForUI exc)
 			{

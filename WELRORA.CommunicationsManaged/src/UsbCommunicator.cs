@@ -6,7 +6,7 @@ namespace WELRORA.CommunicationsManaged
     /// Channel to a USB device through Microchip's USB driver (device path by vendor and product
     /// id, data pipe "\MCHP_EP1").
     /// <para>
-    /// STAND-IN: Microchip's USB driver cannot be had here, so this class finds no device: its
+    /// STAND-IN: Microchip's USB driver is not part of this build, so this class finds no device: its
     /// constructor always throws <see cref="CannotFindRequestedDeviceException"/>. The impact
     /// measurement unit then falls back, when its setting allows, to the device stand-in served on
     /// the named pipe "simimu" (stubs/ImuSimulator, see <see cref="NamedPipeClientCommunicator"/>).
@@ -14,7 +14,7 @@ namespace WELRORA.CommunicationsManaged
     /// </summary>
     public class UsbCommunicator : ICommunicator
     {
-#pragma warning disable CS0067 // raised when a device is opened, which never happens here
+#pragma warning disable CS0067 // raised when a device is opened, which never happens in this build
         /// <summary>
         /// Raised for every tester USB device that is opened.
         /// </summary>
@@ -25,7 +25,7 @@ namespace WELRORA.CommunicationsManaged
         /// Opens the device with the given ids whose revision reply starts with
         /// <paramref name="expectedName"/> and, unless <paramref name="requestedSerialNumber"/> is
         /// null, has that serial number; returns its serial number, revision reply and firmware
-        /// version. Here no device is ever found.
+        /// version. Without the USB driver no device is ever found.
         /// </summary>
         /// <exception cref="CannotFindRequestedDeviceException">no such device is connected</exception>
         public UsbCommunicator(string vid, string pid, string pipeName, string expectedName, string requestedSerialNumber,

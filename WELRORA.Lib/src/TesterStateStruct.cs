@@ -60,12 +60,15 @@ namespace WELRORA.Lib
         }
         private bool mustBeHomed;
 
+        /// <summary>
+        /// True until the tester has been initialized successfully.
+        /// </summary>
         public bool MustBeInitialized
         {
             get { return mustBeInitialized; }
             set { Set(ref mustBeInitialized, value, "MustBeInitialized"); }
         }
-        private bool mustBeInitialized;
+        private bool mustBeInitialized = true;
 
         public bool PositioningX
         {

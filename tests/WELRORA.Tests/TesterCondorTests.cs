@@ -143,6 +143,28 @@ namespace WELRORA.Tests
         }
 
         [Fact]
+        public void MovesAreRefusedWithoutAnExceptionUntilAnInitializeSucceeds()
+        {
+            TesterSettings.Default.PortIODriverIndex = 0;
+            try
+            {
+                using (var tester = new TesterOnSimulator(TestEnvironment.NewFolder()))
+                {
+                    tester.SetPosition(0, 0.002);
+                    // The parallel port's driver is not part of the build: this Initialize fails.
+                    tester.Initialize();
+                    tester.SetPosition(0, 0.002);
+                    Assert.Equal(TesterStateFlags.MustBeInitialized, tester.GetTesterState() & TesterStateFlags.MustBeInitialized);
+                }
+            }
+            finally
+            {
+                TesterSettings.Default.PortIODriverIndex = 2;
+            }
+            Assert.Equal(TesterStateFlags.None, fixture.Tester.GetTesterState() & TesterStateFlags.MustBeInitialized);
+        }
+
+        [Fact]
         public void APositionOutsideTheWorkAreaIsRefusedWithAnError()
         {
             var tester = fixture.Tester;
