@@ -17,8 +17,8 @@ namespace WELRORA.CondorSimulator
         public CommunicateLikeCondorToCondorSimulatorDirectly()
         {
             condorSimulator = new CondorSimulator();
-            // A null image file means the simulated head board starts without one.
-            condorSimulator.InitBoards(null);
+            // The head's unit is read from the setting's image file; empty gives the built-in unit.
+            condorSimulator.InitBoards(Properties.Settings.Default.headImageFile);
         }
 
         public bool GetCommunicationStatus(out bool toolProtectionError)

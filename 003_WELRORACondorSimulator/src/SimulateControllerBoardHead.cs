@@ -10,12 +10,14 @@ namespace WELRORA.CondorSimulator
     /// <summary>
     /// Simulated head board. The mounted unit is the memory image in Image: read from
     /// ImageFile, or a built-in shear unit with two sensors when no file is given; null means no
-    /// unit. Each new image counts as another unit being mounted.
+    /// unit. Each new image counts as another unit being mounted; a written image is also saved
+    /// to ImageFile.
     /// </summary>
     public class SimulateControllerBoardHead : SimulateControllerBoard
     {
         private string imageFile;
         private byte[] image;
+        private byte[] writtenImage;
         private byte imageCounter;
         private int activeSensor;
         private ushort light;
@@ -27,7 +29,8 @@ namespace WELRORA.CondorSimulator
         }
 
         /// <summary>
-        /// The file holding the unit's memory image; null for the built-in unit.
+        /// The file holding the unit's memory image; null or empty for the built-in unit. No unit
+        /// is mounted while the file does not exist.
         /// </summary>
         public string ImageFile
         {
@@ -35,7 +38,10 @@ namespace WELRORA.CondorSimulator
             set
             {
                 imageFile = value;
-                Image = value == null ? GetDefaultImage() : File.ReadAllBytes(value);
+                if (string.IsNullOrEmpty(value))
+                    Image = GetDefaultImage();
+                else
+                    Image = File.Exists(value) ? File.ReadAllBytes(value) : null;
             }
         }
 
@@ -83,6 +89,19 @@ namespace WELRORA.CondorSimulator
                     int address = BitConverter.ToUInt16(data, 0);
                     if (image != null && address < image.Length)
                         Array.Copy(image, address, reply, 0, Math.Min(reply.Length, image.Length - address));
+                    break;
+                case CommandsHead.WriteImage:
+                    int writeAddress = BitConverter.ToUInt16(data, 0);
+                    int size = BitConverter.ToUInt16(data, 2);
+                    if (writeAddress == 0)
+                        writtenImage = new byte[size];
+                    Array.Copy(data, 4, writtenImage, writeAddress, Math.Min(CondorControllerBoardHead.WriteImageBytes, size - writeAddress));
+                    if (writeAddress + CondorControllerBoardHead.WriteImageBytes >= size)
+                    {
+                        Image = writtenImage;
+                        if (!string.IsNullOrEmpty(imageFile))
+                            File.WriteAllBytes(imageFile, writtenImage);
+                    }
                     break;
                 case CommandsHead.SelectSensor:
                     activeSensor = data[0];

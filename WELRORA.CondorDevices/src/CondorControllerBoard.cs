@@ -213,7 +213,8 @@ namespace WELRORA.CondorDevices
                         && command != (byte)CondorControllerBoardAdc.CommandsAdc.ReadSamples;
                 case EnDefaultNodeAddresses.Head:
                     return command != (byte)CondorControllerBoardHead.CommandsHead.GetState
-                        && command != (byte)CondorControllerBoardHead.CommandsHead.ReadImage;
+                        && command != (byte)CondorControllerBoardHead.CommandsHead.ReadImage
+                        && command != (byte)CondorControllerBoardHead.CommandsHead.WriteImage;
                 default:
                     return true;
             }

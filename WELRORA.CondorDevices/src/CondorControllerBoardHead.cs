@@ -20,7 +20,9 @@ namespace WELRORA.CondorDevices
         /// GetState replies [StateBits, image counter (changes when another unit is mounted),
         /// active sensor, image size (UInt16), light in per mille (UInt16), 0]. ReadImage takes
         /// the address (UInt16) and replies the 8 image bytes from there. SelectSensor takes
-        /// the position in data[0]; SetLight the light in per mille (UInt16). Little-endian.
+        /// the position in data[0]; SetLight the light in per mille (UInt16). WriteImage takes the
+        /// address (UInt16), the size of the new image (UInt16) and 4 image bytes from there; the
+        /// write that reaches the size mounts the new image. Little-endian.
         /// </summary>
         public enum CommandsHead : byte
         {
@@ -28,7 +30,13 @@ namespace WELRORA.CondorDevices
             ReadImage = 0x11,
             SelectSensor = 0x12,
             SetLight = 0x13,
+            WriteImage = 0x14,
         }
+
+        /// <summary>
+        /// The image bytes that one WriteImage carries.
+        /// </summary>
+        public const int WriteImageBytes = 4;
 
         [Flags]
         public enum StateBits : byte
@@ -143,6 +151,27 @@ namespace WELRORA.CondorDevices
         public double GetOptimalToolProtectionForceDestructiveTest()
         {
             return toolProtectionFractionDestructiveTest * GetNominalForceActiveSensor();
+        }
+
+        /// <summary>
+        /// Writes the info (a HeadMUInfo) into the memory of the unit in the head and reads the
+        /// unit back.
+        /// </summary>
+        public void SaveMuInfo(BaseMUInfo muInfo)
+        {
+            byte[] image = MUInfoToImage((HeadMUInfo)muInfo);
+            for (int address = 0; address < image.Length; address += WriteImageBytes)
+            {
+                var data = new byte[BaseCondorCommunication.NrOfDataBytes];
+                Array.Copy(BitConverter.GetBytes((ushort)address), 0, data, 0, 2);
+                Array.Copy(BitConverter.GetBytes((ushort)image.Length), 0, data, 2, 2);
+                Array.Copy(image, address, data, 4, Math.Min(WriteImageBytes, image.Length - address));
+                Query((byte)CommandsHead.WriteImage, data);
+                if (address % 256 == 0)
+                    OnProgressChanged((100 * address) / image.Length, "Writing measurement unit");
+            }
+            OnProgressChanged(0, "");
+            UpdateControllerBoardHeadState();
         }
 
         /// <summary>

@@ -6,5 +6,9 @@ namespace WELRORA.Lib
     /// </summary>
     public interface IMuInfoSaver
     {
+        /// <summary>
+        /// Stores the info in the unit's memory; the unit is then read back as when it is exchanged.
+        /// </summary>
+        void SaveMuInfo(BaseMUInfo muInfo);
     }
 }

@@ -182,5 +182,34 @@ namespace WELRORA.Tests
             Assert.InRange(tester.GetPosition(1), 0.001, 0.005);
             Assert.Equal(0.0, tester.GetPosition(0));
         }
+
+        /// <summary>
+        /// The head reads the unit from the simulator's image file: none while the file does not
+        /// exist, the programmed one at the next start.
+        /// </summary>
+        [Fact]
+        public void AUnitProgrammedIntoTheHeadsImageFileIsFoundByTheNextStart()
+        {
+            SimulatorSettings.Default.headImageFile = Path.Combine(TestEnvironment.NewFolder(), "head.xml");
+            try
+            {
+                using (var tester = TesterOnSimulator.Start(fixture.Folder))
+                {
+                    var head = tester.controllerBoardsIncludingGateway.OfType<CondorControllerBoardHead>().Single();
+                    Assert.Null(head.CurrentlyLoadedMeasurementUnit);
+                    head.SaveMuInfo(new MUInfoRMU { Name = "Rotary unit", SerialNumber = "RMU0001" });
+                }
+                using (var tester = TesterOnSimulator.Start(fixture.Folder))
+                {
+                    var head = tester.controllerBoardsIncludingGateway.OfType<CondorControllerBoardHead>().Single();
+                    Assert.IsType<RMU>(head.CurrentlyLoadedMeasurementUnit);
+                    Assert.Equal("RMU0001", head.CurrentlyLoadedMeasurementUnit.SerialNumber);
+                }
+            }
+            finally
+            {
+                SimulatorSettings.Default.headImageFile = "";
+            }
+        }
     }
 }

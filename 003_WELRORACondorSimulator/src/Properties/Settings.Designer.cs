@@ -78,5 +78,21 @@ namespace WELRORA.CondorSimulator.Properties {
                 this["resourceName"] = value;
             }
         }
+        
+        /// <summary>
+        /// The file of the memory image of the simulated head's unit; empty for the built-in
+        /// shear unit.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string headImageFile {
+            get {
+                return ((string)(this["headImageFile"]));
+            }
+            set {
+                this["headImageFile"] = value;
+            }
+        }
     }
 }
