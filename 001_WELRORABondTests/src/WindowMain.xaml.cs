@@ -706,7 +706,7 @@ namespace WELRORA.BondTests
                     }
                     else // new MU --> program new MU
                     {
-                        Window w = new WELRORA.HeadlessIMU.WindowEditMuInfo(
+                        Window w = new WELRORA.CondorDevices.WindowEditMuInfo(
                                         null,
                                         null,
                                         saver,

@@ -8,8 +8,8 @@ using WELRORA.Lib;
 namespace WELRORA.CondorDevices
 {
     /// <summary>
-    /// The plain views of the boards and units: a stage, an axis, the editing of an axis, the
-    /// manual control and the info of a measurement unit.
+    /// The plain views of the boards and units: a stage, an axis, the editing of an axis and the
+    /// manual control of a measurement unit.
     /// </summary>
     internal static class DeviceViews
     {
@@ -122,36 +122,6 @@ namespace WELRORA.CondorDevices
             panel.Children.Add(new TextBlock { Text = "Light", Margin = new Thickness(4, 8, 4, 0) });
             panel.Children.Add(light);
             return new UserControl { Content = panel };
-        }
-
-        /// <summary>
-        /// Shows what the memory of the unit holds.
-        /// </summary>
-        public static Window CreateMeasurementUnitWindow(HeadMeasurementUnit mu, Window ownerWindow)
-        {
-            var panel = new StackPanel { Margin = new Thickness(8) };
-            panel.Children.Add(new TextBlock { Text = mu.ToString(), Margin = new Thickness(4) });
-            if (mu.Sensors != null)
-            {
-                foreach (SensorInfo sensor in mu.Sensors)
-                {
-                    panel.Children.Add(new TextBlock
-                    {
-                        Text = string.Format(CultureInfo.InvariantCulture, "{0}: {1}, serial {2}", sensor.Name, sensor.HumanReadableTypeName, sensor.SerialNumber),
-                        Margin = new Thickness(4),
-                    });
-                }
-            }
-            var window = new Window
-            {
-                Title = "Measurement unit " + mu.Name,
-                Owner = ownerWindow,
-                SizeToContent = SizeToContent.WidthAndHeight,
-                WindowStartupLocation = ownerWindow != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-            };
-            var close = new Button { Content = "Close", IsCancel = true, IsDefault = true, MinWidth = 75, Margin = new Thickness(4) };
-            window.Content = WithButtons(panel, close);
-            return window;
         }
 
         private static void AddRow(Grid grid, string label, UIElement input)

@@ -189,7 +189,7 @@ namespace WELRORA.CondorDevices
 
         public Window GetWindowForEditingMU(IMuInfoSaver muInfoSaver, Window ownerWindow, MachineParameters machineParameters)
         {
-            return DeviceViews.CreateMeasurementUnitWindow(this, ownerWindow);
+            return new WindowEditMuInfo(Info, GetType().Name, muInfoSaver, null, ownerWindow, machineParameters);
         }
 
         public override string ToString()

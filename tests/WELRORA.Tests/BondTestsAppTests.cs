@@ -188,5 +188,29 @@ namespace WELRORA.Tests
             Assert.Equal(saved.Measurements.Average(m => m.PeakForce), opened.StatsForce.Mean, 9);
             Assert.Equal("Impact", opened.Method.Name);
         }
+
+        [Fact]
+        public void APullUnitProgrammedThroughTheSaverIsListedWithThePullMethods()
+        {
+            string folder = TestEnvironment.NewFolder();
+            MachineParameters machineParameters = NewMachineParameters(folder);
+            machineParameters.currentUser = new User { Level = EnOperatorLevel.SuperUser };
+            machineParameters.currentUser.ResetUserRightsAccordingToLevel();
+            using (var tester = TesterWithUIOnSimulator.Start(folder, machineParameters))
+            {
+                var editor = new MuInfoEditor(null, tester.GetMuInfoSaverInterface(), machineParameters);
+                Assert.False(editor.MayEditCalibrationData);
+                editor.MuInfoType = typeof(MUInfoPMU);
+                editor.Name = "Pull unit";
+                editor.SerialNumber = "PMU0002";
+                editor.Sensors.Add(new SensorInfo { Name = "Pull 10 N", V3xSensorType = 12, calibrationInfo = new CalibrationInfoBase { nominalValue = 10 } });
+                editor.Save();
+
+                MUAndMethods unit = tester.GetMUsAndMethods().Single();
+                Assert.IsType<PMU>(unit.BaseMu);
+                Assert.Equal("Pull unit", unit.BaseMu.Name);
+                Assert.Equal(new[] { "PullTest destructive", "PullTest non-destructive" }, unit.Methods.Select(m => m.Name).OrderBy(n => n));
+            }
+        }
     }
 }
