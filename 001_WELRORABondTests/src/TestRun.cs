@@ -8,7 +8,7 @@ namespace WELRORA.BondTests
     /// <summary>
     /// What the test window does without its UI: runs the method on the tester and unit once per
     /// measurement, numbers the measurements of a sample, writes each one into the measurement
-    /// folder and adds it to the sample.
+    /// folder and adds it to the sample; aborts a test and resets the tester once it has returned.
     /// </summary>
     public class TestRun
     {
@@ -18,8 +18,8 @@ namespace WELRORA.BondTests
         private readonly MachineParameters machineParameters;
         private readonly string directory;
 
-        private int sampleNr;
         private int measurementNr;
+        private volatile bool aborted;
 
         public TestRun(BaseMethod method, IMeasurementUnit mu, ISimpleTester tester, MachineParameters machineParameters, string directory)
         {
@@ -37,11 +37,24 @@ namespace WELRORA.BondTests
         public BaseSample Sample { get; private set; }
 
         /// <summary>
+        /// The number the next measurements are written under, also when there is no sample.
+        /// </summary>
+        public int SampleNr { get; private set; }
+
+        /// <summary>
         /// Starts a new sample, numbered after the highest sample number in the measurement folder.
         /// </summary>
         public void NewSample()
         {
-            sampleNr = GetNextSampleNr(directory);
+            NewSample(GetNextSampleNr(directory));
+        }
+
+        /// <summary>
+        /// Starts a new sample with the given number.
+        /// </summary>
+        public void NewSample(int sampleNr)
+        {
+            SampleNr = sampleNr;
             measurementNr = 0;
             Sample = method.GetSample();
             if (Sample != null)
@@ -66,17 +79,45 @@ namespace WELRORA.BondTests
             {
                 method.InitializeForMeasurement(tester, mu);
             }
-            m.SampleNr = sampleNr;
+            m.SampleNr = SampleNr;
             m.MeasurementNr = ++measurementNr;
             m.User = machineParameters != null ? machineParameters.currentUser : null;
 
-            if (!method.Exec(tester, mu, m))
+            bool done = false;
+            try
+            {
+                done = method.Exec(tester, mu, m);
+            }
+            finally
+            {
+                // An aborted tester stops its monitor, the joysticks and homing until it is reset.
+                if (aborted && tester != null)
+                {
+                    aborted = false;
+                    tester.Reset();
+                }
+            }
+            if (!done)
             {
                 return null;
             }
             method.ValidateMeasurement(m);
             m.Write(directory);
             return m;
+        }
+
+        /// <summary>
+        /// Asks the method and the tester to stop the running test; Measure resets the tester once
+        /// the test has returned.
+        /// </summary>
+        public void Abort()
+        {
+            aborted = true;
+            method.RequestAbort();
+            if (tester != null)
+            {
+                tester.Abort();
+            }
         }
 
         /// <summary>

@@ -55,6 +55,7 @@ namespace WELRORA.BondTests
                     Title = "Free Run";
                     btnTest.Visibility = Visibility.Collapsed;
                     btnNewSample.Visibility = Visibility.Collapsed;
+                    btnChangeSampleNr.Visibility = Visibility.Collapsed;
                     btnAbort.Visibility = Visibility.Collapsed;
                     gbMethod.Visibility = Visibility.Collapsed;
                     gbSample.Visibility = Visibility.Collapsed;
@@ -75,7 +76,7 @@ namespace WELRORA.BondTests
         private void ShowSample()
         {
             BaseSample sample = testRun.Sample;
-            gbSample.Header = sample != null ? string.Format("Sample {0}", sample.SampleNr) : "Sample";
+            gbSample.Header = string.Format("Sample {0}", testRun.SampleNr);
             gbSample.Content = sample != null ? sample.GetUserControlSample(this, machineParameters) : null;
         }
 
@@ -89,6 +90,7 @@ namespace WELRORA.BondTests
             testing = on;
             btnTest.IsEnabled = !on;
             btnNewSample.IsEnabled = !on;
+            btnChangeSampleNr.IsEnabled = !on;
             btnAbort.IsEnabled = on;
         }
 
@@ -120,7 +122,13 @@ namespace WELRORA.BondTests
             {
                 try
                 {
-                    testRun.AddToSample((BaseMeasurement)e.Result);
+                    var m = (BaseMeasurement)e.Result;
+                    testRun.AddToSample(m);
+                    // Without a sample the last measurement is shown.
+                    if (testRun.Sample == null)
+                    {
+                        gbSample.Content = m.GetUserControlMeasurement(this);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -135,14 +143,19 @@ namespace WELRORA.BondTests
             ShowSample();
         }
 
+        private void btnChangeSampleNr_Click(object sender, RoutedEventArgs e)
+        {
+            var w = new WindowChangeSampleNr(this) { SampleNr = testRun.SampleNr };
+            if (w.ShowDialog() == true)
+            {
+                testRun.NewSample(w.SampleNr);
+                ShowSample();
+            }
+        }
+
         private void btnAbort_Click(object sender, RoutedEventArgs e)
         {
-            method.RequestAbort();
-            ISimpleTester simpleTester = tester as ISimpleTester;
-            if (simpleTester != null)
-            {
-                simpleTester.Abort();
-            }
+            testRun.Abort();
         }
 
         private void btnClose_Click(object sender, RoutedEventArgs e)

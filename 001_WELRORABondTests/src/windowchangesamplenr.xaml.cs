@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.IO.Ports;
@@ -17,8 +18,8 @@ namespace WELRORA.BondTests
     public partial class WindowChangeSampleNr : Window
     {
         /// <summary>
-        /// Nothing here copies tbSampleNr into this property, so it keeps whatever the caller set
-        /// before showing the dialog.
+        /// The number shown in tbSampleNr; OK takes the number typed there, and a text that is no
+        /// whole number leaves it as it was.
         /// </summary>
         public int SampleNr { get; set; }
 
@@ -26,10 +27,14 @@ namespace WELRORA.BondTests
         {
             InitializeComponent();
             UtilsManaged.Utils.CopyWindowStyle(this, owner);
+            Loaded += (s, e) => tbSampleNr.Text = SampleNr.ToString(CultureInfo.CurrentCulture);
         }
 
         private void btnOkClick(object sender, RoutedEventArgs e)
         {
+            int sampleNr;
+            if (int.TryParse(tbSampleNr.Text, NumberStyles.None, CultureInfo.CurrentCulture, out sampleNr))
+                SampleNr = sampleNr;
             // Closes the dialog with a true result.
             DialogResult = true;
         }

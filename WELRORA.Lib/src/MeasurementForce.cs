@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace WELRORA.Lib
 {
@@ -28,5 +30,16 @@ namespace WELRORA.Lib
         public List<ForceResults> Forces { get; set; }
 
         public List<MeasurementEvent> MeasurementEvents { get; set; }
+
+        /// <summary>
+        /// Builds the view of a force measurement; handed in at start-up by the program, whose
+        /// assemblies reach the charts. Without it there is no view.
+        /// </summary>
+        public static Func<MeasurementForce, UserControl> CreateUserControl { get; set; }
+
+        public override UserControl GetUserControlMeasurement(Window ownerWindow)
+        {
+            return CreateUserControl != null ? CreateUserControl(this) : null;
+        }
     }
 }

@@ -66,9 +66,12 @@ namespace WELRORA.Lib
         /// </summary>
         public StepbackParametersZY stepbackParameters { get; set; }
 
+        /// <summary>
+        /// A force measurement whose file names start with the kind of test: Shear or Pull.
+        /// </summary>
         public override BaseMeasurement GetMeasurement()
         {
-            return new MeasurementForce();
+            return new MeasurementForce { Prefix = GetType().Name.Substring("Method".Length) };
         }
 
         /// <summary>

@@ -152,6 +152,7 @@ namespace WELRORA.Tests
             MeasurementForce m = Run(method, out double peak, out double end);
 
             Assert.Equal(1, tester.GetIndexCurrentSensor());
+            Assert.StartsWith("Pull_", Path.GetFileName(m.PathName));
             Assert.InRange(peak, 1.85, 2.0);
             Assert.InRange(end, -0.05, 0.05);
             Assert.Equal(peak, m.PeakForce);

@@ -121,8 +121,29 @@ namespace WELRORA.Tests
             Assert.Equal(1, next.GetLastIndex(other));
         }
 
+        /// <summary>
+        /// A run of the destructive shear test on a bond on a surface 1 mm below home, the tool
+        /// just above it.
+        /// </summary>
+        static TestRun ShearRun(TesterCondorWithUI tester, MachineParameters machineParameters, string directory, out MethodShear method)
+        {
+            var adc = CondorSim.Current.boardAdc;
+            adc.SurfaceHeight = 1e-3;
+            adc.BondY = 20e-6;
+            adc.ShearBondStrength = 3;
+            tester.HomeAllAxes();
+            tester.iAxisZ.SetAbsPositionLinear(1e-3 - 50e-6);
+            MUAndMethods unit = tester.GetMUsAndMethods().Single();
+            var mu = (IMeasurementUnit)unit.BaseMu;
+            method = (MethodShear)unit.Methods.Single(m => m.Name == "Sheartest destructive");
+            method.TestVelocity = 1e-3;
+            method.touchdownParameters.velocityMovingToSurface = 0.5e-3;
+            Assert.True(tester.LoadSensorAndTool(null, method, mu));
+            return new TestRun(method, mu, tester, machineParameters, directory);
+        }
+
         [Fact]
-        public void EachTestIsWrittenNumberedInItsSampleAndANewSampleTakesTheNextNumber()
+        public void EachTestIsWrittenNumberedInItsSampleAndANewSampleTakesTheNextNumberOrTheOneGiven()
         {
             string folder = TestEnvironment.NewFolder();
             string measurementData = Path.Combine(folder, "MeasurementData");
@@ -130,29 +151,18 @@ namespace WELRORA.Tests
             machineParameters.currentUser = new User { Name = "Operator1" };
             using (var tester = TesterWithUIOnSimulator.Start(folder, machineParameters))
             {
-                // A bond on a surface 1 mm below home, the tool just above it.
-                var adc = CondorSim.Current.boardAdc;
-                adc.SurfaceHeight = 1e-3;
-                adc.BondY = 20e-6;
-                adc.ShearBondStrength = 3;
-                tester.HomeAllAxes();
-                tester.iAxisZ.SetAbsPositionLinear(1e-3 - 50e-6);
-                MUAndMethods unit = tester.GetMUsAndMethods().Single();
-                var mu = (IMeasurementUnit)unit.BaseMu;
-                var method = (MethodShear)unit.Methods.Single(m => m.Name == "Sheartest destructive");
-                method.TestVelocity = 1e-3;
-                method.touchdownParameters.velocityMovingToSurface = 0.5e-3;
-                Assert.True(tester.LoadSensorAndTool(null, method, mu));
-
-                var run = new TestRun(method, mu, tester, machineParameters, measurementData);
+                TestRun run = ShearRun(tester, machineParameters, measurementData, out MethodShear method);
                 BaseMeasurement first = run.Measure();
                 run.AddToSample(first);
                 BaseMeasurement second = run.Measure();
                 run.NewSample();
                 BaseMeasurement third = run.Measure();
+                run.NewSample(42);
+                BaseMeasurement fourth = run.Measure();
 
-                Assert.Equal(new[] { (1, 1), (1, 2), (2, 1) }, new[] { first, second, third }.Select(m => (m.SampleNr, m.MeasurementNr)));
-                Assert.Equal(new[] { first.PathName, second.PathName }, BaseMeasurement.GetFilenames(measurementData, first.Prefix, 1));
+                Assert.Equal(new[] { (1, 1), (1, 2), (2, 1), (42, 1) }, new[] { first, second, third, fourth }.Select(m => (m.SampleNr, m.MeasurementNr)));
+                Assert.Equal(new[] { first.PathName, second.PathName }, BaseMeasurement.GetFilenames(measurementData, "Shear", 1));
+                Assert.Equal(fourth.PathName, Assert.Single(BaseMeasurement.GetFilenames(measurementData, "Shear", 42)));
                 var read = (MeasurementForce)FactoriesTesterCondor.XmlReadMeasurement(first.PathName);
                 Assert.Equal(((MeasurementForce)first).PeakForce, read.PeakForce);
                 Assert.True(read.PeakForce > 0);
@@ -187,6 +197,27 @@ namespace WELRORA.Tests
             Assert.Equal(saved.StatsForce.Mean, opened.StatsForce.Mean, 9);
             Assert.Equal(saved.Measurements.Average(m => m.PeakForce), opened.StatsForce.Mean, 9);
             Assert.Equal("Impact", opened.Method.Name);
+        }
+
+        [Fact]
+        public void AfterATestIsAbortedTheTesterHomesAgain()
+        {
+            string folder = TestEnvironment.NewFolder();
+            MachineParameters machineParameters = NewMachineParameters(folder);
+            using (var tester = TesterWithUIOnSimulator.Start(folder, machineParameters))
+            {
+                TestRun run = ShearRun(tester, machineParameters, Path.Combine(folder, "MeasurementData"), out MethodShear method);
+                method.ProgressChanged += (s, e) =>
+                {
+                    if ((string)e.UserState == "Touchdown")
+                        run.Abort();
+                };
+
+                Assert.Null(run.Measure());
+                Assert.True(tester.ZPos > 0.5e-3);
+                tester.HomeAllAxes();
+                Assert.Equal(0.0, tester.ZPos, 6);
+            }
         }
     }
 }
