@@ -38,7 +38,6 @@ namespace WELRORA.BondTests {
             InitializeApplicationDirectories();
             Utils.SetupLoggingWithCleaning(settings.dirForLogfiles, TimeSpan.FromMinutes(15));
             WindowTest.configDirMeasurementData = settings.dirForMeasurementData;
-            Lib.MeasurementForce.CreateUserControl = m => new UserControlMeasurementForce(m);
 
 
             // Registered once for every TextBox in the application, so focusing any text box

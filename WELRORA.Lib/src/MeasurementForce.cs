@@ -31,15 +31,9 @@ namespace WELRORA.Lib
 
         public List<MeasurementEvent> MeasurementEvents { get; set; }
 
-        /// <summary>
-        /// Builds the view of a force measurement; handed in at start-up by the program, whose
-        /// assemblies reach the charts. Without it there is no view.
-        /// </summary>
-        public static Func<MeasurementForce, UserControl> CreateUserControl { get; set; }
-
         public override UserControl GetUserControlMeasurement(Window ownerWindow)
         {
-            return CreateUserControl != null ? CreateUserControl(this) : null;
+            return new UserControlMeasurementForce(this);
         }
     }
 }

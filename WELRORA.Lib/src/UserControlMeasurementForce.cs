@@ -3,10 +3,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using WELRORA.Lib;
 using WELRORA.Wpf.ControlLibrary;
 
-namespace WELRORA.BondTests
+namespace WELRORA.Lib
 {
     /// <summary>
     /// The view of a shear or pull test: its peak and end force, and its force samples over time.
