@@ -59,9 +59,8 @@ namespace WELRORA.HeadlessIMU
         {
             int address = startAddress;
 
-            // The sensor type is read only to advance the address; V3xSensorType keeps its current
-            // value.
             UInt16 sensorType = BitConverter.ToUInt16(blob, address); address += 2;
+            V3xSensorType = sensorType;
 
             address += calibrationDataImpactForce.BytesToCalibrationData(blob, address, version);
             return address - startAddress;

@@ -164,6 +164,7 @@ namespace WELRORA.Tests
         {
             var tool = new ToolProperties { PendulumLength = 0.06, NrOfMeasurements = 42 };
             tool.toolHeader.name = "Fatigue pendulum";
+            tool.sensorInformation.V3xSensorType = 21;
             ITool changed = null;
             imu.ToolChanged += (sender, e) => changed = e.Tool;
 
@@ -174,6 +175,7 @@ namespace WELRORA.Tests
             Assert.Equal("Fatigue pendulum", read.toolHeader.name);
             Assert.Equal(42UL, read.NrOfMeasurements);
             Assert.Equal(0.06, read.PendulumLength, 6);
+            Assert.Equal(21, read.sensorInformation.V3xSensorType);
         }
 
         [Fact]
