@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Collections.Generic;
 using System.Globalization;
 
 namespace WELRORA.Lib
@@ -10,10 +9,10 @@ namespace WELRORA.Lib
     /// </summary>
     public static class SensorTypeInfo
     {
-        private class Entry
+        public class Entry
         {
-            public int Code;
-            public string Name;
+            public int Code { get; set; }
+            public string Name { get; set; }
             public double MinValueInNewton;
             public double MaxValueInNewton;
             public SensorType SensorType;
@@ -73,17 +72,11 @@ namespace WELRORA.Lib
         }
 
         /// <summary>
-        /// The names of the known sensor types, for choosing one.
+        /// The known sensor types, for choosing one by its Name; Code is the type number.
         /// </summary>
         public static IEnumerable ListOfPredefinedSensorTypes
         {
-            get
-            {
-                var names = new List<string>();
-                foreach (Entry entry in predefined)
-                    names.Add(entry.Name);
-                return names;
-            }
+            get { return predefined; }
         }
     }
 }
