@@ -382,6 +382,7 @@ namespace WELRORA.HeadlessIMU
 			ledPendleMotor.IsOn = m_pendleMotorEnabled;
 			ledSpringMotor.IsOn = m_springMotorEnabled;
 			ledHomeLatch.IsOn = m_homeLatch;
+			ledFirstTimePoweron.IsOn = firstTimePoweron;
 
 			// "All motors off" is enabled only while at least one motor is on.
 			if (m_pendleMotorEnabled || m_springMotorEnabled)
