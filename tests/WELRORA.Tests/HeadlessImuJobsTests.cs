@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -14,8 +15,7 @@ namespace WELRORA.Tests
 {
     /// <summary>
     /// The impact unit as the program starts it, on the stand-in of its controller served in-process
-    /// on the pipe "simimu". The tools' EEPROMs are blank at first, so the tool on position 1 is
-    /// programmed with the default properties (the stand-in's pendulum) and the unit initialized again.
+    /// on the pipe "simimu", whose tools are programmed as delivered.
     /// </summary>
     public sealed class HeadlessImuFixture : IDisposable
     {
@@ -25,8 +25,6 @@ namespace WELRORA.Tests
         public HeadlessImuFixture()
         {
             Simulator.Start();
-            Imu.Initialize();
-            Imu.StoreVerifyToolProperties(0, new ToolProperties());
             Imu.Initialize();
         }
 
@@ -42,12 +40,27 @@ namespace WELRORA.Tests
         public void MoveTo(double angle)
         {
             Imu.MovePendleToPositionAngular(angle, out _);
+            Settle(pendulum: true);
+        }
+
+        /// <summary>
+        /// Tensions the spring to the force [N].
+        /// </summary>
+        public void TensionTo(double force)
+        {
+            Imu.ApplySpringForce(force);
+            Settle(pendulum: false);
+        }
+
+        void Settle(bool pendulum)
+        {
             DateTime end = DateTime.Now.AddSeconds(3);
             bool positioning = true;
             while (positioning && DateTime.Now < end)
             {
                 Thread.Sleep(20);
-                Imu.GetState(out _, out _, out _, out positioning, out _, out _, out _, out _);
+                Imu.GetState(out _, out _, out _, out bool pendle, out bool spring, out _, out _, out _);
+                positioning = pendulum ? pendle : spring;
             }
             Assert.False(positioning);
         }
@@ -115,18 +128,16 @@ namespace WELRORA.Tests
 
             unit.MoveTo(30);
             imu.GetCurrentSample(out double angle, out double linear);
-            Assert.Equal(30.0, angle, 1);
+            Assert.InRange(angle, 29.9, 30.1);
             Assert.Equal(-0.148 * angle * Math.PI / 180, linear, 6);  // at the tip: mount 0.1 m + pendulum 48 mm
 
-            imu.ApplySpringForce(5);
-            Thread.Sleep(200);
+            unit.TensionTo(5);
             Assert.Equal(5.0, imu.ReadCurrentSpringForce());
             imu.SpringForceOffsetUp();
             Assert.Equal(6.0, imu.ReadCurrentSpringForce());
             imu.SpringForceOffsetClear();
             Assert.Equal(5.0, imu.ReadCurrentSpringForce());
-            imu.ApplySpringForce(0);
-            Thread.Sleep(200);
+            unit.TensionTo(0);
 
             imu.ReleasePendle();
             imu.GetState(out bool pendleMotor, out bool springMotor, out bool clutch, out _, out _, out _, out _, out _);
@@ -136,23 +147,19 @@ namespace WELRORA.Tests
         }
 
         [Fact]
-        public void PidTuningRecordsThePositionAndSpringResponsesUntilTheControllerStops()
+        public void PidTuningFindsThePositionGainsAndRecordsTheSpringResponse()
         {
             unit.Homed();
-            unit.MoveTo(0);
-            double degreesPerPulse = imu.IMUInfo.calibrationfactorAngle * 180 / Math.PI;
+            // as the manual control starts the search, from the unit's gains
+            imu.NullPositionCoarse();
+            var search = new DoWorkEventArgs(imu.IMUInfo.pendlePidValues);
 
-            List<PIDMeasurementData> position = imu.MeasurePositionResponse(10, out bool timeout);
+            new ImuPidTuning(imu, new MachineParameters(TestEnvironment.NewFolder())).DeterminePidValuesPositioning(null, search);
 
-            Assert.False(timeout);
-            PIDMeasurementData last = position.Last();
-            Assert.Equal(Math.Round(10 / degreesPerPulse), last.currentValue);
-            Assert.Equal(0, last.currentError);
-            Assert.NotEqual(0, last.imuStatus & (long)ImuStatusFlags.STATUS_PENDLE_DONE);
-            PIDMeasurementDataPendlePosition.AnalyseForOscilation(position, 0, 10, 4, 3, degreesPerPulse, out _, out _, out _, out bool reject);
-            Assert.False(reject);
+            var gains = Assert.IsType<PidParameters>(search.Result);
+            Assert.True(gains.pGain > 0 && gains.iGain > 0 && gains.dGain > 0);
 
-            List<PIDMeasurementData> spring = imu.MeasureSpringForceResponse(5, out timeout);
+            List<PIDMeasurementData> spring = imu.MeasureSpringForceResponse(5, out bool timeout);
             Assert.False(timeout);
             Assert.Equal(5, spring.Last().currentValue);
             Assert.NotEqual(0, spring.Last().imuStatus & (long)ImuStatusFlags.STATUS_SPARE0);
@@ -275,11 +282,14 @@ namespace WELRORA.Tests
         }
 
         [Fact]
-        public void ForceSensorCalibrationRecordsTheDrivenApproachToTheSample()
+        public void ForceSensorCalibrationRecordsTheForceOfTheToolPressedOntoTheSample()
         {
             unit.Homed();
             MethodCalibrateImpactForceSensor method = MethodCalibrateImpactForceSensor.GetExampleMethod("Force sensor calibration");
+            // driven from 1 mm before the sample to 0.1° beyond it, recorded for 200 ms from 0.5 mm before it
+            method.PendleAngularPositionMovingTo = -0.1;
             method.PendleLinearPositionTriggerMeasurement = -0.5e-3;
+            method.SamplingFrequency = 20e3;
             var measurement = new MeasurementImpact();
 
             Assert.True(method.Exec(tester, imu, measurement));
@@ -287,7 +297,9 @@ namespace WELRORA.Tests
             Assert.Equal(4096, measurement.Positions.Count);
             Assert.Equal(1024, measurement.Forces.Count);
             Assert.Equal(-0.5e-3, measurement.Positions.First().Position, 4);
-            Assert.Equal(0.0, measurement.Positions.Last().Position, 5);
+            ImuForceResults pressed = measurement.Forces.OrderBy(f => f.Force).Last();
+            Assert.InRange(pressed.Force, 0.1, 20);
+            Assert.InRange(pressed.Position, -0.2e-3, 0.2e-3);
             Assert.NotNull(measurement.ResultCode);
         }
 

@@ -3,9 +3,9 @@ namespace WELRORA.Stubs
 {
     /// <summary>
     /// The sample the pendulum strikes: a bond whose face lies at the pendulum's rest angle (0).
-    /// The tip of the swinging pendulum engages it when it passes 0 in either direction (the
-    /// motor-driven pendulum passes it unloaded); the bond pushes back with a force that grows
-    /// with the penetration and the speed of the tip. It shears when that force reaches its
+    /// The tip of the pendulum, swinging or driven, engages it when it passes 0 in either
+    /// direction; the bond pushes back with a force that grows with the penetration and the speed
+    /// of the tip. It shears when that force reaches its
     /// strength; when the tip gets through it unsheared, it is weakened by a tenth of the peak
     /// force, so repeated impacts shear it in the end.
     /// </summary>
@@ -101,8 +101,8 @@ namespace WELRORA.Stubs
         }
 
         /// <summary>
-        /// Ends the contact (tip through, back out, or taken over by the motor); the bond is
-        /// weakened by the peak force it took.
+        /// Ends the contact (tip through, back out, or lifted away); the bond is weakened by the
+        /// peak force it took.
         /// </summary>
         public void EndContact()
         {

@@ -13,7 +13,9 @@ namespace WELRORA.Stubs
     /// serves the named pipe that ImuDirectControl falls back to when no USB device is found
     /// ("simimu", packets of at most 64 bytes, each sent as a length byte followed by the bytes;
     /// see NamedPipeClientCommunicator) and answers the unit's commands (WELRORA.ImuConstants)
-    /// from a simulated pendulum, spring, brake, sample and two tool EEPROMs.
+    /// from a simulated pendulum, spring, brake, sample and two tool EEPROMs, programmed as the
+    /// tools are delivered. The pendulum's and the spring's motors run under PID controllers with
+    /// the gains sent. The operator at its console can swing the pendulum by hand (SwingPendulum).
     /// <para>
     /// Its geometry: 4096 pulses per turn (IMUInfo.calibrationfactorAngle 2π/4096), the mechanical
     /// stop 135° (2.356 rad, IMUInfo.refAngle) above the rest angle, where the sample is; the tip
@@ -132,6 +134,15 @@ namespace WELRORA.Stubs
             lock (pipes)
                 pipes.Remove(pipe);
             pipe.Dispose();
+        }
+
+        /// <summary>
+        /// The operator swings the pendulum by hand: lifts it to 30° and lets it go. False while
+        /// the clutch or the brake holds it.
+        /// </summary>
+        public bool SwingPendulum()
+        {
+            return device.SwingByHand();
         }
 
         /// <summary>

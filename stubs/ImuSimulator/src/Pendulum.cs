@@ -5,11 +5,14 @@ namespace WELRORA.Stubs
 {
     /// <summary>
     /// The mechanics of the unit: a pendulum (a rod) on an axis with an encoder of 4096 pulses per
-    /// turn, a motor that drives it to a target through a clutch, a brake that stops it at a brake
-    /// angle while it swings free, and a mechanical stop at 135° above the rest angle. Angles are
-    /// in radians from the rest angle, where the pendulum hangs with its tip at the sample.
+    /// turn, a geared motor under its position controller that drives it through a clutch, a
+    /// brake that stops it at a brake angle while it swings free, and a mechanical stop at 135°
+    /// above the rest angle. Angles are in radians from the rest angle, where the pendulum hangs
+    /// with its tip at the sample.
     /// <list type="bullet">
-    /// <item>clutch and motor on: driven to the target at 100°/s, stalling at the stop;</item>
+    /// <item>clutch and motor on: driven by the motor (229°/s at the full duty cycle, 50 N·m
+    /// stall torque at the axis) against gravity, friction and the sample's force, stalling at
+    /// the stop;</item>
     /// <item>clutch on, motor off: held where it is;</item>
     /// <item>clutch off: swings under gravity, the spring's push when released, the sample's
     /// force and the brake.</item>
@@ -19,18 +22,20 @@ namespace WELRORA.Stubs
     {
         public const int PulsesPerRevolution = 4096;
         public const double RadiansPerPulse = 2 * Math.PI / PulsesPerRevolution;
-        /// <summary>Pivot to tip: the unit's mount length (0.1 m) plus a 48 mm pendulum [m].</summary>
-        public const double Length = 0.148;
+        /// <summary>The tool's pendulum beyond the unit's mount [m].</summary>
+        public const double ToolLength = 48e-3;
+        /// <summary>Pivot to tip: the unit's mount length (0.1 m) plus the tool's pendulum [m].</summary>
+        public const double Length = 0.1 + ToolLength;
+        public const double Mass = 0.1;                           // [kg]
         public const double StopAngle = 135 * Math.PI / 180;
 
-        private const double mass = 0.1;                          // [kg]
         private const double gravity = 9.81;                      // [m/s²]
         private const double damping = 0.5;                       // [1/s]
-        private const double motorSpeed = 100 * Math.PI / 180;    // [rad/s]
+        private const double stallTorque = 50;                    // [N·m]
         private const double brakeDeceleration = 500;             // [rad/s²]
         private const double springTravel = 1e-3;                 // [m]
         private const double energyAtRest = 1e-8;                 // [J]
-        private const double inertia = mass * Length * Length / 3;
+        private const double inertia = Mass * Length * Length / 3;
 
         private bool braking;
         private bool heldByBrake;
@@ -38,12 +43,14 @@ namespace WELRORA.Stubs
         public Pendulum()
         {
             Sample = new BondSample();
+            // 4 rad/s at the full duty cycle, friction 0.6 N·m; the error is integrated within 8 pulses
+            Motor = new MotorControl(4, 0.6 * MotorControl.MaxDutyCycle / stallTorque, 2, 32, 4320);
         }
 
         public double Angle { get; private set; }
         public double Velocity { get; private set; }
-        public double Target { get; set; }
         public double? BrakeAngle { get; set; }
+        public MotorControl Motor { get; private set; }
         public bool MotorOn { get; set; }
         public bool ClutchOn { get; private set; }
         public bool BrakeOn { get; private set; }
@@ -55,18 +62,30 @@ namespace WELRORA.Stubs
         /// <summary>Driven and at its target.</summary>
         public bool AtTarget
         {
-            get { return MotorOn && ClutchOn && Math.Abs(Angle - Target) < RadiansPerPulse / 2; }
+            get { return MotorOn && ClutchOn && Motor.Done; }
         }
 
-        /// <summary>Nothing moves until a command changes something.</summary>
+        /// <summary>Nothing moves until the motor's controller or a command changes something.</summary>
         public bool IsStill
         {
             get
             {
                 if (ClutchOn)
-                    return !MotorOn || Angle == Target || (Angle == StopAngle && Target > StopAngle);
+                    return DrivenSpeed() == 0;
                 return heldByBrake || (Angle == 0 && Velocity == 0 && !braking);
             }
+        }
+
+        /// <summary>
+        /// The speed [rad/s] the motor gives the pendulum with the clutch on; its load as a duty
+        /// cycle is the torque of gravity and of the sample's force.
+        /// </summary>
+        private double DrivenSpeed()
+        {
+            if (!MotorOn)
+                return 0;
+            double torque = Mass * gravity * Length / 2 * Math.Sin(Angle) + Sample.Direction * Sample.Force * Length;
+            return Motor.Speed(torque * MotorControl.MaxDutyCycle / stallTorque);
         }
 
         /// <summary>
@@ -99,7 +118,20 @@ namespace WELRORA.Stubs
             }
         }
 
-        /// <summary>True when the pendulum may reach angle within horizon [s].</summary>
+        /// <summary>
+        /// Lifted by hand to angle [rad] and let go; false while the clutch or the brake holds it.
+        /// </summary>
+        public bool Lift(double angle)
+        {
+            if (ClutchOn || heldByBrake)
+                return false;
+            Sample.EndContact();
+            Angle = angle;
+            Velocity = 0;
+            return true;
+        }
+
+                /// <summary>True when the pendulum may reach angle within horizon [s].</summary>
         public bool IsNear(double angle, double horizon)
         {
             return Math.Abs(Angle - angle) < Math.Abs(Velocity) * horizon + RadiansPerPulse / 2;
@@ -111,24 +143,8 @@ namespace WELRORA.Stubs
 
             if (ClutchOn)
             {
-                if (MotorOn)
-                {
-                    double distance = Target - Angle;
-                    if (Math.Abs(distance) <= motorSpeed * dt)
-                    {
-                        Angle = Target;
-                        Velocity = 0;
-                    }
-                    else
-                    {
-                        Velocity = Math.Sign(distance) * motorSpeed;
-                        Angle += Velocity * dt;
-                    }
-                }
-                else
-                {
-                    Velocity = 0;
-                }
+                Velocity = DrivenSpeed();
+                Angle += Velocity * dt;
             }
             else if (heldByBrake)
             {
@@ -163,10 +179,7 @@ namespace WELRORA.Stubs
                 Velocity = 0;
             }
 
-            if (ClutchOn)
-                Sample.EndContact();
-            else
-                Sample.Update(previous, Angle, Velocity, Length);
+            Sample.Update(previous, Angle, Velocity, Length);
 
             if (!ClutchOn && !braking && !heldByBrake && Sample.Direction == 0 && Energy() < energyAtRest)
             {
@@ -177,7 +190,7 @@ namespace WELRORA.Stubs
 
         private double Energy()
         {
-            return 0.5 * inertia * Velocity * Velocity + mass * gravity * Length / 2 * (1 - Math.Cos(Angle));
+            return 0.5 * inertia * Velocity * Velocity + Mass * gravity * Length / 2 * (1 - Math.Cos(Angle));
         }
 
         /// <summary>

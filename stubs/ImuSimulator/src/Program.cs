@@ -6,7 +6,7 @@ namespace WELRORA.Stubs
 {
     /// <summary>
     /// Runs the stand-in for the impact measurement unit's USB controller on the pipe "simimu"
-    /// until Ctrl+C.
+    /// until Ctrl+C; the key S swings its pendulum by hand.
     /// </summary>
     public static class Program
     {
@@ -21,8 +21,12 @@ namespace WELRORA.Stubs
                     stop.Set();
                 };
                 simulator.Start();
-                Console.WriteLine("Impact measurement unit stand-in serving pipe '{0}'; Ctrl+C stops it.", ImuSimulator.PipeName);
-                stop.WaitOne();
+                Console.WriteLine("Impact measurement unit stand-in serving pipe '{0}'; Ctrl+C stops it, S swings the pendulum by hand.", ImuSimulator.PipeName);
+                while (!stop.WaitOne(100))
+                {
+                    if (!Console.IsInputRedirected && Console.KeyAvailable && Console.ReadKey(true).Key == ConsoleKey.S)
+                        Console.WriteLine(simulator.SwingPendulum() ? "Lifted to 30° and let go." : "The clutch or the brake holds the pendulum: release it first.");
+                }
             }
         }
     }

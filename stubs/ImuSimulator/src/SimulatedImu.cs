@@ -11,7 +11,9 @@ namespace WELRORA.Stubs
     /// The controller of the impact measurement unit, as the host (ImuDirectControl) drives it: it
     /// executes one command packet at a time and returns the reply of the commands that have one.
     /// Time runs with the clock: the pendulum moves between commands, so polling sees progress,
-    /// stalls and arrival.
+    /// stalls and arrival. The pendulum's and the spring's motors run under their PID controllers
+    /// (MotorControl) with the gains sent; the pendulum's controller counts quarter pulses, the
+    /// spring's AD counts of its sensor.
     /// </summary>
     internal sealed class SimulatedImu
     {
@@ -19,8 +21,6 @@ namespace WELRORA.Stubs
         private const int fpgaVersion = 0x0103;
         private const double baseClock = 20e6;                      // [Hz]
         private const double springNewtonPerCount = 1.0;
-        private const double springSpeed = 100;                     // [counts/s]
-        private const double springTolerance = 0.5;                 // [counts]
         private const double forceNewtonPerCount = 0.0012436;
         private const double coarseStep = 1e-4;                     // [s]
         private const double fineStep = 1e-6;                       // [s]
@@ -29,19 +29,22 @@ namespace WELRORA.Stubs
         private readonly Stopwatch clock = Stopwatch.StartNew();
         private readonly Pendulum pendulum = new Pendulum();
         private readonly SampleRecorder recorder = new SampleRecorder();
-        private readonly ToolEeprom[] eeproms = { new ToolEeprom(), new ToolEeprom() };
-        private readonly short[] pidGains = new short[6];
+        private readonly ToolEeprom[] eeproms =
+        {
+            new ToolEeprom("IP000001", "Impact pendulum", 2, Pendulum.ToolLength, Pendulum.Mass, forceNewtonPerCount),
+            new ToolEeprom("FP000001", "Fatigue pendulum", 4, Pendulum.ToolLength, Pendulum.Mass, forceNewtonPerCount),
+        };
+        // the spring's spindle: 2555 counts/s at the full duty cycle, self-locking
+        private readonly MotorControl spring = new MotorControl(2555, 3, 0, int.MaxValue, 102);
         private readonly short[] lastDebugRecord = new short[12];
-        private readonly int[] integratedError = new int[2];
-        private readonly int[] previousError = new int[2];
 
         private double time;                 // [s] simulated up to here
+        private double nextLoopTime;         // [s] of the controllers
         private double offsetPulses;         // coarse count = physical pulses − offset
         private bool firstTimePowerOn;
         private bool homeLatch;
         private bool springMotorOn;
         private double springCounts;
-        private short springSetPoint;
         private int potmeter;
         private ushort divider = 50;
         private bool armed;                  // waiting for the trigger or sampling
@@ -85,6 +88,19 @@ namespace WELRORA.Stubs
             }
         }
 
+        /// <summary>
+        /// The operator lifts the pendulum by hand to 30° and lets it go; false, with nothing
+        /// done, while the clutch or the brake holds it.
+        /// </summary>
+        public bool SwingByHand()
+        {
+            lock (sync)
+            {
+                Advance(clock.Elapsed.TotalSeconds);
+                return pendulum.Lift(30 * Math.PI / 180);
+            }
+        }
+
         private void PowerOn()
         {
             offsetPulses = PhysicalPulses;
@@ -93,9 +109,9 @@ namespace WELRORA.Stubs
             pendulum.MotorOn = false;
             pendulum.SetClutch(false, 0);
             pendulum.SetBrake(false);
-            pendulum.Target = pendulum.Angle;
+            pendulum.Motor.Target = 0;
             springMotorOn = false;
-            springSetPoint = 0;
+            spring.Target = 0;
             EndMeasurement();
         }
 
@@ -136,7 +152,7 @@ namespace WELRORA.Stubs
                     pendulum.SetBrake(ByteParameter(command) != 0);
                     return null;
                 case ImuCommands.PASSTHRU_PENDLE_POSITION:
-                    pendulum.Target = ToAngle(ShortParameter(command));
+                    pendulum.Motor.Target = 4 * ShortParameter(command);
                     return null;
                 case ImuCommands.PASSTHRU_PENDLE_TRIGGER_POSITION:
                     triggerAngle = ToAngle(ShortParameter(command));
@@ -150,16 +166,18 @@ namespace WELRORA.Stubs
                     // accepted; the simulated encoder needs no correction and samples every tick
                     return null;
                 case ImuCommands.PASSTHRU_SPRING_SPACE:
-                    springSetPoint = ShortParameter(command);
+                    spring.Target = ShortParameter(command);
                     return null;
 
                 case ImuCommands.PASSTHRU_MOTOR_PID_GAIN_PENDLE_P:
                 case ImuCommands.PASSTHRU_MOTOR_PID_GAIN_PENDLE_I:
                 case ImuCommands.PASSTHRU_MOTOR_PID_GAIN_PENDLE_D:
+                    pendulum.Motor.Gains[cmd - ImuCommands.PASSTHRU_MOTOR_PID_GAIN_PENDLE_P] = ShortParameter(command);
+                    return null;
                 case ImuCommands.PASSTHRU_MOTOR_PID_GAIN_SPRING_P:
                 case ImuCommands.PASSTHRU_MOTOR_PID_GAIN_SPRING_I:
                 case ImuCommands.PASSTHRU_MOTOR_PID_GAIN_SPRING_D:
-                    pidGains[cmd - ImuCommands.PASSTHRU_MOTOR_PID_GAIN_PENDLE_P] = ShortParameter(command);
+                    spring.Gains[cmd - ImuCommands.PASSTHRU_MOTOR_PID_GAIN_SPRING_P] = ShortParameter(command);
                     return null;
 
                 case ImuCommands.PASSTHRU_TUNE_POTMETER_SPRING_RESET:
@@ -262,7 +280,7 @@ namespace WELRORA.Stubs
                 status |= ImuStatusFlags.STATUS_PENDLE_DONE;
             if (homeLatch)
                 status |= ImuStatusFlags.STATUS_FLT_HLTCH;
-            if (Math.Abs(springCounts - springSetPoint) <= springTolerance)
+            if (springMotorOn ? spring.Done : Math.Round(springCounts) == spring.Target)
                 status |= ImuStatusFlags.STATUS_SPARE0;
             if (firstTimePowerOn)
                 status |= ImuStatusFlags.STATUS_FT_POWER_ON;
@@ -280,6 +298,8 @@ namespace WELRORA.Stubs
                 case ImuCommandsStopClearFlags.STOPCLEAR_FLT_HLTCH:
                     ClearHomeLatch();
                     offsetPulses = PhysicalPulses;
+                    // the controller counts from the new zero
+                    pendulum.Motor.Off(0);
                     break;
                 case ImuCommandsStopClearFlags.STOPCLEAR_MEASUREMENT:
                     EndMeasurement();
@@ -334,6 +354,15 @@ namespace WELRORA.Stubs
             return Clip(Math.Round(springCounts) + potmeter);
         }
 
+        /// <summary>
+        /// The position as the pendulum's controller counts it, in quarter pulses: a count is
+        /// reached once the pendulum has got to it.
+        /// </summary>
+        private int QuarterPulses()
+        {
+            return (int)Math.Ceiling(4 * (PhysicalPulses - offsetPulses) - 1e-6);
+        }
+
         private void Latch()
         {
             EncoderSignals.Encode(PhysicalPulses - offsetPulses, out latchedCoarse, out latchedSine, out latchedCosine);
@@ -357,21 +386,10 @@ namespace WELRORA.Stubs
         #region time
 
         /// <summary>
-        /// Lets the unit run until now [s]: spring, pendulum, trigger, sampling and brake.
+        /// Lets the unit run until now [s]: controllers, spring, pendulum, trigger, sampling and brake.
         /// </summary>
         private void Advance(double now)
         {
-            double elapsed = now - time;
-            if (elapsed <= 0)
-                return;
-
-            if (springMotorOn)
-            {
-                double step = springSpeed * elapsed;
-                double difference = springSetPoint - springCounts;
-                springCounts = Math.Abs(difference) <= step ? springSetPoint : springCounts + Math.Sign(difference) * step;
-            }
-
             while (time < now)
             {
                 if (recording && nextSampleTime <= time + 1e-9)
@@ -380,19 +398,24 @@ namespace WELRORA.Stubs
                     continue;
                 }
 
-                if (!recording && pendulum.IsStill)
+                if (nextLoopTime <= time + 1e-9)
                 {
-                    time = now;
-                    break;
+                    RunControllers();
+                    nextLoopTime += MotorControl.LoopTime;
+                    continue;
                 }
 
                 double dt = coarseStep;
-                if (IsNearEvent())
+                if (!recording && pendulum.IsStill)
+                    dt = nextLoopTime - time;
+                else if (IsNearEvent())
                     dt = fineStep;
                 if (recording)
                     dt = Math.Min(dt, nextSampleTime - time);
-                dt = Math.Min(dt, now - time);
+                dt = Math.Min(dt, Math.Min(now, nextLoopTime) - time);
 
+                if (springMotorOn)
+                    springCounts = Math.Max(0, springCounts + spring.Speed(0) * dt);
                 double previous = pendulum.Angle;
                 pendulum.Step(dt);
                 time += dt;
@@ -417,6 +440,23 @@ namespace WELRORA.Stubs
                     homeLatch = true;
                 }
             }
+        }
+
+        /// <summary>
+        /// One loop of each controller: it controls while its motor is on, the pendulum's while
+        /// the clutch is on too.
+        /// </summary>
+        private void RunControllers()
+        {
+            if (pendulum.MotorOn && pendulum.ClutchOn)
+                pendulum.Motor.Loop(QuarterPulses());
+            else
+                pendulum.Motor.Off(QuarterPulses());
+            int springValue = (int)Math.Round(springCounts);
+            if (springMotorOn)
+                spring.Loop(springValue);
+            else
+                spring.Off(springValue);
         }
 
         private bool IsNearEvent()
@@ -465,33 +505,21 @@ namespace WELRORA.Stubs
         }
 
         /// <summary>
-        /// One record of the position (pendulum) or force (spring) controller: current value,
-        /// error, duty cycle, previous error, integrated error and error change as int16; then 1
-        /// when the record differs from the previous one of its kind; the status word (3 bytes);
-        /// the P, I and D contributions and the duty cycle × 1000 as int32. Big-endian.
+        /// One record of the last loop of the position (pendulum, in quarter pulses) or force
+        /// (spring, in AD counts) controller: measured value, error, duty cycle, previous error,
+        /// integrated error and error change as int16; then 1 when the record differs from the
+        /// previous one of its kind; the status word (3 bytes); the P, I and D contributions and
+        /// the duty cycle ×1000 as int32. Big-endian.
         /// </summary>
         private byte[] DebugRecord(DebugOutType type)
         {
             int kind = type == DebugOutType.DebugOutTypeForcePID ? 1 : 0;
-            int current, error;
-            if (kind == 1)
+            MotorControl control = kind == 1 ? spring : pendulum.Motor;
+            short[] values =
             {
-                current = SpringReading();
-                error = (int)Math.Round(springSetPoint - springCounts);
-            }
-            else
-            {
-                current = (int)Math.Round(PhysicalPulses - offsetPulses);
-                error = (int)Math.Round((pendulum.Target - pendulum.Angle) / Pendulum.RadiansPerPulse);
-            }
-            int p = pidGains[3 * kind], i = pidGains[3 * kind + 1], d = pidGains[3 * kind + 2];
-            integratedError[kind] = Math.Max(short.MinValue, Math.Min(short.MaxValue, integratedError[kind] + error));
-            int change = error - previousError[kind];
-            int contributionP = p * error, contributionI = i * integratedError[kind], contributionD = d * change;
-            short dutyCycle = Clip((contributionP + contributionI + contributionD) / 1000.0);
-
-            short[] values = { Clip(current), Clip(error), dutyCycle, Clip(previousError[kind]), Clip(integratedError[kind]), Clip(change) };
-            previousError[kind] = error;
+                Clip(control.Value), Clip(control.Error), Clip(control.DutyCycle), Clip(control.PreviousError),
+                Clip(control.IntegratedError), Clip(control.Error - control.PreviousError),
+            };
 
             bool changed = false;
             for (int k = 0; k < values.Length; k++)
@@ -511,13 +539,14 @@ namespace WELRORA.Stubs
             record[13] = (byte)(status >> 16);
             record[14] = (byte)(status >> 8);
             record[15] = (byte)status;
-            int[] contributions = { contributionP, contributionI, contributionD, dutyCycle * 1000 };
-            for (int k = 0; k < contributions.Length; k++)
+            int[] contributions = control.Contributions;
+            int[] words = { contributions[0], contributions[1], contributions[2], control.DutyCycle * 1000 };
+            for (int k = 0; k < words.Length; k++)
             {
-                record[16 + 4 * k] = (byte)(contributions[k] >> 24);
-                record[17 + 4 * k] = (byte)(contributions[k] >> 16);
-                record[18 + 4 * k] = (byte)(contributions[k] >> 8);
-                record[19 + 4 * k] = (byte)contributions[k];
+                record[16 + 4 * k] = (byte)(words[k] >> 24);
+                record[17 + 4 * k] = (byte)(words[k] >> 16);
+                record[18 + 4 * k] = (byte)(words[k] >> 8);
+                record[19 + 4 * k] = (byte)words[k];
             }
             return record;
         }
