@@ -157,15 +157,20 @@ namespace WELRORA.CondorSimulator
         }
 
         /// <summary>
-        /// Tool protection stopped the stage: both axes stop where they are and show an error
-        /// until ClearError.
+        /// Tool protection stopped the stage: both axes stop where they are, on the step reached
+        /// in their direction of travel (not back behind the point that tripped), and show an
+        /// error until ClearError.
         /// </summary>
         internal void StopByToolProtection()
         {
             for (int axis = 0; axis < 2; axis++)
             {
                 if (IsAxisMoving(axis))
+                {
                     axisParameters[axis].Error = true;
+                    double direction = homing[axis] ? -1 : jogVelocity[axis] != 0 ? jogVelocity[axis] : axisParameters[axis].Destination - position[axis];
+                    position[axis] = direction > 0 ? Math.Ceiling(position[axis]) : Math.Floor(position[axis]);
+                }
                 Stop(axis);
             }
         }

@@ -326,27 +326,27 @@ namespace WELRORA.HeadlessIMU
                         if (EnableTouchdown && touchdownParameters != null)
                         {
                             ReportProgress(new ProgressChangedEventArgs(0, @"Touchdown"));
-                            double forceOfTouchDownMax;
-                            double forceReachedInAir;
-                            int axesEncoderNumberExceed;
-                            int idxAxis;
-                            double posOfTouchdownMax;
-                            double posReachedInAir;
+                            double touchdownPosition;
+                            double surfacePosition;
+                            int peakForceRaw;
+                            int endForceRaw;
+                            double peakForce;
+                            double endForce;
                             bool success = simpleTester.TouchDown(touchdownParameters,
-                                out forceOfTouchDownMax,
-                                out forceReachedInAir,
-                                out axesEncoderNumberExceed,
-                                out idxAxis,
-                                out posOfTouchdownMax,
-                                out posReachedInAir);
+                                out touchdownPosition,
+                                out surfacePosition,
+                                out peakForceRaw,
+                                out endForceRaw,
+                                out peakForce,
+                                out endForce);
 
                             if (!success)
                             {
                                 Trace.WriteLine("Test aborted because of touchdown problems");
                                 return false;
                             }
-                            // After touchdown the head is lowered by ShearHeight from the
-                            // touchdown position, since z decreases downwards here.
+                            // After touchdown the head is raised by ShearHeight above the
+                            // surface found, since z grows downwards here.
                             if (ShearHeight != 0)
                             {
                                 var axisz = simpleTester.iAxisZ;
@@ -354,9 +354,9 @@ namespace WELRORA.HeadlessIMU
                                 {
                                     string strReport = string.Format(CultureInfo.InvariantCulture,
                                         @"moving to shearHeight = {0:F2} [µm] (from {1:F2} [µm] to {2:F2} [µm] with max speed)",
-                                        1e6 * ShearHeight, 1e6 * simpleTester.ZPos, 1e6 * (simpleTester.ZPos - ShearHeight));
+                                        1e6 * ShearHeight, 1e6 * simpleTester.ZPos, 1e6 * (surfacePosition - ShearHeight));
                                     ReportProgress(new ProgressChangedEventArgs(0, strReport));
-                                    axisz.SetAbsPositionLinear(simpleTester.ZPos - ShearHeight);
+                                    axisz.SetAbsPositionLinear(surfacePosition - ShearHeight);
                                 }
                             }
                         }

@@ -88,12 +88,14 @@ namespace WELRORA.Tests
         readonly HeadlessImuFixture unit;
         readonly HeadlessIMU.HeadlessIMU imu;
         readonly TesterOnSimulator tester;
+        readonly WELRORA.CondorSimulator.SimulateControllerBoardAdc adc;
 
         public HeadlessImuJobsTests(HeadlessImuFixture unit, TesterCondorFixture testerFixture)
         {
             this.unit = unit;
             imu = unit.Imu;
             tester = testerFixture.Tester;
+            adc = testerFixture.Simulator.boardAdc;
         }
 
         /// <summary>
@@ -210,6 +212,36 @@ namespace WELRORA.Tests
             string sheet = Path.Combine(TestEnvironment.NewFolder(), "impact.xml");
             measurement.SaveAsSpreadSheet(sheet);
             Assert.Contains("PeakForce [N]", XDocument.Load(sheet).ToString());
+        }
+
+        [Fact]
+        public void AnImpactWithTouchdownIsMadeAtTheShearHeightAboveTheSurfaceFound()
+        {
+            unit.Homed();
+            // protected again after the unit's methods, which switch tool protection off
+            tester.RecoverFromToolProtectionError();
+            tester.HomeAllAxes();
+            // a hard surface 3 mm below home, the tool 20 µm above it
+            const double surface = 3e-3;
+            adc.SurfaceHeight = surface;
+            adc.Stiffness = 1e6;
+            tester.SetPosition(2, surface - 20e-6);
+            MethodImpact method = MethodImpact.GetExampleMethodWithTouchdown("Impact with TD");
+            var measurement = new MeasurementImpact();
+            try
+            {
+                Assert.True(method.Exec(tester, imu, measurement));
+
+                Assert.InRange(tester.GetPosition(2), surface - method.ShearHeight - 1e-6, surface - method.ShearHeight + 1e-6);
+                Assert.Equal(1024, measurement.Forces.Count);
+                Assert.InRange(measurement.PeakForce, 1, 20);
+            }
+            finally
+            {
+                adc.SurfaceHeight = 0.02;
+                adc.Stiffness = 1e5;
+                tester.RecoverFromToolProtectionError();
+            }
         }
 
         [Fact]
