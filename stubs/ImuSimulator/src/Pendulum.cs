@@ -131,7 +131,7 @@ namespace WELRORA.Stubs
             return true;
         }
 
-                /// <summary>True when the pendulum may reach angle within horizon [s].</summary>
+        /// <summary>True when the pendulum may reach angle within horizon [s].</summary>
         public bool IsNear(double angle, double horizon)
         {
             return Math.Abs(Angle - angle) < Math.Abs(Velocity) * horizon + RadiansPerPulse / 2;
