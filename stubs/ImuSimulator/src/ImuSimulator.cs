@@ -1,4 +1,4 @@
-// Stand-in for the impact measurement unit's USB controller, which cannot be had here.
+// Stand-in for the impact measurement unit's USB controller, whose driver is not part of this build.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -9,7 +9,7 @@ using System.Threading;
 namespace WELRORA.Stubs
 {
     /// <summary>
-    /// STAND-IN for the impact measurement unit's USB controller, which cannot be had here. It
+    /// STAND-IN for the impact measurement unit's USB controller, whose driver is not part of this build. It
     /// serves the named pipe that ImuDirectControl falls back to when no USB device is found
     /// ("simimu", packets of at most 64 bytes, each sent as a length byte followed by the bytes;
     /// see NamedPipeClientCommunicator) and answers the unit's commands (WELRORA.ImuConstants)
