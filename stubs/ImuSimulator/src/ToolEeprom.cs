@@ -61,7 +61,7 @@ namespace WELRORA.Stubs
             writer.Write((short)1);                                         // it has a sensor
             writer.Write(0);                                                // measurements made
             writer.Write((float)(1e6 * pendulumLength));
-            writer.Write((float)(pidFactor * mass));
+            writer.Write((float)(1e3 * mass));
             writer.Write(0f);                                               // inertia
             writer.Write((float)(pendulumLength * 46 / 48));                // centre of gravity
             for (int set = 0; set < 2; set++)                               // accurate and fast
