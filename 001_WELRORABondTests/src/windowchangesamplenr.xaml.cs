@@ -19,7 +19,7 @@ namespace WELRORA.BondTests
     {
         /// <summary>
         /// The number shown in tbSampleNr; OK takes the number typed there, and a text that is no
-        /// whole number leaves it as it was.
+        /// whole number keeps the dialog open.
         /// </summary>
         public int SampleNr { get; set; }
 
@@ -33,8 +33,9 @@ namespace WELRORA.BondTests
         private void btnOkClick(object sender, RoutedEventArgs e)
         {
             int sampleNr;
-            if (int.TryParse(tbSampleNr.Text, NumberStyles.None, CultureInfo.CurrentCulture, out sampleNr))
-                SampleNr = sampleNr;
+            if (!int.TryParse(tbSampleNr.Text, NumberStyles.None, CultureInfo.CurrentCulture, out sampleNr))
+                return;
+            SampleNr = sampleNr;
             // Closes the dialog with a true result.
             DialogResult = true;
         }
