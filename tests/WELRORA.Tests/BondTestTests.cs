@@ -187,12 +187,14 @@ namespace WELRORA.Tests
         {
             var joystick = fixture.Simulator.boardJoystick;
             int errors = tester.GetNumberOfErrors();
+            double tripped;
             tester.ManualControl();
             try
             {
                 joystick.J1Up = -0.1; // down at 1 mm/s
                 WaitUntil(() => adc.ToolProtectionError);
                 joystick.J1Up = 0;
+                tripped = tester.GetPosition(2);
                 // The monitor thread plays back; the tester's state is not polled meanwhile, since
                 // that runs the joystick handling on this thread too.
                 WaitUntil(() => !adc.ToolProtectionError);
@@ -203,7 +205,7 @@ namespace WELRORA.Tests
                 tester.ExternalControl();
             }
             Assert.False(ToolProtectionError);
-            Assert.True(tester.GetPosition(2) < surface);
+            Assert.True(tester.GetPosition(2) < tripped);
             Assert.Equal(errors, tester.GetNumberOfErrors());
         }
 
