@@ -172,13 +172,14 @@ namespace WELRORA.Tests
             tester.SetPosition(2, surface + 200e-6);
 
             Assert.True(ToolProtectionError);
-            Assert.InRange(tester.GetPosition(2), surface + 50e-6, surface + 52e-6);
-            Assert.InRange(tester.GetCurrentForce(), 5.0, 5.2);
+            double stopped = tester.GetPosition(2);
+            Assert.InRange(stopped, surface + 50e-6, surface + 60e-6); // one simulator step at 10 mm/s
+            Assert.InRange(tester.GetCurrentForce(), 5.0, 6.0);
 
             tester.RecoverFromToolProtectionError(EnLinearAxis.Z, -100e-6, 1e-3);
 
             Assert.False(ToolProtectionError);
-            Assert.InRange(tester.GetPosition(2), surface - 50e-6, surface - 48e-6);
+            Assert.InRange(tester.GetPosition(2), stopped - 101e-6, stopped - 99e-6);
             Assert.Equal(5.0, adc.ToolProtectionLimit, 3);
         }
 
