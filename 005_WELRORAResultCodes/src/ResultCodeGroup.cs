@@ -158,6 +158,8 @@ namespace WELRORA.ResultCodes
 
                             Utils.SaveImage(filename, image);
                         }
+
+                        image.Dispose();
                     }
                 }
             }

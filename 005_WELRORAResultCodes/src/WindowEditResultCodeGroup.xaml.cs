@@ -76,8 +76,9 @@ namespace WELRORA.ResultCodes
                     if (rcg.ResultCodes == null)
                     {
                         // A group loaded without codes has a null collection, so one is created on
-                        // the first add.
+                        // the first add and shown in the list.
                         rcg.ResultCodes = new ObservableCollection<ResultCode>();
+                        lvResultCodes.ItemsSource = rcg.ResultCodes;
                     }
 
                     rcg.ResultCodes.Add(new ResultCode());
