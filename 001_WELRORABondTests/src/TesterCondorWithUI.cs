@@ -743,10 +743,10 @@ namespace WELRORA.BondTests
 
         /// <summary>
         /// Returns true when Z is already exactly at unloadPosition, with no dialog and both out
-        /// flags false. It also returns true after a permitted move actually happens. It returns
-        /// false when permission is refused, when the Z axis is null, or when the axis already
-        /// reads the unload position even though ZPos did not. The comparison is exact double
-        /// equality, so a tiny position offset counts as "not at unload position".
+        /// flags false. It also returns true once permission is given, after moving Z to the
+        /// unload position when there is a Z axis not already there. It returns false when
+        /// permission is refused. The comparison is exact double equality, so a tiny position
+        /// offset counts as "not at unload position".
         /// </summary>
         private bool MoveToUnloadPositionIfNeeded(Window parent, string reason,
             out bool gotExplicitPermission, out bool returnToStartPosition)
@@ -792,9 +792,9 @@ namespace WELRORA.BondTests
                         ReportProgressChange(0, "Moving up (" + reason + ")");
                         axis.SetAbsPositionLinear(unloadPosition); // Move away from stage
                         ReportProgressChange(0, "");
-                        return true;
                     }
                 }
+                return true;
             }
             return false;
         }
@@ -924,8 +924,8 @@ namespace WELRORA.BondTests
 
         /// <summary>
         /// ok is true only when the best sensor needs no explicit permission, or when the user
-        /// accepts and the MU was moved to the unload position first. When an accepted change does
-        /// not require homing, nothing is selected and false is returned.
+        /// accepts and, where the change requires it, the MU was moved to the unload position
+        /// first.
         /// </summary>
         private bool LoadSensorAndTool(Window parent, IMeasurementUnit mu, ICollection<MeasurementUnitRequirements> muRequirements)
         {
@@ -958,14 +958,11 @@ namespace WELRORA.BondTests
                     {
                         bool gotPermission, returnToStartPosition;
 
-                        if (mustBeHomed)
+                        if (!mustBeHomed || MoveToUnloadPositionIfNeeded(parent, "so that the sensor may be changed",
+                            out gotPermission, out returnToStartPosition))
                         {
-                            if (MoveToUnloadPositionIfNeeded(parent, "so that the sensor may be changed",
-                                out gotPermission, out returnToStartPosition))
-                            {
-                                mu.SelectSensorBySensorInfo(bestIndex);
-                                ok = true;
-                            }
+                            mu.SelectSensorBySensorInfo(bestIndex);
+                            ok = true;
                         }
                     }
                 }

@@ -249,9 +249,9 @@ namespace WELRORA.BondTests
                     tester.ErrorListChanged -= new EventHandler<ErrorListChangedEventArgs>( tester_ErrorListChanged );
                 }
 
-                // Runs even when no tester exists; if the config could not be read, dynamicConfig
-                // is null and the exception is caught.
-                dynamicConfig.Write( configfileDynamicConfig );
+                // Runs even when no tester exists; a config that could not be read is left as it
+                // is.
+                if ( dynamicConfig != null ) { dynamicConfig.Write( configfileDynamicConfig ); }
             }
             catch ( Exception a )
             {
@@ -600,10 +600,9 @@ namespace WELRORA.BondTests
                 "|Shear Tests (shear*.xml)|shear*.xml";
 
             Settings s = Settings.Default;
-            // The stored filter index is clipped to 0..5 before use. The dialog's filter indexes
-            // run from 1 to 6, so a stored 0 becomes the first filter and the sixth filter can
-            // never be restored.
-            ofd.FilterIndex = Utils.clip( s.indexLastMeasurementSelected, 0, 5 );
+            // The stored filter index is clipped to the dialog's filter indexes, 1 to 6, before
+            // use.
+            ofd.FilterIndex = Utils.clip( s.indexLastMeasurementSelected, 1, 6 );
             if ( s.dirForMeasurementData != null && Directory.Exists( s.dirForMeasurementData ) )
             {
                 ofd.InitialDirectory = s.dirForMeasurementData;
@@ -993,7 +992,7 @@ namespace WELRORA.BondTests
 
                     // The selected index is stored for each unit as tests start; it reaches the
                     // config file only when the window closes.
-                    dynamicConfig.update(muji, index);
+                    if ( dynamicConfig != null ) { dynamicConfig.update(muji, index); }
                 }
             }
             return tpl;
@@ -1024,8 +1023,8 @@ namespace WELRORA.BondTests
 
                 if ( tpl != null && tpl.Count > 0)
                 {
-                    // Start stays disabled while sensors and tools are loaded in the background;
-                    // the completion handler re-enables it before any test window closes.
+                    // Start stays disabled while sensors and tools are loaded in the background
+                    // and while the test windows they open stay open.
                     EvaluateControls( true );
 
                     BackgroundWorker bw = new BackgroundWorker();
@@ -1098,9 +1097,12 @@ namespace WELRORA.BondTests
                 Trace.WriteLine( "bw_LoadSensorAndToolCompleted: operation has been cancelled" );
             }
 
-            // Start is re-enabled even while test windows are open, so w_WindowClosed decrementing
-            // to zero is not the only place this happens.
-            EvaluateControls( false );
+            // Start is re-enabled here only when no test window opened; otherwise w_WindowClosed
+            // does it when the last one closes.
+            if ( this.nrOfOpenTestWindows == 0 )
+            {
+                EvaluateControls( false );
+            }
         }
 
         void bw_LoadSensorAndTool( object sender, DoWorkEventArgs e )

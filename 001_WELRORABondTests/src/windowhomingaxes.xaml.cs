@@ -68,10 +68,14 @@ namespace WELRORA.BondTests
                 if (tester != null)
                 {
                     tester.ProgressChanged += tester_ProgressChanged;
-                    tester.HomeAllAxes();
-                    // The handler is removed only when homing returns normally; after an exception
-                    // it stays subscribed.
-                    tester.ProgressChanged -= tester_ProgressChanged;
+                    try
+                    {
+                        tester.HomeAllAxes();
+                    }
+                    finally
+                    {
+                        tester.ProgressChanged -= tester_ProgressChanged;
+                    }
                 }
             }
             catch (Exception ex)
