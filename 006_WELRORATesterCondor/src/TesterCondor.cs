@@ -167,8 +167,8 @@ namespace WELRORA.TesterCondor
             // Make BindTAxis the default
             BindTAxis = true;
 
-            // Register to receive indication of a usb device being added
-            UsbCommunicator.NewWelroraUsbDevice += (s, e) =>
+            // Register to receive indication of a usb device being added; Dispose unregisters
+            UsbCommunicator.NewWelroraUsbDevice += newWelroraUsbDevice = (s, e) =>
             {
                 if (WelroraUsbDevices == null)
                     WelroraUsbDevices = new List<WelroraUsbDevice>();
@@ -177,6 +177,8 @@ namespace WELRORA.TesterCondor
                     WelroraUsbDevices.Add(newDevice);
             };
         }
+
+        private EventHandler<NewWelroraUsbDeviceEventArgs> newWelroraUsbDevice;
 
         void Utils_ApplicationExceptionOccurred(object sender, ApplicationExceptionEventArgs e)
         {
@@ -293,7 +295,7 @@ namespace WELRORA.TesterCondor
             // Tool protection and communication errors can recur on every poll cycle. Only one
             // entry of each of these kinds is kept in the container until it is cleared. All other
             // kinds are always added.
-            var prohibitedRecurrentErrors = new[] { EnError.ToolProtectionForceChangeError, EnError.CommunicationError };
+            var prohibitedRecurrentErrors = new[] { EnError.ToolProtectionForceChangeError, EnError.CommunicationError, EnError.ERR_CommFailure };
             bool isProhibited = false;
             foreach (var prohibitedError in prohibitedRecurrentErrors)
             {
@@ -1070,18 +1072,21 @@ namespace WELRORA.TesterCondor
                             var motionKindToImplement =
                                 ((v0r != 0) || (v0u != 0) || (v1r != 0) || (v1u != 0));
 
-                            if (motionKindToImplement)
+                            lock (historyBuffer)
                             {
-                                // Nonzero joystick samples are appended, and only the newest 10
-                                // are kept. At 20 Hz this covers about the last half second of
-                                // motion, which is what PlaybackHistoryBuffer reverses.
-                                historyBuffer.Add(new HistoryBufferEntry { SpeedValue0 = v0r, SpeedValue1 = v0u, SpeedValue2 = v1r, SpeedValue3 = v1u });
-                                if (historyBuffer.Count > maxSizeHistoryBuffer) historyBuffer.RemoveAt(0);
-                            }
-                            else
-                            {
-                                // e.g. Joystick corresponds to motionless final steady state
-                                if (historyBuffer.Count > 0) historyBuffer.RemoveAt(0); // shrink
+                                if (motionKindToImplement)
+                                {
+                                    // Nonzero joystick samples are appended, and only the newest 10
+                                    // are kept. At 20 Hz this covers about the last half second of
+                                    // motion, which is what PlaybackHistoryBuffer reverses.
+                                    historyBuffer.Add(new HistoryBufferEntry { SpeedValue0 = v0r, SpeedValue1 = v0u, SpeedValue2 = v1r, SpeedValue3 = v1u });
+                                    if (historyBuffer.Count > maxSizeHistoryBuffer) historyBuffer.RemoveAt(0);
+                                }
+                                else
+                                {
+                                    // e.g. Joystick corresponds to motionless final steady state
+                                    if (historyBuffer.Count > 0) historyBuffer.RemoveAt(0); // shrink
+                                }
                             }
 
                             // Until homing has enabled the axes, joystick motion only produces an
@@ -1156,7 +1161,7 @@ namespace WELRORA.TesterCondor
             // moving the axes to (0,0,0)
             /////////////////////////////
             TesterStateStruct.Homing = true;
-            historyBuffer.Clear(); // no need to play back steps from the current position to position (0,0)
+            lock (historyBuffer) historyBuffer.Clear(); // no need to play back steps from the current position to position (0,0)
 
             // manage subprogram progress reporting: The current program shows its progress
             //   using a known range [0..100], but caters for subprograms with unknown number
@@ -1182,7 +1187,8 @@ namespace WELRORA.TesterCondor
                 if (iAxisZ != null)
                 {
                     // The handler is removed only when Home returns normally. If Home throws, the
-                    // subscription stays on iAxisZ.
+                    // subscription stays on iAxisZ until the next homing removes it first.
+                    iAxisZ.ProgressChanged -= subProgram_ProgressChanged;
                     iAxisZ.ProgressChanged += subProgram_ProgressChanged;
 
                     iAxisZ.Home();
@@ -1198,6 +1204,7 @@ namespace WELRORA.TesterCondor
                 IDualStage stage = iDualStageXY;
                 if (stage != null)
                 {
+                    stage.ProgressChanged -= subProgram_ProgressChanged;
                     stage.ProgressChanged += subProgram_ProgressChanged;
 
                     stage.HomeAllAxes();
@@ -1212,6 +1219,7 @@ namespace WELRORA.TesterCondor
                 }
                 if (iAxisT != null)
                 {
+                    iAxisT.ProgressChanged -= subProgram_ProgressChanged;
                     iAxisT.ProgressChanged += subProgram_ProgressChanged;
 
                     iAxisT.Home();
@@ -1241,10 +1249,13 @@ namespace WELRORA.TesterCondor
         public void DisableAllAxes()
         {
             Trace.WriteLine("DisableAllAxes");
-            foreach (var stage in dualStages)
+            if (dualStages != null)
             {
-                if (stage != null)
-                    stage.EnableAxes(false);
+                foreach (var stage in dualStages)
+                {
+                    if (stage != null)
+                        stage.EnableAxes(false);
+                }
             }
         }
 
@@ -1361,7 +1372,7 @@ namespace WELRORA.TesterCondor
                 }
                 else 
                 {
-                    historyBuffer.Clear(); // no need to play back steps after manual joystick control ended
+                    lock (historyBuffer) historyBuffer.Clear(); // no need to play back steps after manual joystick control ended
                 }
                 LowLevelControlAxesManually(on);
             }
@@ -1493,6 +1504,8 @@ namespace WELRORA.TesterCondor
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
+            UtilsManaged.Utils.ApplicationExceptionOccurred -= Utils_ApplicationExceptionOccurred;
+            UsbCommunicator.NewWelroraUsbDevice -= newWelroraUsbDevice;
             abortRequested = true;
             applicationExitrequested = true;
             if (m_monitorTesterThread != null)
@@ -1721,8 +1734,7 @@ namespace WELRORA.TesterCondor
 
 
         /// <summary>
-        /// If any joystick value is nonzero on entry, this returns at once. Otherwise it waits
-        /// until all values have stayed zero for 0.5 s. A
+        /// Waits until all joystick values have stayed zero for 0.5 s. A
         /// TimeoutWhileWaitingForReleaseOfJoysticksException is thrown once the last nonzero
         /// reading is more than 10 s after the start.
         /// </summary>
@@ -1731,13 +1743,8 @@ namespace WELRORA.TesterCondor
             if (iHidSelected != null)
             {
                 double v0r, v0u, v1r, v1u;
-                iHidSelected.GetValues(out v0r, out v0u, out v1r, out v1u);
                 // Even when the joysticks rest (their values are zero) we still wait, because
                 // the joystick button may not have been released yet.
-                if ((v0r != 0) || (v0u != 0) || (v1r != 0) || (v1u != 0))
-                {
-                    return;
-                }
                 ReportProgressChange(0, "Wait until joysticks are in rest position");
                 // Each time a value is not zero, restPosition is reset. Once all values are zero, we wait till
                 // the system has been in this state for 0.5 seconds.
@@ -1908,10 +1915,13 @@ namespace WELRORA.TesterCondor
         public void RecoverFromToolProtectionError()
         {
             ClearToolProtectionError();
-            foreach (IDualStage dualStage in dualStages)
+            if (dualStages != null)
             {
-                if (dualStage != null)
-                    dualStage.RecoverFromToolProtectionError();
+                foreach (IDualStage dualStage in dualStages)
+                {
+                    if (dualStage != null)
+                        dualStage.RecoverFromToolProtectionError();
+                }
             }
         }
 

@@ -733,8 +733,8 @@ namespace WELRORA.TesterCondor
 			state = SetState(state, WELRORA.Lib.TesterStateFlags.Testing, TesterStateStruct.Testing);
 			this.testerState = state;
 
-			// While communication is down, each poll adds another ERR_CommFailure entry, so the
-			// error count grows with the number of polls.
+			// While communication is down, each poll reports ERR_CommFailure; ErrorMayBeAdded keeps
+			// one entry of it.
 			if(TesterStateStruct.CommunicationError)
 			{
 				AddError(new ErrorMsgExtended{enError = EnError.ERR_CommFailure, ErrorString = "no communication with Condor"});
@@ -1271,9 +1271,8 @@ namespace WELRORA.TesterCondor
 			{
 				try
 				{
-					// GetDirectoryName of a bare file name is empty, which makes CreateDirectory
-					// throw. The exception is only traced, so the log file stays unchanged.
-					Directory.CreateDirectory(Path.GetDirectoryName(logFile));
+					// A bare file name is taken in the current directory.
+					Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(logFile)));
 					Utils.InitLoggingSwitchLogfile(logFile, false);
 					Trace.WriteLine(Utils.ProgramInfo);
 				}
@@ -1305,7 +1304,7 @@ namespace WELRORA.TesterCondor
 		{
 			Trace.WriteLine(string.Format("SetResultsDirectory('{0}')", directory));
 			// Not validated. The directory is created only when a measurement is written, so a bad
-			// path surfaces only as a traced exception after the test.
+			// path surfaces only as an error after the test.
 			this.configDirMeasurementData = directory;
 		}
 
@@ -1400,8 +1399,8 @@ namespace WELRORA.TesterCondor
 
 			try
 			{
-				// Subscribed on every initialization, so repeated Initialize calls add more
-				// handlers for the same event.
+				// Removed first, so repeated Initialize calls keep a single handler.
+				ProgressChanged -= new ProgressChangedEventHandler(TesterCondorIBondTesterCommandsAdapter_ProgressChanged);
 				ProgressChanged += new ProgressChangedEventHandler(TesterCondorIBondTesterCommandsAdapter_ProgressChanged);
 				base.Initialize();
 				InitializeAllBoards(90, 10);
@@ -1422,6 +1421,7 @@ namespace WELRORA.TesterCondor
 			catch(Exception exc)
 			{
 				Trace.WriteLine(Utils.DescribeException(exc));
+				AddError(exc);
 			}
 
 			// Cleared even on failure, so the tester is never left reporting Initializing.
@@ -1666,8 +1666,8 @@ namespace WELRORA.TesterCondor
 			{
 				if(method != null)
 				{
-					// The previous measurement is replaced before Exec, so
-					// RetrieveMeasurementResults returns this run's data even if Exec throws.
+					// The previous measurement is replaced before Exec; if Exec or the writing
+					// throws, it is dropped, so RetrieveMeasurementResults returns false.
 					measurement = method.GetMeasurement();
 
 					IBaseMeasurementUnit mu = null;
@@ -1680,8 +1680,7 @@ namespace WELRORA.TesterCondor
 
 					if(measurement != null)
 					{
-						// Written only after Exec returns normally. If Exec throws, the
-						// measurement stays in memory but is not written to disk.
+						// Written only after Exec returns normally.
 						Directory.CreateDirectory(this.configDirMeasurementData);
 						measurement.Write(this.configDirMeasurementData);
 					}
@@ -1694,6 +1693,8 @@ namespace WELRORA.TesterCondor
 			catch(Exception exc)
 			{
 				Trace.WriteLine(Utils.DescribeException(exc));
+				AddError(exc);
+				measurement = null;
 			}
 
 			// Cleared after success or failure, so the tester never stays in Testing after this

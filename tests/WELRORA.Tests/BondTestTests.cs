@@ -160,6 +160,33 @@ namespace WELRORA.Tests
             Assert.Equal(surface - 50e-6, tester.GetPosition(2), 6);
         }
 
+        [Fact]
+        public void ATestWhoseMeasurementCannotBeWrittenReportsAnErrorAndNoResults()
+        {
+            string notAFolder = Path.Combine(fixture.Folder, "results.txt");
+            File.WriteAllText(notAFolder, "");
+            var method = MethodShear.GetFastTestSampleDestructive("unsaved");
+            method.touchdownParameters = FastTouchdown();
+            method.TestDistance = 100e-6;
+            method.TestVelocity = 1e-3;
+            string path = Path.Combine(fixture.Folder, method.Name + ".xml");
+            method.Save(path);
+            int errors = tester.GetNumberOfErrors();
+            tester.SetResultsDirectory(notAFolder);
+            try
+            {
+                tester.SendMethod(path);
+                tester.StartTesting();
+            }
+            finally
+            {
+                tester.SetResultsDirectory(Path.Combine(fixture.Folder, "MeasurementData"));
+            }
+            Assert.False(tester.RetrieveMeasurementResults(out _, out _, out string fileName));
+            Assert.Null(fileName);
+            Assert.Equal(errors + 1, tester.GetNumberOfErrors());
+        }
+
         bool ToolProtectionError
         {
             get { return (tester.GetTesterState() & TesterStateFlags.ToolProtectionError) != 0; }
@@ -194,11 +221,18 @@ namespace WELRORA.Tests
             {
                 joystick.J1Up = -0.1; // down at 1 mm/s
                 WaitUntil(() => adc.ToolProtectionError);
-                joystick.J1Up = 0;
                 tripped = tester.GetPosition(2);
-                // The monitor thread plays back; the tester's state is not polled meanwhile, since
-                // that runs the joystick handling on this thread too.
+                // The monitor thread plays back, the stick still held, and then waits for its
+                // release; the tester's state is not polled meanwhile, since that runs the
+                // joystick handling on this thread too.
                 WaitUntil(() => !adc.ToolProtectionError);
+                var held = Stopwatch.StartNew();
+                while (held.ElapsedMilliseconds < 300)
+                {
+                    Assert.False(adc.ToolProtectionError, "the held stick pressed again");
+                    Thread.Sleep(5);
+                }
+                joystick.J1Up = 0;
             }
             finally
             {
