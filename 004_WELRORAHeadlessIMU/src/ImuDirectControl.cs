@@ -1883,15 +1883,19 @@ namespace WELRORA.HeadlessIMU {
 		protected virtual void Dispose(bool disposing) {
 			if (disposing) {
 				try {
-					Abort();
-					Close();
-					if (channel != null) // Ensure presence in derived classes
-					{
-						// Exceptions from Abort or Close are traced and swallowed. If Abort
-						// throws, the lines that dispose the channel are skipped.
-						if (channel is IDisposable) // ensure object offers IDisposable
+					try {
+						Abort();
+						Close();
+					}
+					finally {
+						if (channel != null) // Ensure presence in derived classes
 						{
-							(channel as IDisposable).Dispose();
+							// Exceptions from Abort or Close are traced and swallowed; the
+							// channel is disposed all the same.
+							if (channel is IDisposable) // ensure object offers IDisposable
+							{
+								(channel as IDisposable).Dispose();
+							}
 						}
 					}
 				}

@@ -478,8 +478,7 @@ namespace WELRORA.HeadlessIMU
 	{
 		var sb = new StringBuilder();
 
-		// An export error is traced and stops the remaining worksheets. The workbook is still
-		// written with whatever sheets were built before the error.
+		// An export error is traced and passed on, so no incomplete workbook is written.
 		try
 		{
 			sb.Append(ExportWorksheetSummary());
@@ -504,6 +503,7 @@ namespace WELRORA.HeadlessIMU
 		catch (Exception exc)
 		{
 			Trace.WriteLine(Utils.DescribeException(exc));
+			throw;
 		}
 
 		return (sb.ToString());

@@ -128,6 +128,7 @@ namespace WELRORA.HeadlessIMU
       // without measuring.
       if (null == measurement)
         return false;
+      bool finished = true;
 
       if (null != measurementUnit)
       {
@@ -142,6 +143,7 @@ namespace WELRORA.HeadlessIMU
           }
           this.ReportProgress(new ProgressChangedEventArgs(0, "Initialize For Measurement"));
           imu.InitializeForMeasurement();
+          finished = false;
           try
           {
             // An abort or graceful stop requested before the start skips the measurement, but
@@ -162,7 +164,7 @@ namespace WELRORA.HeadlessIMU
               if (!this.methodAbortRequested && !this.gracefulStopRequested)
               {
                 // StartTime, StopTime and ResultCode are only set when retrieval succeeds. Exec
-                // still returns true when retrieval fails or the run is stopped.
+                // returns false when retrieval fails or the run is stopped.
                 bool ok = this.RetrieveMeasuringResults(simpleTester, imu, measurement);
                 if (ok)
                 {
@@ -173,6 +175,7 @@ namespace WELRORA.HeadlessIMU
                     IndexResultCode = 0,
                     Description = "No Grading"
                   };
+                  finished = true;
                 }
               }
             }
@@ -197,7 +200,7 @@ namespace WELRORA.HeadlessIMU
         }
       }
       this.ReportProgress(new ProgressChangedEventArgs(0, "Finished"));
-      return true;
+      return finished;
     }
 
     private void ApplyStandBy(ISimpleTester simpleTester, IMUImpact imu)
@@ -377,9 +380,7 @@ namespace WELRORA.HeadlessIMU
             intermediateResults.applicationWidth = method.ShearWidth;
         }
         intermediateResults.graphTitle = Path.GetFileNameWithoutExtension(measurement.PathName);
-        // The window-detection flag shown in the results follows EnableFallback, not
-        // DetectImpactWindow.
-        intermediateResults.detectWindowOfImpact = this.EnableFallback;
+        intermediateResults.detectWindowOfImpact = this.DetectImpactWindow;
 
         // With one sample or none, no peak, window or energy is computed, and those result fields
         // keep their defaults.

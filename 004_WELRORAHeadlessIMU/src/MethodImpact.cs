@@ -303,7 +303,8 @@ namespace WELRORA.HeadlessIMU
         public override bool Exec(ISimpleTester simpleTester, IBaseMeasurementUnit measurementUnit, BaseMeasurement m)
         {
             // Returns false without measuring when m is not a MeasurementImpact; a null unit or
-            // IMU skips the measurement but still returns true.
+            // IMU skips the measurement but still returns true. An abort or stop, or results that
+            // cannot be retrieved, return false.
             base.Exec(simpleTester, measurementUnit, m);
 
             string strHeader = Utils.Timestamp + string.Format(CultureInfo.InvariantCulture, " {0}.Exec('{1}')", this.GetType().Name, this.Name);
@@ -312,6 +313,7 @@ namespace WELRORA.HeadlessIMU
             MeasurementImpact me = m as MeasurementImpact;
             if (me == null)
                 return false;
+            bool finished = true;
 
             if (measurementUnit != null)
             {
@@ -367,6 +369,7 @@ namespace WELRORA.HeadlessIMU
 
                     ReportProgress(new ProgressChangedEventArgs(0, "Initialize For Measurement"));
                     imu.InitializeForMeasurement();
+                    finished = false;
 
                     // Measure the point
                     try
@@ -392,6 +395,7 @@ namespace WELRORA.HeadlessIMU
                                 me.StartTime = startTime;
                                 me.StopTime = DateTime.Now;
                                 me.ResultCode = new ResultCode() { IndexResultCode = 0, Description = "No Grading" };
+                                finished = true;
                             }
                         }
                         // Stand-by runs on every path, normal end and both timeout exceptions, so
@@ -422,7 +426,7 @@ namespace WELRORA.HeadlessIMU
                 }
             }
             ReportProgress(new ProgressChangedEventArgs(0, "Finished"));
-            return true;
+            return finished;
         }
 
         /// <summary>

@@ -152,15 +152,15 @@ namespace WELRORA.HeadlessIMU
 
 		void DrawSinCosPixel(int X, int Y)
 		{
-			// Map a raw sample from the range -32767..32767 onto the 180x180 bitmap, with the
-			// origin at the centre (90,90). For example, X = 16384 gives 90*16384/32767 + 90 =
-			// 134. The multiplication comes before the division so integer division does not round
+			// Map a raw sample from the range -32768..32767 onto the 180x180 bitmap, with the
+			// origin at the centre (90,90). For example, X = 16384 gives 90*16384/32768 + 90 =
+			// 135. The multiplication comes before the division so integer division does not round
 			// every value to 0 or ±1.
-			int x1 = lissajousQuadrantWidth * X / maxScaleSinCos + lissajousQuadrantWidth;
+			int x1 = lissajousQuadrantWidth * X / (maxScaleSinCos + 1) + lissajousQuadrantWidth;
 			// The sample passed as Y is drawn on the vertical axis with positive values pointing
-			// down the image. At the extremes, +32767 maps to 180, which is one past the last row,
-			// and -32768 maps to -1.
-			int y1 = lissajousQuadrantHeight * Y / maxScaleSinCos + lissajousQuadrantHeight;
+			// down the image. At the extremes, +32767 maps to 179, the last row, and -32768 maps
+			// to 0.
+			int y1 = lissajousQuadrantHeight * Y / (maxScaleSinCos + 1) + lissajousQuadrantHeight;
 
 			writeableBitmap.Lock();
 
@@ -1281,7 +1281,8 @@ namespace WELRORA.HeadlessIMU
 		/// </summary>
 		void GenericBackgroundTaskCompleted()
 		{
-			if (null != updateStateTimer)
+			// After Unloaded the timer stays stopped; Loaded starts it again.
+			if (null != updateStateTimer && IsLoaded)
 			{
 				Trace.WriteLine("Enable imu state updates");
 				updateStateTimer.IsEnabled = true;

@@ -88,6 +88,7 @@ public partial class UserControlToolProperties : UserControl
             // AdditionalDataExchange before storing.
             cbFlagsHasSensor.IsChecked = ((toolProperties.Flags & EnToolFlags.HasSensor) == EnToolFlags.HasSensor);
             cbFlagsHasLight.IsChecked = ((toolProperties.Flags & EnToolFlags.HasLight) == EnToolFlags.HasLight);
+            determineVisibility();
         }
     }
 
@@ -172,6 +173,10 @@ public partial class UserControlToolProperties : UserControl
             {
                 Utils.MessageBoxFail( ownerWindow, errorMsgExtended.ErrorString );
             }
+        }
+        catch ( ExceptionForUI e4 )
+        {
+            e4.ErrorMsg?.MessageBoxShow( ownerWindow );
         }
         catch ( Exception exc )
         {

@@ -287,6 +287,7 @@ namespace WELRORA.HeadlessIMU
             catch (Exception ex)
             {
                 Trace.WriteLine(Utils.DescribeException(ex));
+                Utils.MessageBoxFail(this, ex.Message);
             }
         }
 
