@@ -746,7 +746,14 @@ namespace WELRORA.HeadlessIMU
 			ApplySpringForce(springForceBeforeStartMeasurement);
 
 			Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "Moving to start position ({0:F2} [º]) ...", pendleAngularPositionBeforeStartMeasurement));
-			bareImu.MovePendleToPositionAngularAndWait(pendleAngularPositionBeforeStartMeasurement);
+			// If the move fails, the spring motor is switched off and false is returned, so no
+			// impact starts from the wrong position and nothing was realised.
+			if (!bareImu.MovePendleToPositionAngularAndWait(pendleAngularPositionBeforeStartMeasurement))
+			{
+				bareImu.SetSpringMotor(false);
+				springForceRealized = angleRealized = double.NaN;
+				return false;
+			}
 			// The spring force and angle are read after the move and the wait, so they report the
 			// state at which the impact starts.
 			bareImu.WaitSpringForceAppplied(10);
@@ -1361,6 +1368,9 @@ namespace WELRORA.HeadlessIMU
 			{
 				bool controlling;
 				PIDMeasurementData record = GetNextSpringForceRecord(startOfAcquisition, out controlling);
+				// A null record ends the loop as if no more data came from the controller.
+				if (record == null)
+					break;
 				if (record.pidValuesHaveChanged)
 				{
 					result.Add(record);

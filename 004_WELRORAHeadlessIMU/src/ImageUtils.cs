@@ -24,11 +24,8 @@ public static class ImageUtils
         {
             for ( int y = 0; y < pixelHeight; y++ )
             {
-                // The pointer is built as an int, so this address arithmetic only holds while the
-                // back buffer sits in a 32-bit address space; the caller must hold Lock() because
-                // nothing here takes it.
-                int pBackBuffer = (int)writeableBitmap.BackBuffer + y * writeableBitmap.BackBufferStride + x * bytesPerPixel;
-                *(int*)pBackBuffer = color;
+                // The caller must hold Lock() because nothing here takes it.
+                DrawPixel( writeableBitmap, x, y, color, bytesPerPixel );
             }
         }
     }
@@ -41,9 +38,11 @@ public static class ImageUtils
     public static unsafe void DrawPixel( WriteableBitmap writeableBitmap, int column, int row, int color, int bytesPerPixel )
     {
         // No bounds check: column and row must lie inside the bitmap, and the caller must hold
-        // Lock() and mark the dirty region.
-        int pBackBuffer = (int)writeableBitmap.BackBuffer + row * writeableBitmap.BackBufferStride + column * bytesPerPixel;
-        *(int*)pBackBuffer = color;
+        // Lock() and mark the dirty region. The address is taken at full pointer width, and only
+        // the pixel's own bytes of color are written, lowest byte first.
+        byte* pBackBuffer = (byte*)writeableBitmap.BackBuffer + row * writeableBitmap.BackBufferStride + column * bytesPerPixel;
+        for ( int i = 0; i < bytesPerPixel; i++ )
+            pBackBuffer[i] = (byte)(color >> (8 * i));
     }
 
     /// <summary>
@@ -96,7 +95,7 @@ public static class ImageUtils
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                 g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
                 g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighSpeed;
-                var pen = System.Drawing.Pens.Red;
+                using var pen = new System.Drawing.Pen( System.Drawing.Color.FromArgb( 255, System.Drawing.Color.FromArgb( color ) ) );
                 // Slope of the first axis in image coordinates. Example: angle 45 gives m = 1, and
                 // with midpoint (100, 50) c = -50, so the line runs from (0, -50) to (width, width
                 // - 50); GDI+ clips the parts outside.
@@ -137,8 +136,7 @@ public static class ImageUtils
     {
         for ( int y = y0; y < y1; y++ )
         {
-            int pBackBuffer = (int)writeableBitmap.BackBuffer + y * writeableBitmap.BackBufferStride + x * bytesPerPixel;
-            *(int*)pBackBuffer = color;
+            DrawPixel( writeableBitmap, x, y, color, bytesPerPixel );
         }
     }
 
@@ -146,8 +144,7 @@ public static class ImageUtils
     {
         for ( int x = x0; x < x1; x++ )
         {
-            int pBackBuffer = (int)writeableBitmap.BackBuffer + y * writeableBitmap.BackBufferStride + x * bytesPerPixel;
-            *(int*)pBackBuffer = color;
+            DrawPixel( writeableBitmap, x, y, color, bytesPerPixel );
         }
     }
 }  //public static class ImageUtils

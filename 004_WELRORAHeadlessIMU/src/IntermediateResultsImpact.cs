@@ -79,11 +79,6 @@ namespace WELRORA.HeadlessIMU {
             // spectrum.
             if (forceSamplesUnfiltered != null && forceSamplesUnfiltered.Length > 1) {
 
-                // This sum uses the energies held before drawing. GetData4EnergyPositionCharts
-                // below recomputes them, and the caption at the end prints the new parts, so the
-                // total can differ from their sum.
-                double totalEnergy = prePeakEnergy + postPeakEnergy;
-
                 //
                 // list controls
                 System.Collections.Generic.List<UserControl> controls = new System.Collections.Generic.List<UserControl>();
@@ -142,6 +137,8 @@ namespace WELRORA.HeadlessIMU {
                 energyPositionChart.Data = GetData4EnergyPositionCharts(chartColor);
                 controls.Add(energyPositionChart);
                 // <-- energy position chart
+                // The total is summed from the energies just recomputed, as the caption prints them.
+                double totalEnergy = prePeakEnergy + postPeakEnergy;
 
                 foreach(UserControl control in controls) {
                     WindowWithGraphsBuilder.AddUIElementWithBorder(grid, row++, control);

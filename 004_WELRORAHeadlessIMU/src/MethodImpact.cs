@@ -273,8 +273,8 @@ namespace WELRORA.HeadlessIMU
                     PendleLinearPositionApplyBrake, 
                     out samplingFrequencyRealized, out triggerPosition, out springForceRealized, out angleRealized);
             }
-            // If the start is refused no wait takes place and the out values are returned as set
-            // by the start call.
+            // If the start is refused no wait takes place, the out values are returned as set by
+            // the start call, and the method is marked aborted, so Exec reads no samples for it.
             if(started)
             {
                 var refTime = DateTime.Now;
@@ -290,6 +290,8 @@ namespace WELRORA.HeadlessIMU
                     Thread.Sleep(100); // ms
                 }
             }
+            else
+                methodAbortRequested = true;
             ReportProgress(new ProgressChangedEventArgs(0, "Finished"));
         }
 
@@ -374,7 +376,7 @@ namespace WELRORA.HeadlessIMU
                         if (!methodAbortRequested && !gracefulStopRequested)
                         {
                             DateTime startTime = DateTime.Now;
-                            Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "Shearing at z-position {0:F1} [µm]", 1e6 * simpleTester.ZPos));
+                            Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "Shearing at z-position {0:F1} [µm]", 1e6 * (simpleTester?.ZPos ?? 0)));
                             ExecSingleTest(imu,
                                 out double samplingFrequencyRealized,
                                 out double springForceRealized,
@@ -401,21 +403,21 @@ namespace WELRORA.HeadlessIMU
                     }
                     catch (TimoutWaitingForTriggerException ex)
                     {
-                        simpleTester.AddError(ex);
+                        simpleTester?.AddError(ex);
                         ReportProgress(new ProgressChangedEventArgs(0, "Aborted"));
                         ApplyStandBy(simpleTester, imu);
                         throw;
                     }
                     catch (TimeoutApplyingSpringForceException ex)
                     {
-                        simpleTester.AddError(ex);
+                        simpleTester?.AddError(ex);
                         ReportProgress(new ProgressChangedEventArgs(0, "Aborted"));
                         ApplyStandBy(simpleTester, imu);
                         throw;
                     }
                     
                     // Finished position/measurement -> we can jump to the next adjusted position
-                    if (simpleTester.ZPos != 0)
+                    if (simpleTester != null && simpleTester.ZPos != 0)
                     {
                         Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "Awaiting next measurement at z-position {0:F1} [µm]", 1e6 * simpleTester.ZPos));
                     }
@@ -434,9 +436,9 @@ namespace WELRORA.HeadlessIMU
         {
             if (UpwardMove != 0)
             {
-                // When there is no z axis origZ stays 0 and no move is made.
+                // When there is no tester or no z axis origZ stays 0 and no move is made.
                 double origZ = 0;
-                var axisz = simpleTester.iAxisZ;
+                var axisz = simpleTester?.iAxisZ;
                 if (axisz != null)
                 {
                     origZ = simpleTester.ZPos;

@@ -162,12 +162,12 @@ namespace WELRORA.HeadlessIMU
                         int progress = (int) (100.0*i/nrOfPositionSamples);
                         ReportProgress(new ProgressChangedEventArgs(progress, null));
                     }
-                    if (i%skip == 0)
+                    // When the ratio is not a whole number, the positions after the last force
+                    // sample get no force.
+                    if (i%skip == 0 && i/skip < nrOfForceSamples)
                     {
                         // one position with time, position, and  force
                         int indexForce = i/skip;
-                        // indexForce = i/skip can go past the last force sample when the ratio is
-                        // not a whole number.
                         double force = imu.GetForceSample(indexForce);
                         measurement.Forces.Add(new ImuForceResults
                             {

@@ -143,11 +143,16 @@ namespace WELRORA.HeadlessIMU
 					if (simpleTester != null) { simpleTester.DisableToolProtection(); }
 					imu.InitializeForMeasurement();
 
-					// The pendulum is returned to the rest angle after a normal return from the
-					// test; an exception from the test skips this step.
-					Exec(simpleTester, imu, measurement);
-
-					imu.ApplyStandbyImpactFatigue(this.PendleAngularPositionRest);
+					// The pendulum is returned to the rest angle also when the test ends by an
+					// exception, such as a brake timeout.
+					try
+					{
+						Exec(simpleTester, imu, measurement);
+					}
+					finally
+					{
+						imu.ApplyStandbyImpactFatigue(this.PendleAngularPositionRest);
+					}
 				}
 				else
 				{

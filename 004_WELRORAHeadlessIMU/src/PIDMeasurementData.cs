@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -218,8 +219,8 @@ namespace WELRORA.HeadlessIMU
         }
 
         /// <summary>
-        /// Reads back a CSV log. It returns null if the file is missing or has fewer than 19 lines,
-        /// and fromValue stays NaN unless line 0 has exactly six comma-separated tokens.
+        /// Reads back a CSV log. It returns null if the file is missing or ends before the column
+        /// names, and fromValue stays NaN unless line 3 has exactly six comma-separated tokens.
         /// </summary>
         public static ICollection<PIDMeasurementData> ReadFromCsvFile(string file, out double fromValue)
         {
@@ -231,9 +232,9 @@ namespace WELRORA.HeadlessIMU
             {
                 using (var reader = new StreamReader(file))
                 {
-                    // The first 19 lines are treated as a fixed-size header and skipped, so the
-                    // writer's header layout must keep this line count.
-                    for (int i = 0; i < 19; i++)
+                    // The header is skipped up to the column names, so its length may differ with
+                    // the PID block that the writer adds.
+                    for (int i = 0; ; i++)
                     {
                         string firstLine=reader.ReadLine();
 
@@ -244,17 +245,19 @@ namespace WELRORA.HeadlessIMU
 
                         switch (i)
                         {
-                            case 0:
-                                // The value is parsed with the current culture.
+                            case 3:
+                                // "targetValue,..,from,..", written with the invariant culture.
                                 var tokens = firstLine.Split(new char[] {','});
                                 if (tokens.Length == 6)
                                 {
-                                    fromValue = Double.Parse(tokens[4]);
+                                    fromValue = Double.Parse(tokens[4], CultureInfo.InvariantCulture);
                                 }
                                 break;
                             default:
                                 break;
                         }
+                        if (firstLine.StartsWith("Time [ms]"))
+                            break;
                     }
 
                     ICollection<PIDMeasurementData> records = new List<PIDMeasurementData>();
@@ -270,23 +273,33 @@ namespace WELRORA.HeadlessIMU
 
                         string[] fields = line.Split(new char[] { ',' });
 
-                        // Data rows must have exactly 8 fields. The first row that does not match
-                        // ends the read, and the rows read so far are returned.
-                        if (fields.Length != 8)
+                        // Data rows are read as ToStringCsv writes them: 12 fields when the PID
+                        // values have changed, otherwise 8 with only the time and the status. The
+                        // first row that does not match ends the read, and the rows read so far are
+                        // returned.
+                        if (fields.Length != 8 && fields.Length != 12)
                         {
                             break;
                         }
                         int fieldCounter = 0;
                         var record = new PIDMeasurementData();
-                        record.sampleTime = TimeSpan.FromMilliseconds(int.Parse(fields[fieldCounter++]));
-                        record.currentValue = (short)int.Parse(fields[fieldCounter++]);
-                        record.currentError = (short)int.Parse(fields[fieldCounter++]);
-                        record.previousError = (short)int.Parse(fields[fieldCounter++]);
-                        record.IError = (short)int.Parse(fields[fieldCounter++]);
-                        record.DError = (short)int.Parse(fields[fieldCounter++]);
-                        record.pidValuesHaveChanged = fields[fieldCounter++] == "True";
-                        // The status is parsed as decimal and cut to 16 bits.
-                        record.imuStatus = (short)int.Parse(fields[fieldCounter++]);
+                        record.sampleTime = TimeSpan.FromMilliseconds(double.Parse(fields[fieldCounter++], CultureInfo.InvariantCulture));
+                        record.pidValuesHaveChanged = fields.Length == 12;
+                        if (record.pidValuesHaveChanged)
+                        {
+                            record.currentValue = (short)int.Parse(fields[fieldCounter++]);
+                            record.currentError = (short)int.Parse(fields[fieldCounter++]);
+                            record.previousError = (short)int.Parse(fields[fieldCounter++]);
+                            record.IError = (short)int.Parse(fields[fieldCounter++]);
+                            record.DError = (short)int.Parse(fields[fieldCounter++]);
+                            record.DC = (short)int.Parse(fields[fieldCounter++]);
+                            record.PendleDCDelta1000_P = int.Parse(fields[8]);
+                            record.PendleDCDelta1000_I = int.Parse(fields[9]);
+                            record.PendleDCDelta1000_D = int.Parse(fields[10]);
+                            record.PendleDC1000 = int.Parse(fields[11]);
+                        }
+                        // The status is written as six hex digits.
+                        record.imuStatus = Int64.Parse(fields[7], NumberStyles.HexNumber);
                         records.Add(record);
                     }
 
@@ -332,7 +345,7 @@ namespace WELRORA.HeadlessIMU
             }
             else
             {
-                sb.Append(sampleTime.TotalMilliseconds.ToString());
+                sb.Append(sampleTime.TotalMilliseconds.ToString(CultureInfo.InvariantCulture));
                 sb.Append(",,,,,,,");
                 sb.Append(imuStatus.ToString("X6"));
             }

@@ -47,9 +47,9 @@ namespace WELRORA.HeadlessIMU
                 writer.WriteLine(file);
                 writer.WriteLine(name);
                 writer.WriteLine("");
-                writer.WriteLine(String.Format("targetValue,{0},[degrees],from,{1},[degrees]", setPoint,fromValue));
+                writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "targetValue,{0},[degrees],from,{1},[degrees]", setPoint,fromValue));
                 writer.WriteLine("");
-                writer.WriteLine(String.Format("calibrationfactorAngle,{0},[degrees/pulse]", calibrationfactorAngleDegreePerPulse));
+                writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "calibrationfactorAngle,{0},[degrees/pulse]", calibrationfactorAngleDegreePerPulse));
                 // Example: a setPoint of 90 degrees with 0.05 degrees per pulse gives 1800 counts
                 // and 7200 quarter pulses.
                 double setPointAsADCount = Math.Round(setPoint/calibrationfactorAngleDegreePerPulse);
@@ -58,15 +58,15 @@ namespace WELRORA.HeadlessIMU
                 writer.WriteLine("");
                 writer.WriteLine("ipart min,-4320,[quarterpulses]");
                 writer.WriteLine("ipart max, 4320,[quarterpulses]");
-                writer.WriteLine(String.Format("dt,{0},[s]", loopTime));
+                writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "dt,{0},[s]", loopTime));
                 writer.WriteLine("DC min,-511,[ADCounts]");
                 writer.WriteLine("DC max,511,[ADCounts]");
                 writer.WriteLine("");
                 if (pid != null)
                 {
-                    writer.WriteLine(String.Format("p,{0}", pid.pGain));
-                    writer.WriteLine(String.Format("i,{0}", pid.iGain));
-                    writer.WriteLine(String.Format("d,{0}", pid.dGain));
+                    writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "p,{0}", pid.pGain));
+                    writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "i,{0}", pid.iGain));
+                    writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "d,{0}", pid.dGain));
                     writer.WriteLine("");
                 }
                 writer.WriteLine("All values and errors in [quarterpulses]");

@@ -45,9 +45,9 @@ namespace WELRORA.HeadlessIMU
                 writer.WriteLine(file);
                 writer.WriteLine(name);
                 writer.WriteLine("");
-                writer.WriteLine(String.Format("targetValue,{0},[N],from,{1},[N]", setPoint, fromValue));
+                writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "targetValue,{0},[N],from,{1},[N]", setPoint, fromValue));
                 writer.WriteLine("");
-                writer.WriteLine(String.Format("calibrationfactor,{0},[N/ADCounts]", calibrationfactorNewtonPerAdCount));
+                writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "calibrationfactor,{0},[N/ADCounts]", calibrationfactorNewtonPerAdCount));
                 // Example: 5 N at 0.01 N per count gives 500 counts.
                 double setPointAsADCount = Math.Round(setPoint / calibrationfactorNewtonPerAdCount);
                 writer.WriteLine(String.Format("targetValue,{0},[ADCounts]", setPointAsADCount));
@@ -56,15 +56,15 @@ namespace WELRORA.HeadlessIMU
                 // These constants are written as they stand; here min is greater than max.
                 writer.WriteLine("ipart min,102,[ADCounts]");
                 writer.WriteLine("ipart max,-102,[ADCounts]");
-                writer.WriteLine(String.Format("dt,{0},[s]", loopTime));
+                writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "dt,{0},[s]", loopTime));
                 writer.WriteLine("DC min,-511,[ADCounts]");
                 writer.WriteLine("DC max,511,[ADCounts]");
                 writer.WriteLine("");
                 if (pid != null)
                 {
-                    writer.WriteLine(String.Format("p,{0}", pid.pGain));
-                    writer.WriteLine(String.Format("i,{0}", pid.iGain));
-                    writer.WriteLine(String.Format("d,{0}", pid.dGain));
+                    writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "p,{0}", pid.pGain));
+                    writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "i,{0}", pid.iGain));
+                    writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "d,{0}", pid.dGain));
                     writer.WriteLine("");
                 }
                 writer.WriteLine("All values and errors in [AD Counts]");

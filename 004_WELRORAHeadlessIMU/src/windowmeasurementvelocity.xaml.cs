@@ -60,6 +60,14 @@ namespace WELRORA.HeadlessIMU
                 // control's default.
                 velocity_position.FormatStringPoints = velocity_time.FormatStringPoints = @"({0:0.00}, {1:F10})"; // we have to specify the format of the X values, otherwise tooltip and appended sum are not properly formatted !
 
+                // The velocity charts show the velocities just calculated with the current
+                // optimization settings, against the sample index and against the position.
+                IntermediateResultsVelocity results = measurement.ImuPostMeasurementOptimizationParametersVelocity?.intermediateResults;
+                if (results != null && results.ptsVelocityPosition != null)
+                {
+                    velocity_time.Data = ChartUtils.GetChartData(results.velocitySamples, 0, results.velocitySamples.Length - 1, "", Colors.Red);
+                    velocity_position.Data = ChartUtils.GetChartData(results.ptsVelocityPosition, "", Colors.Red);
+                }
                 lissajous.Data = GetDataForLissajous( measurement.Positions);
                 position.Data = GetDataForPositionTime( measurement.Positions);
                 sincos_time.Data = GetDataForSinCosTime( measurement.Positions);

@@ -214,6 +214,13 @@ namespace WELRORA.Tests
             string sheet = Path.Combine(TestEnvironment.NewFolder(), "impact.xml");
             measurement.SaveAsSpreadSheet(sheet);
             Assert.Contains("PeakForce [N]", XDocument.Load(sheet).ToString());
+
+            // a start angle beyond the unit's stop at 135° cannot be reached: no impact, and the
+            // samples of the impact above are not taken again
+            method.PendleAngularPositionBeforeStartMeasurement = 140;
+            var refused = new MeasurementImpact();
+            method.Exec(tester, imu, refused);
+            Assert.Empty(refused.Positions);
         }
 
         [Fact]
@@ -284,6 +291,14 @@ namespace WELRORA.Tests
             Assert.Equal(0.01 * measurement.NrOfImpactsUntilBreak, measurement.TotalEnergyApplied, 9);
             Assert.NotEqual(default(DateTime), measurement.StopTime);
             Assert.Equal(method.PendleAngularPositionRest, unit.Angle(), 1);
+
+            // a swing too weak to get through the bond bounces back short of the brake: the test
+            // ends by the brake timeout, and the pendulum is still taken to the rest angle
+            method.PendleAngularPositionBeforeStartMeasurement = 2;
+            method.SpringForceBeforeStartMeasurement = 0;
+            method.PendleAngularPositionRest = 10;
+            Assert.Throws<TimoutWaitingForBrakeException>(() => method.Exec(tester, imu, new MeasurementImpactFatigue()));
+            Assert.Equal(10, unit.Angle(), 1);
         }
 
         [Fact]

@@ -1,4 +1,10 @@
 using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
 using WELRORA.Dsp;
 using WELRORA.HeadlessIMU;
 using WELRORA.Lib;
@@ -129,6 +135,95 @@ namespace WELRORA.Tests
             Assert.Equal(0.2e-3, measurement.TotalEnergy, 9);
             Assert.Equal(0.105e-3, measurement.PrePeakEnergy, 9);
             Assert.Equal(0.095e-3, measurement.PostPeakEnergy, 9);
+        }
+
+        /// <summary>
+        /// An impact unit whose buffers hold 4097 position samples and 1024 force samples, one
+        /// position more than four per force: a force pulse at the middle, positions 0.1 µm apart.
+        /// </summary>
+        class UnitWithATrailingPositionSample : IBaseMeasurementUnit, IMUImpact
+        {
+            readonly double[] forces = Enumerable.Range(0, 1024).Select(i => Math.Max(0, 10 - Math.Abs(i - 512) / 10.0)).ToArray();
+
+            public string Name => "Trailing position sample";
+            public UserControl GetUserControlManualControl(MachineParameters machineParameters) => null;
+            public Window GetWindowForEditingMU(IMuInfoSaver muInfoSaver, Window ownerWindow, MachineParameters machineParameters) => null;
+            public void InitializeForMeasurement() { }
+            public bool ImpactMeasurementStart(double shearVelocity, double shearWidth, out double fPosition, out double fForce, out double springForce, out double angle)
+                => ImpactMeasurementStart(0, 0, 0, 0, 0, out fPosition, out fForce, out springForce, out angle);
+            public bool ImpactMeasurementStart(double samplingFrequency, double angleBefore, double springForceBefore, double trigger, double brake,
+                out double fPosition, out double fForce, out double springForce, out double angle)
+            {
+                fPosition = 400e3;
+                fForce = 100e3;
+                springForce = angle = 0;
+                return true;
+            }
+            public void StartMeasuringWhileMoving(double start, double springForce, double movingTo, PidParameters pid, double samplingFrequency, double trigger, double holdTime,
+                out double fPosition, out double fForce, out double springForceRealized, out double angle) => throw new NotSupportedException();
+            public bool ImpactMeasurementFinished() => true;
+            public void ApplyStandbyImpact(double pendleLinearPositionRest, bool release) { }
+            public int GetNumberOfPositionSamples() => 4097;
+            public void GetPositionSample(int index, out double position, out double angle, out short sin, out short cos)
+            {
+                position = index * 1e-7;
+                angle = 0;
+                sin = cos = 0;
+            }
+            public int GetNumberOfForceSamples() => forces.Length;
+            public double GetForceSample(int index) => forces[index];
+        }
+
+        [Fact]
+        public void AnImpactWithoutATesterTakesOneForceForEachFourPositionsAsFarAsTheForcesGo()
+        {
+            var measurement = new MeasurementImpact();
+
+            Assert.True(MethodImpact.GetExampleMethod("Impact").Exec(null, new UnitWithATrailingPositionSample(), measurement));
+
+            Assert.Equal(4097, measurement.Positions.Count);
+            Assert.Equal(1024, measurement.Forces.Count);
+            Assert.InRange(measurement.PeakForce, 5, 10);
+        }
+
+        [Fact]
+        public void PidLogsAreWrittenWithDecimalPointsUnderAnyCultureAndReadBack()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");  // decimal comma
+            try
+            {
+                string dir = TestEnvironment.NewFolder();
+                var records = new[]
+                {
+                    new PIDMeasurementData(1234, 300, -2, -5, 7, -1, true, 0x01040A) { DC = 1000, PendleDCDelta1000_P = -70000, PendleDC1000 = 123456 },
+                    new PIDMeasurementData { sampleTime = TimeSpan.FromTicks(12502500), imuStatus = 0x000400 },
+                };
+                var pid = new PidParameters { pGain = 1.5, iGain = 0.25, dGain = 0.012 };
+                PIDMeasurementDataPendlePosition.SaveAsCsv(dir, "SN1", records, 0.087890625, pid, 45, 2.5);
+                PIDMeasurementDataSpringForce.SaveAsCsv(dir, "SN1", records, 0.01, pid, 5, 2.5);
+
+                string[] files = Directory.GetFiles(dir);
+                Assert.Equal(2, files.Length);
+                foreach (string file in files)
+                {
+                    Assert.Contains("p,1.5", File.ReadAllLines(file));
+                    PIDMeasurementData[] read = PIDMeasurementData.ReadFromCsvFile(file, out double fromValue).ToArray();
+                    Assert.Equal(2.5, fromValue);
+                    Assert.Equal(2, read.Length);
+                    Assert.True(read[0].pidValuesHaveChanged);
+                    Assert.Equal(new long[] { 1234, 300, -2, -5, 7, -1, 1000, 0x01040A, -70000, 123456 },
+                        new long[] { (long)read[0].sampleTime.TotalMilliseconds, read[0].currentValue, read[0].currentError, read[0].previousError,
+                            read[0].IError, read[0].DError, read[0].DC, read[0].imuStatus, read[0].PendleDCDelta1000_P, read[0].PendleDC1000 });
+                    Assert.False(read[1].pidValuesHaveChanged);
+                    Assert.Equal(1250.25, read[1].sampleTime.TotalMilliseconds, 0);
+                    Assert.Equal(0x000400, read[1].imuStatus);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }
