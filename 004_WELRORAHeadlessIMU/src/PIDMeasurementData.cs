@@ -310,7 +310,7 @@ namespace WELRORA.HeadlessIMU
         }
 
         /// <summary>
-        /// Rows with pidValuesHaveChanged give 13 fields, with DC before the status and the status
+        /// Rows with pidValuesHaveChanged give 12 fields, with DC before the status and the status
         /// written as six hex digits. The other rows carry only the time and the status.
         /// </summary>
         public string ToStringCsv()
