@@ -13,7 +13,7 @@ using WELRORA.Wpf.ControlLibrary;
 namespace WELRORA.BondTests
 {
     /// <summary>
-    /// Interaction logic for windowHomingAxes.xaml
+    /// Interaction logic for WindowHomingAxes.xaml
     /// </summary>
     public partial class WindowHomingAxes : Window
     {

@@ -13,7 +13,7 @@ using WELRORA.Wpf.ControlLibrary;
 namespace WELRORA.BondTests
 {
     /// <summary>
-    /// Interaction logic for windowAskWhetherMoveToUnloadPositionsIsOk.xaml
+    /// Interaction logic for WindowAskWhetherMoveToUnloadPositionsIsOk.xaml
     /// </summary>
     public partial class WindowAskWhetherMoveToUnloadPositionsIsOk : Window
     {
