@@ -556,16 +556,16 @@ namespace WELRORA.BondTests
                 mu.ToolChanged += new EventHandler<ToolChangedEventArgs>(mu_ToolChanged);
                 currentlyLoadedMU = mu;
 
-                bool err = false;
-                // Retry loop. The variable err is set to true on success as well as on a "No"
-                // answer, so true means "stop retrying", not "an error happened". Only a "Yes"
+                bool done = false;
+                // Retry loop. The variable done is set to true on success as well as on a "No"
+                // answer, so true means "stop retrying", not "initialized". Only a "Yes"
                 // answer to the retry prompt loops again.
                 do
                 {
                     try
                     {
                         mu.Initialize();
-                        err = true;
+                        done = true;
                     }
                     catch (CannotFindRequestedDeviceException ex)
                     {
@@ -576,7 +576,7 @@ namespace WELRORA.BondTests
 
                         if (res == MessageBoxResult.No)
                         {
-                            err = true;
+                            done = true;
                         }
                     }
                     catch (CommunicationsManaged.UsbCommunicationException ex)
@@ -588,7 +588,7 @@ namespace WELRORA.BondTests
 
                         if (res == MessageBoxResult.No)
                         {
-                            err = true;
+                            done = true;
                         }
                     }
                     catch (ExceptionForUI ex)
@@ -608,7 +608,7 @@ namespace WELRORA.BondTests
                         {
                             Utils.MessageBoxShow(ownerWindow, msg, MessageBoxButton.OK, MessageBoxImage.Question, MessageBoxResult.OK);
                             // Do not retry
-                            err = true;
+                            done = true;
                         }
                         else
                         {
@@ -617,15 +617,15 @@ namespace WELRORA.BondTests
 
                             if (res == MessageBoxResult.No)
                             {
-                                err = true;
+                                done = true;
                             }
                         }
                     }
                     catch (CommunicationsManaged.UsbCommunicationCannotReadFromBank0Exception)
                     {
-                        err = true;
+                        done = true;
                     }
-                } while (!err);
+                } while (!done);
             }
             else
             {
@@ -661,7 +661,6 @@ namespace WELRORA.BondTests
             // the MUsAndMethods reference see the new contents.
             MUsAndMethods.Clear();
 
-            int pos = 0;
             foreach (IMeasurementUnit mu in mus)
             {
                 if (mu != null)
@@ -674,7 +673,6 @@ namespace WELRORA.BondTests
                     }
                     MUsAndMethods.Add(new MUAndMethods() { BaseMu = mu, Methods = methods });
                 }
-                pos++;
             }
 
             OnMuAndOrMethodsChanged(new MuAndOrMethodsChangedEventArgs(MUsAndMethods));
@@ -1070,8 +1068,7 @@ namespace WELRORA.BondTests
             bool found;
             // Only Microchip-style VID/PID pairs are logged. A bootloader device is logged on
             // insertion only, because its removal is not seen as such.
-            bool ok2 = Utils.GetPidVid(e, removed, out pid, out vid, out found);
-            if (ok2)
+            if (Utils.GetPidVid(e, removed, out pid, out vid, out found))
             {
                 // Notice that when the USB device changes appearance
                 // from Bootloader to App including the WELRORA Windows device intallation component - or vice versa -
