@@ -411,7 +411,7 @@ namespace WELRORA.BondTests
         {
             Action u = ( () =>
             {
-                UIElement[] uies1 = new UIElement[]
+                UIElement[] menuItems = new UIElement[]
                 {
                     menu_FreeRun,
                     menu_EditMU,
@@ -419,12 +419,12 @@ namespace WELRORA.BondTests
                     menu_ManualControlMU,
                     menu_AxesDevicesEtc,
                 };
-                foreach ( UIElement uie in uies1 )
+                foreach ( UIElement uie in menuItems )
                 {
                     uie.IsEnabled = !initializing;
                 }
 
-                UIElement[] uies2 = new UIElement[]
+                UIElement[] startControls = new UIElement[]
                 {
                     btnStart,
                     cbMethods1,
@@ -432,18 +432,18 @@ namespace WELRORA.BondTests
                 };
                 // The Start button and method combos stay disabled after initialization when the
                 // tester reports no units or methods.
-                bool bValue = true;
+                bool enabled = true;
                 if ( initializing )
                 {
-                    bValue = false;
+                    enabled = false;
                 }
                 else if ( tester.IsNullOrEmpty() )
                 {
-                    bValue = false;
+                    enabled = false;
                 }
-                foreach ( UIElement uie in uies2 )
+                foreach ( UIElement uie in startControls )
                 {
-                    uie.IsEnabled = bValue;
+                    uie.IsEnabled = enabled;
                 }
             } );
             this.QueueInvoke( u ); 
@@ -570,11 +570,10 @@ namespace WELRORA.BondTests
             wbto.tbDirMethods.Text = s.dirForMethods;
             wbto.tbDirLogFiles.Text = s.dirForLogfiles;
 
-            bool? b = wbto.ShowDialog();
             // The paths are stored in settings only on OK, and only the measurement data directory
             // is pushed to WindowTest right away. The methods directory goes to MachineParameters
             // only at the next start.
-            if ( b == true && b != null )
+            if ( wbto.ShowDialog() == true )
             {
                 s.dirForMeasurementData = wbto.tbDataDirectory.Text;
                 s.dirForMethods = wbto.tbDirMethods.Text;
@@ -588,8 +587,6 @@ namespace WELRORA.BondTests
         private void MenuItem_FileOpenClick( object sender, RoutedEventArgs e )
         {
             Utils.LogFunctionCall( this, MethodBase.GetCurrentMethod().Name );
-
-            Window thisWindow = this;
 
             OpenFileDialog ofd = new OpenFileDialog();
             ofd.Filter = "All files (*.xml)|*.xml" +
@@ -608,8 +605,7 @@ namespace WELRORA.BondTests
                 ofd.InitialDirectory = s.dirForMeasurementData;
             }
 
-            bool? result = ofd.ShowDialog();
-            if ( result.GetValueOrDefault() && result != null )
+            if ( ofd.ShowDialog() == true )
             {
                 s.indexLastMeasurementSelected = ofd.FilterIndex;
 
@@ -630,7 +626,7 @@ namespace WELRORA.BondTests
                             // built, so the window shows values computed from the loaded
                             // measurements.
                             sample.RebuildStatistics();
-                            w = sample.GetWindowSample( thisWindow, machineParameters );
+                            w = sample.GetWindowSample( this, machineParameters );
                         }
                     }
                     else
@@ -642,14 +638,14 @@ namespace WELRORA.BondTests
                             // not set it.
                             measurement.PathName = ofd.FileName;
 
-                            w = measurement.GetResultWindow( thisWindow, machineParameters );
+                            w = measurement.GetResultWindow( this, machineParameters );
                         }
                     }
                 }
 
                 if ( w != null )
                 {
-                    Utils.CopyWindowStyle( w, thisWindow );
+                    Utils.CopyWindowStyle( w, this );
                     w.Show();
                 }
             }
@@ -807,7 +803,7 @@ namespace WELRORA.BondTests
                              }
                     };
 
-                BaseSample ss = new HeadlessIMU.SampleImpact();
+                BaseSample sample = new HeadlessIMU.SampleImpact();
 
                 // for just x number of measurements to be used in the statistics
                 int nrMeasurements = 10;
@@ -838,12 +834,12 @@ namespace WELRORA.BondTests
 
                     if ( measurement.UseInStatistics )
                     {
-                        ss.Add( measurement );
+                        sample.Add( measurement );
                     }
                 }
 
                 // Display samples
-                Window w = ss.GetWindowSample( this, machineParameters );
+                Window w = sample.GetWindowSample( this, machineParameters );
                 if ( w != null )
                 {
                     w.ShowDialog();
@@ -952,47 +948,47 @@ namespace WELRORA.BondTests
 
             // The position in the tester's list decides which row's label and combo are read, so
             // this order must match the order used in tester_MuAndOrMethodsChanged.
-            int Mu = 0;
+            int row = 0;
             foreach ( MUAndMethods mam in tester.GetMUsAndMethods() )
             {
-                IMeasurementUnit muji;
+                IMeasurementUnit mu;
                 BaseMethod method;
                 int index;
-                switch ( Mu++ )
+                switch ( row++ )
                 {
                     case 0:
-                        muji = lblMuName1.DataContext as IMeasurementUnit;
+                        mu = lblMuName1.DataContext as IMeasurementUnit;
                         method = cbMethods1.SelectedItem as BaseMethod;
                         index = cbMethods1.SelectedIndex;
                         break;
 
                     case 1:
-                        muji = lblMuName2.DataContext as IMeasurementUnit;
+                        mu = lblMuName2.DataContext as IMeasurementUnit;
                         method = cbMethods2.SelectedItem as BaseMethod;
                         index = cbMethods2.SelectedIndex;
                         break;
 
                     default:
-                        muji = null;
+                        mu = null;
                         method = null;
                         index = 0;
                         break;
                 }
 
-                if ( muji != null && method != null )
+                if ( mu != null && method != null )
                 {
                     Trace.WriteLine( string.Format( "Test window to support executing method '{0}' on MU '{1}'",
                                                         method.Name,
-                                                        muji.Name ) );
+                                                        mu.Name ) );
                     tpl.Add( new TestParameters()
                     {
-                        Mu = muji,
+                        Mu = mu,
                         Method = method
                     } );
 
                     // The selected index is stored for each unit as tests start; it reaches the
                     // config file only when the window closes.
-                    if ( dynamicConfig != null ) { dynamicConfig.update(muji, index); }
+                    if ( dynamicConfig != null ) { dynamicConfig.update(mu, index); }
                 }
             }
             return tpl;
@@ -1238,10 +1234,10 @@ namespace WELRORA.BondTests
 
             try
             {
-                ListView sv = this.lbErrors;
-                if ( sv != null )
+                ListView lv = this.lbErrors;
+                if ( lv != null )
                 {
-                    ErrorMsgExtended selectedError = sv.SelectedItem as ErrorMsgExtended;
+                    ErrorMsgExtended selectedError = lv.SelectedItem as ErrorMsgExtended;
                     if ( selectedError != null )
                     {
                         selectedError.MessageBoxShow( this );
