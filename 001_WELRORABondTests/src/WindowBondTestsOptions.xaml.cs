@@ -50,7 +50,7 @@ namespace WELRORA.BondTests
         /// </summary>
         [Conditional("Debug")]
         [System.Obsolete]
-        private void Method1()
+        private void SelectDataDirectoryWithFileDialog()
         {
             // Folder selection is faked with a file dialog: file existence checking is off and the
             // placeholder file name is kept, so only its directory part is used.

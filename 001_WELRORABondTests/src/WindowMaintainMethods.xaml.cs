@@ -85,7 +85,7 @@ namespace WELRORA.BondTests
 
                     Window w = bm.GetWindowMethod(this, this.DirectoryName, this.machineParameters);
                     // The result is not used and the list is not reloaded after editing.
-                    bool? result = w.ShowDialog();
+                    w.ShowDialog();
                 }
             }
             catch (Exception ex)
