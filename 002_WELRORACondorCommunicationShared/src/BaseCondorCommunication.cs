@@ -61,7 +61,7 @@ namespace WELRORA.CondorCommunicationShared
 
     public interface ICommunicateLikeCondorForClarion
     {
-        void Send(BusAddress busAddress, byte nodeAddress, byte subAddress, byte command, byte[] data, byte timeOut, byte nrORetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, bool updateStatus);
+        void Send(BusAddress busAddress, byte nodeAddress, byte subAddress, byte command, byte[] data, byte timeOut, byte nrOfRetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, bool updateStatus);
 
         EnCondorCommunicationStatus Wait();
 
@@ -75,9 +75,9 @@ namespace WELRORA.CondorCommunicationShared
 
         byte ReceiveNibble(byte cmd, byte nibble);
 
-        byte[] SendReceive(byte nrORetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, BusAddress busAddress, byte nodeAddress, byte subAddress, byte command, byte[] data, byte timeOut, byte mask, ref EnCondorCommunicationStatus status);
+        byte[] SendReceive(byte nrOfRetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, BusAddress busAddress, byte nodeAddress, byte subAddress, byte command, byte[] data, byte timeOut, byte mask, ref EnCondorCommunicationStatus status);
 
-        void MultipleSendReceive(byte nrORetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, ManagedSendReceivePackage[] packages);
+        void MultipleSendReceive(byte nrOfRetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, ManagedSendReceivePackage[] packages);
     }
 
     /// <summary>
@@ -154,9 +154,9 @@ namespace WELRORA.CondorCommunicationShared
             return comm.CommunicationOk();
         }
 
-        public void ChangeCommunicationParameters(bool checkTransmissionOfCmdParametersdoubleCheck)
+        public void ChangeCommunicationParameters(bool checkTransmissionOfCmdParameters)
         {
-            comm.ChangeCommunicationParameters(checkTransmissionOfCmdParametersdoubleCheck);
+            comm.ChangeCommunicationParameters(checkTransmissionOfCmdParameters);
         }
 
         public void Dispose()
@@ -187,7 +187,7 @@ namespace WELRORA.CondorCommunicationShared
         /// </summary>
         public static bool RetryAdvised(EnCondorCommunicationStatus status, bool ignoreTimeOuts)
         {
-            if(status == 0) return false;
+            if(status == EnCondorCommunicationStatus.Ok) return false;
             if(status == EnCondorCommunicationStatus.ProtectionError) return false;
             if(status == EnCondorCommunicationStatus.VoltageError) return false;
             // if we ignore the error we should not retry... so it will never get a timeout if it was ignored.

@@ -63,7 +63,7 @@ namespace WELRORA.CondorSimulator
         /// Keeps the reply so the next Receive can return it. Sub-address, timeout, retry and
         /// status flags are not used.
         /// </summary>
-        public void Send(BusAddress busAddress, byte nodeAddress, byte subAddress, byte command, byte[] data, byte timeOut, byte nrORetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, bool updateStatus)
+        public void Send(BusAddress busAddress, byte nodeAddress, byte subAddress, byte command, byte[] data, byte timeOut, byte nrOfRetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, bool updateStatus)
         {
             byte[] byteArray = SendCommandGetAnswer(busAddress, nodeAddress, command, data);
             lastAnswer = byteArray;
@@ -101,19 +101,19 @@ namespace WELRORA.CondorSimulator
             return 0;
         }
 
-        public byte[] SendReceive(byte nrORetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters,
+        public byte[] SendReceive(byte nrOfRetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters,
             BusAddress busAddress, byte nodeAddress, byte subAddress, byte command, byte[] data, byte timeOut, byte mask, ref EnCondorCommunicationStatus status)
         {
             return SendCommandGetAnswer(busAddress, nodeAddress, command, data);
         }
 
-        public void MultipleSendReceive(byte nrORetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, ManagedSendReceivePackage[] packages)
+        public void MultipleSendReceive(byte nrOfRetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, ManagedSendReceivePackage[] packages)
         {
             // Each package is answered in array order, one at a time.
             for (int i = 0; i < packages.Length; i++)
             {
                 ManagedSendReceivePackage p = packages[i];
-                p.dataReceived = SendReceive(nrORetriesOnHandshakeTimeOut, checkTransmissionOfCmdParameters,
+                p.dataReceived = SendReceive(nrOfRetriesOnHandshakeTimeOut, checkTransmissionOfCmdParameters,
                     p.busAddress, p.nodeAddress, p.subAddress, p.command, p.dataSent, p.timeOut, p.mask, ref p.status);
             }
         }
