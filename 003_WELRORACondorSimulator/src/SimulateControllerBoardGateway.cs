@@ -1,11 +1,8 @@
 using System;
-using System.Net.Sockets;
-using System.Windows;
 using System.Diagnostics;
 using WELRORA.UtilsManaged;
 
 using WELRORA.CondorDevices;
-using WELRORA.CondorSimulator;
 
 namespace WELRORA.CondorSimulator
 {
@@ -27,26 +24,24 @@ namespace WELRORA.CondorSimulator
 		public override byte[] Parse(byte command, byte[] data)
 		{
 			// 8 bytes commands as a return  <= so it is always defined
-			byte[] temp = new byte[8];
-			int index1;
+			byte[] reply = new byte[8];
+			int index;
 			
-		    for(index1=0; index1<temp.Length; index1++)
-				temp[index1] = 0;
+		    for(index=0; index<reply.Length; index++)
+				reply[index] = 0;
 			try
 			{
-				WELRORA.CondorDevices.CondorControllerBoardGateway.CommandsGateway commandEnum = (WELRORA.CondorDevices.CondorControllerBoardGateway.CommandsGateway)command;		
-		
-				switch (commandEnum)
+				switch ((CondorControllerBoardGateway.CommandsGateway)command)
 				{
 					case CondorControllerBoardGateway.CommandsGateway.GetCondorSimInfo:
 		
-						index1=0;
+						index=0;
 						// Identity and type go out as 16-bit little-endian values, so 0x1234
 						// becomes 0x34, 0x12; bytes 4 to 7 stay zero.
-						temp[index1++] = (byte) (condorId & 0x00FF);
-						temp[index1++] = (byte) ((condorId >> 8) & 0x00FF);
-						temp[index1++] = (byte) (condorType & 0x00FF);
-						temp[index1++] = (byte) ((condorType >> 8) & 0x00FF);
+						reply[index++] = (byte) (condorId & 0x00FF);
+						reply[index++] = (byte) ((condorId >> 8) & 0x00FF);
+						reply[index++] = (byte) (condorType & 0x00FF);
+						reply[index++] = (byte) ((condorType >> 8) & 0x00FF);
 						break;
 
 					case CondorControllerBoardGateway.CommandsGateway.SetCondorSimInfo:
@@ -60,7 +55,7 @@ namespace WELRORA.CondorSimulator
 					case CondorControllerBoardGateway.CommandsGateway.SetOnOffIO:
 						// Reports the power byte last stored by SetOnOffIOPower, zero until one
 						// arrives.
-						temp[0] = (byte) (powerOn);
+						reply[0] = powerOn;
 						break;
 
 					case CondorControllerBoardGateway.CommandsGateway.SetOnOffIOPower:
@@ -82,7 +77,7 @@ namespace WELRORA.CondorSimulator
 				Trace.WriteLine(Utils.DescribeException(ex));
 			}
 				
-			return temp;
+			return reply;
 		}
 
 		#endregion
