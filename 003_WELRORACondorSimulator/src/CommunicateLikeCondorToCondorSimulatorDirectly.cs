@@ -65,8 +65,7 @@ namespace WELRORA.CondorSimulator
         /// </summary>
         public void Send(BusAddress busAddress, byte nodeAddress, byte subAddress, byte command, byte[] data, byte timeOut, byte nrORetriesOnHandshakeTimeOut, bool checkTransmissionOfCmdParameters, bool updateStatus)
         {
-            byte[] byteArray = SendCommandGetAnswer(busAddress, nodeAddress, command, data);
-            lastAnswer = byteArray;
+            lastAnswer = SendCommandGetAnswer(busAddress, nodeAddress, command, data);
         }
 
         public EnCondorCommunicationStatus Wait()
