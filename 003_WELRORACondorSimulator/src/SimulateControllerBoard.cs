@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using WELRORA.CondorCommunicationShared;
 using WELRORA.UtilsManaged;
 
 namespace WELRORA.CondorSimulator
@@ -38,15 +39,15 @@ namespace WELRORA.CondorSimulator
 
         public virtual byte[] Parse(byte command, byte[] data)
         {
-            switch (command)
+            switch ((AllBoardsCommands)command)
             {
-                case 0xE0:
+                case AllBoardsCommands.CTRL_TYPE:
                     return SendString(type);
-                case 0xE1:
+                case AllBoardsCommands.CTRL_VERS:
                     return SendString(version);
-                case 0xE2:
+                case AllBoardsCommands.CTRL_DATE:
                     return SendString(date);
-                case 0xE3:
+                case AllBoardsCommands.CTRL_ADDR:
                     // The serial reply is the node address byte followed by 7 serial bytes, 8 in
                     // total. Example: node 48 with serial "0012065" gives
                     // [48,'0','0','1','2','0','6','5'].
