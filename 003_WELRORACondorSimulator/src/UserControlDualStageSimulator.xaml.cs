@@ -22,12 +22,12 @@ namespace WELRORA.CondorSimulator
         /// </summary>
         void UserControlDualStageSimulator_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            SimulateControllerBoardDualStage d = this.DataContext as SimulateControllerBoardDualStage;
-            if (d != null)
+            SimulateControllerBoardDualStage stage = this.DataContext as SimulateControllerBoardDualStage;
+            if (stage != null)
             {
                 // Expects axisParameters to hold at least two entries.
-                axis0.DataContext = d.axisParameters[0];
-                axis1.DataContext = d.axisParameters[1];
+                axis0.DataContext = stage.axisParameters[0];
+                axis1.DataContext = stage.axisParameters[1];
             }
         }
     }
