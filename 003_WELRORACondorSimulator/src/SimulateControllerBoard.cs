@@ -30,11 +30,9 @@ namespace WELRORA.CondorSimulator
         /// </summary>
         protected byte[] SendString(string s)
         {
-            List<byte> bytes = new List<byte>();
             byte[] byteArray = new byte[8];
             Utils.string2bytes(byteArray, 0, byteArray.Length, s, 0x20);
-            bytes.AddRange(byteArray);
-            return bytes.ToArray();
+            return byteArray;
         }
 
         public virtual byte[] Parse(byte command, byte[] data)
