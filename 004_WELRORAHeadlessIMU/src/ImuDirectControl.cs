@@ -736,10 +736,10 @@ namespace WELRORA.HeadlessIMU {
 					timeOut,
 					curspringforce);
 
-				// A shortfall above 10 N throws, because TimeOutSpringForce is 10. Above 0.5 N it
+				// A shortfall above 10 N throws. Above 0.5 N it
 				// raises NewErrorMsg and returns false. Anything smaller is only traced, and the
 				// call reports success.
-				if (deltaspringforce > TimeOutSpringForce) {
+				if (deltaspringforce > 10.0) {
 					throw new TimeoutApplyingSpringForceException(errMsg);
 				}
 				if (deltaspringforce > 0.5) {
@@ -1522,9 +1522,9 @@ namespace WELRORA.HeadlessIMU {
 			short pulses = Position2Pulses(calibrationFactor, position);
 
 			// Expected move duration is |pulses| times the angular calibration, divided by
-			// TimeOutSpringForce (10). For example, 2000 pulses at 0.1 º/pulse give 20 s. Callers
+			// 10 º/s. For example, 2000 pulses at 0.1 º/pulse give 20 s. Callers
 			// add c_timeoutMarginPendlePositioning on top of this.
-			expectedDuration = Math.Abs(pulses * m_positionEncoderCalibrationValueAngular / TimeOutSpringForce);
+			expectedDuration = Math.Abs(pulses * m_positionEncoderCalibrationValueAngular / 10.0);
 
 			return pulses;
 		}
@@ -1747,11 +1747,11 @@ namespace WELRORA.HeadlessIMU {
 
 			byte[] bytes = SendCommand(command, true);
 			if (bytes.Length >= 3) {
-				// The status word is three bytes, most significant first;
-				// c_nrofbytesperlinelogging is 16 here, so bytes[0] lands in bits 16..23. For
+				// The status word is three bytes, most significant first,
+				// so bytes[0] lands in bits 16..23. For
 				// example, 0x01 0x02 0x03 gives 0x010203. An answer shorter than three bytes reads
 				// as STATUS_NONE, so every flag test on it comes out false.
-				ImuStatusFlags status = (ImuStatusFlags)((bytes[0] << c_nrofbytesperlinelogging) + (bytes[1] << 8) + bytes[2]);
+				ImuStatusFlags status = (ImuStatusFlags)((bytes[0] << 16) + (bytes[1] << 8) + bytes[2]);
 				if (m_ulPreviousImuStatus != status) {
 					Trace.WriteLineIf(ts.TraceInfo, Utils.Timestamp + string.Format(" IMU Status: '{0}'", status));
 					m_ulPreviousImuStatus = status;
