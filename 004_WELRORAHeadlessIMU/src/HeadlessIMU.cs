@@ -569,7 +569,7 @@ namespace WELRORA.HeadlessIMU
 				 string.Format(CultureInfo.InvariantCulture, " {0}.SingleImpactForFatigueMeasurementStart('{1}')", GetType().Name, Name));
 
 			// The spring force is requested before the move, so it builds up while the pendulum
-			// travels. WaitSpringForceAppplied then waits for it once the pendulum has arrived.
+			// travels. WaitSpringForceApplied then waits for it once the pendulum has arrived.
 			ApplySpringForce(springForceBeforeStartMeasurement);
 
 			Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "Moving to start position ({0:F2} [º]) ...", pendleAngularPositionBeforeStartMeasurement));
@@ -583,7 +583,7 @@ namespace WELRORA.HeadlessIMU
 			// The flag is cleared after the move to the start position, so only a home detection
 			// during the fatigue run ends the test.
 			bareImu.ClearHomeLatch();
-			bareImu.WaitSpringForceAppplied(10);
+			bareImu.WaitSpringForceApplied(10);
 			Trace.WriteLine("ImuStartMeasuringFatigue ...");
 			bareImu.StartMeasuringFatigue(true, pendleAngularPositionApplyBrake);
 			return true;
@@ -756,7 +756,7 @@ namespace WELRORA.HeadlessIMU
 			}
 			// The spring force and angle are read after the move and the wait, so they report the
 			// state at which the impact starts.
-			bareImu.WaitSpringForceAppplied(10);
+			bareImu.WaitSpringForceApplied(10);
 			springForceRealized = bareImu.ReadCurrentSpringForce();
 	
 			double positionLinearValue;  // linear position final
@@ -840,7 +840,7 @@ namespace WELRORA.HeadlessIMU
 				PendleMotorOn(false);
 
 				// wait a bit (otherwise the pendle will be pulled away) !!!
-				bareImu.WaitSpringForceAppplied(10);
+				bareImu.WaitSpringForceApplied(10);
 
 				PendleClutchOn(false);
 				bareImu.EnableBrake(false);
@@ -1026,22 +1026,22 @@ namespace WELRORA.HeadlessIMU
 		/// <param name="pendleMotorEnabled">Pendle motor on.</param>
 		/// <param name="springMotorEnabled">Spring on.</param>
 		/// <param name="clutchEnabled">Clutch on.</param>
-		/// <param name="positoningPendle">Pendle position servo on.</param>
+		/// <param name="positioningPendle">Pendle position servo on.</param>
 		/// <param name="positioningSpring">Spring position servo on.</param>
 		/// <param name="measuring">Impact/velocity/fatigue measurement on.</param>
 		/// <param name="homeLatch">Home flag is detected.</param>
 		/// <param name="firstTimePowerOn">.</param>
-		public void GetState(out bool pendleMotorEnabled, out bool springMotorEnabled, out bool clutchEnabled, out bool positoningPendle,
+		public void GetState(out bool pendleMotorEnabled, out bool springMotorEnabled, out bool clutchEnabled, out bool positioningPendle,
 			out bool positioningSpring, out bool measuring, out bool homeLatch, out bool firstTimePowerOn)
 		{
-			bareImu.GetState(out pendleMotorEnabled, out springMotorEnabled, out clutchEnabled, out positoningPendle, out positioningSpring, out measuring, out homeLatch, out firstTimePowerOn);
+			bareImu.GetState(out pendleMotorEnabled, out springMotorEnabled, out clutchEnabled, out positioningPendle, out positioningSpring, out measuring, out homeLatch, out firstTimePowerOn);
 
 			// State logging runs only when the logCommunicationImu switch is set to verbose.
 			if (ts.TraceVerbose)
 				System.Diagnostics.Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "pendleMotorEnabled={0}, "
 					+ "springMotorEnabled={1}, clutchEnabled={2}, positoningPendle={3}, positioningSpring={4}, "
 					+ "measuring={5}, homeLatch={6}, firstTimePowerOn={7}",
-					pendleMotorEnabled, springMotorEnabled, clutchEnabled, positoningPendle, positioningSpring,
+					pendleMotorEnabled, springMotorEnabled, clutchEnabled, positioningPendle, positioningSpring,
 					measuring, homeLatch, firstTimePowerOn));
 		}
 

@@ -82,7 +82,7 @@ namespace WELRORA.HeadlessIMU
         void ClearHomeLatch();
 
         void ApplySpringForce(double springForce);
-        bool WaitSpringForceAppplied(double timeOut);
+        bool WaitSpringForceApplied(double timeOut);
         
         /// <summary>
         /// Starts the move and returns right away with an estimated duration; the AndWait variant

@@ -366,7 +366,7 @@ namespace WELRORA.HeadlessIMU {
 			SetSpringForce(0.0d);
 			// Tuning starts from a zero set force that has been waited for, so the readings that
 			// follow reflect the offset alone.
-			WaitSpringForceAppplied(TimeOutSpringForce);
+			WaitSpringForceApplied(TimeOutSpringForce);
 
 			double force = ReadCurrentSpringForce();
 
@@ -722,7 +722,7 @@ namespace WELRORA.HeadlessIMU {
 		/// </summary>
 		/// <param name="timeOut">[s]</param>
 		/// <returns>false if timed out</returns>
-		public bool WaitSpringForceAppplied(double timeOut) {
+		public bool WaitSpringForceApplied(double timeOut) {
 			Trace.WriteLineIf(ts.TraceInfo, Utils.Timestamp + string.Format(CultureInfo.InvariantCulture, " WaitSpringForceAppplied(timeOut = {0:F2} sec)", timeOut));
 			// Only a timeout leads to the checks below. The shortfall is the set force minus the
 			// measured force, so overshoot never counts as a failure.
@@ -884,7 +884,7 @@ namespace WELRORA.HeadlessIMU {
 			}
 
 			// Pendulum positioning ends when STATUS_PENDLE_DONE appears. Spring positioning below
-			// ends on STATUS_SPARE0, the same flag WaitSpringForceAppplied waits for.
+			// ends on STATUS_SPARE0, the same flag WaitSpringForceApplied waits for.
 			if (m_bPositioningPendle) {
 				bool nPendPositioning = ((status & ImuStatusFlags.STATUS_PENDLE_DONE) != 0);
 				if (nPendPositioning) {
@@ -965,7 +965,7 @@ namespace WELRORA.HeadlessIMU {
 			SetSampleFrequency(samplingFrequency, out samplingFrequencyPositionRealized, out samplingFrequencyForceRealized);
 
 			ApplySpringForce(springForce);
-			WaitSpringForceAppplied(TimeOutSpringForce);
+			WaitSpringForceApplied(TimeOutSpringForce);
 			springForceRealized = ReadCurrentSpringForce();
 
 			SetPendlePIDGains(pendlePidValues.pGain, pendlePidValues.iGain, pendlePidValues.dGain);
@@ -1648,7 +1648,7 @@ namespace WELRORA.HeadlessIMU {
 					, springForceNewton, m_springForceLimit));
 				springForceNewton = m_springForceLimit;
 			}
-			// This is the clamped value, which WaitSpringForceAppplied and ReleaseSpringForce
+			// This is the clamped value, which WaitSpringForceApplied and ReleaseSpringForce
 			// compare against later.
 			lastSpringForceNewtonSet = springForceNewton;
 
@@ -1665,7 +1665,7 @@ namespace WELRORA.HeadlessIMU {
 			// Nothing is sent when the last set force was already zero.
 			if (lastSpringForceNewtonSet != 0.0) {
 				ApplySpringForce(0.0d);
-				return WaitSpringForceAppplied(TimeOutSpringForce);
+				return WaitSpringForceApplied(TimeOutSpringForce);
 			}
 			return true;
 		}

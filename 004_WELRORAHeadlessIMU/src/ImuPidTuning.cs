@@ -70,7 +70,7 @@ namespace WELRORA.HeadlessIMU
 				bool o, osc;
 				// Positioning allows 4 overshoots and counts 3 reverses as oscillation. The spring
 				// force check uses 10 and 10.
-				PIDMeasurementDataPendlePosition.AnalyseForOscilation(data, lastTargetValue, targetValue,
+				PIDMeasurementDataPendlePosition.AnalyseForOscillation(data, lastTargetValue, targetValue,
 					4			// numbers of overshoots allowed before rejecting
 					, 3			// minimum number of reverses to be judged as oscilating
 					, anglePerCount,
@@ -317,7 +317,7 @@ namespace WELRORA.HeadlessIMU
 				PIDMeasurementDataSpringForce.SaveAsCsv(d, imu.SerialNumber, data, cf, pidParametersToTest, targetValue, lastTargetValue);
 
 				bool o, osc;
-				PIDMeasurementDataSpringForce.AnalyseForOscilation(data, lastTargetValue, targetValue,
+				PIDMeasurementDataSpringForce.AnalyseForOscillation(data, lastTargetValue, targetValue,
 					 10	// numbers of overshoots allowed before rejecting i.e. not moving, require 10
 					 , 10	// minimum number of reverses to be judged as oscilating require 10
 					, cf,

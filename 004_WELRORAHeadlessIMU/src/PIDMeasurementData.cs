@@ -69,7 +69,7 @@ namespace WELRORA.HeadlessIMU
         /// four flags come back false. The last record's overshoot flags are what get reported,
         /// since they are overwritten every pass.
         /// </summary>
-        public static void AnalyseForOscilation(ICollection<PIDMeasurementData> records, Int32 startValue, Int32 targetValue, Int32 startMargin, Int32 endMargin, out bool overshootAtStart, out bool overshootAtEnd, out bool oscillating, out bool reject)
+        public static void AnalyseForOscillation(ICollection<PIDMeasurementData> records, Int32 startValue, Int32 targetValue, Int32 startMargin, Int32 endMargin, out bool overshootAtStart, out bool overshootAtEnd, out bool oscillating, out bool reject)
         {
             Trace.WriteLine(String.Format("  Analyzing from {0} to {1}", startValue, targetValue));
 

@@ -84,13 +84,13 @@ namespace WELRORA.HeadlessIMU
         /// moved, then runs the shared analysis. Example: 45 degrees at 0.1 degrees per pulse
         /// gives 4*45/0.1 = 1800.
         /// </summary>
-        public static void AnalyseForOscilation(ICollection<PIDMeasurementData> records, Double fromAngle, Double targetAngle, Int32 startMarginInQuarterPulseUnits, Int32 endMarginInQuarterPulseUnits, Double calibrationfactorAngleDegreePerPulse, out bool overshootAtStart, out bool overshootAtEnd, out bool oscillating, out bool reject)
+        public static void AnalyseForOscillation(ICollection<PIDMeasurementData> records, Double fromAngle, Double targetAngle, Int32 startMarginInQuarterPulseUnits, Int32 endMarginInQuarterPulseUnits, Double calibrationfactorAngleDegreePerPulse, out bool overshootAtStart, out bool overshootAtEnd, out bool oscillating, out bool reject)
         {
             var startValue = 4 * (Int32)Math.Round(fromAngle / calibrationfactorAngleDegreePerPulse);
             var targetValue = 4 * (Int32)Math.Round(targetAngle / calibrationfactorAngleDegreePerPulse);
 
             Trace.WriteLine(String.Format("  Analyzing from {0:F1} [º] to {1} [º] ( = from {2} to {3} [quarterpulseunits])", fromAngle, targetAngle, startValue, targetValue));
-            AnalyseForOscilation(records, startValue, targetValue, startMarginInQuarterPulseUnits, endMarginInQuarterPulseUnits, out overshootAtStart, out overshootAtEnd, out oscillating, out reject);
+            AnalyseForOscillation(records, startValue, targetValue, startMarginInQuarterPulseUnits, endMarginInQuarterPulseUnits, out overshootAtStart, out overshootAtEnd, out oscillating, out reject);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace WELRORA.HeadlessIMU
         /// The division truncates toward zero. Example: 2.5 N at 0.01 N per count gives 250, but a
         /// factor of zero gives an undefined cast.
         /// </summary>
-        public static void AnalyseForOscilation(ICollection<PIDMeasurementData> records, Double startForce, Double targetForce, Int32 startMargin, Int32 endMargin, double calibrationFactor, out bool overshootAtStart, out bool overshootAtEnd, out bool oscillating, out bool reject)
+        public static void AnalyseForOscillation(ICollection<PIDMeasurementData> records, Double startForce, Double targetForce, Int32 startMargin, Int32 endMargin, double calibrationFactor, out bool overshootAtStart, out bool overshootAtEnd, out bool oscillating, out bool reject)
         {
             // convert from force [N] to ADC-value [units]
 
@@ -89,7 +89,7 @@ namespace WELRORA.HeadlessIMU
             var targetValue = (Int32)(targetForce / calibrationFactor);
 
             Trace.WriteLine(String.Format("  Analyzing from {0:F1} [N] to {1} [N] ( = from {2} to {3} [units])", startForce, targetForce, startValue, targetValue));
-            AnalyseForOscilation(records, startValue, targetValue, startMargin, endMargin, out overshootAtStart, out overshootAtEnd, out oscillating, out reject);
+            AnalyseForOscillation(records, startValue, targetValue, startMargin, endMargin, out overshootAtStart, out overshootAtEnd, out oscillating, out reject);
         }
     }
 }

@@ -98,7 +98,7 @@ namespace WELRORA.HeadlessIMU
 			// so the tuning loops stop at their next check.
 			Loaded += (s, e) =>
 				{
-					InitaliseLissajousImage();
+					InitialiseLissajousImage();
 					// This is reset on each load so a tuning run started after the control is
 					// reloaded is not aborted immediately.
 					pidTuning.abortRequested = false;
@@ -118,7 +118,7 @@ namespace WELRORA.HeadlessIMU
 				};
 		}
 
-		void InitaliseLissajousImage()
+		void InitialiseLissajousImage()
 		{
 			// Nearest-neighbour scaling and aliased edges keep single plotted pixels sharp.
 			RenderOptions.SetBitmapScalingMode(imageLissajous, BitmapScalingMode.NearestNeighbor);
