@@ -349,9 +349,9 @@ namespace WELRORA.HeadlessIMU {
 			Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "BurnClutch({0:F1} [s])", time));
 			// Drives toward angleBeyondMax and holds for the expected move time plus the requested
 			// extra seconds before returning to 0º.
-			MovePendleToPositionAngular(angleBeyondMax, out double ts);
+			MovePendleToPositionAngular(angleBeyondMax, out double expectedDuration);
 
-			Thread.Sleep(TimeSpan.FromSeconds(ts + time));
+			Thread.Sleep(TimeSpan.FromSeconds(expectedDuration + time));
 
 			if (MovePendleToPositionAngularAndWait(0.0d)) {
 				SetPendleMotor(false);
@@ -852,8 +852,8 @@ namespace WELRORA.HeadlessIMU {
 			// The measuring state clears itself the first time the device reports
 			// MEA_TRIGGER_POS_READ after a start. It is never set from the device status.
 			if (m_bMeasuring) {
-				bool nMeasureDone = (((byte)mea & (byte)ImuMeasurementStatus.MEA_TRIGGER_POS_READ) != 0);
-				if (nMeasureDone) {
+				bool measureDone = (((byte)mea & (byte)ImuMeasurementStatus.MEA_TRIGGER_POS_READ) != 0);
+				if (measureDone) {
 					m_bMeasuring = false;
 				}
 			}
@@ -886,8 +886,8 @@ namespace WELRORA.HeadlessIMU {
 			// Pendulum positioning ends when STATUS_PENDLE_DONE appears. Spring positioning below
 			// ends on STATUS_SPARE0, the same flag WaitSpringForceApplied waits for.
 			if (m_bPositioningPendle) {
-				bool nPendPositioning = ((status & ImuStatusFlags.STATUS_PENDLE_DONE) != 0);
-				if (nPendPositioning) {
+				bool pendleDone = ((status & ImuStatusFlags.STATUS_PENDLE_DONE) != 0);
+				if (pendleDone) {
 					m_bPositioningPendle = false;
 				}
 			}
@@ -898,9 +898,9 @@ namespace WELRORA.HeadlessIMU {
 			}
 
 			if (m_bPositioningSpring) {
-				bool nSprDonePositioning = ((status & ImuStatusFlags.STATUS_SPARE0) != 0);
+				bool springDone = ((status & ImuStatusFlags.STATUS_SPARE0) != 0);
 				springMotorEnabled = ((status & ImuStatusFlags.STATUS_SPRING_MOTOR) != 0);
-				if (nSprDonePositioning) {
+				if (springDone) {
 					m_bPositioningSpring = false;
 				}
 			}
@@ -1374,8 +1374,7 @@ namespace WELRORA.HeadlessIMU {
 							break;
 						}
 
-						int tmpForce = dataForce[i];
-						m_allForceSamples[indexData] = forceValueToCalibrated(tmpForce);
+						m_allForceSamples[indexData] = forceValueToCalibrated(dataForce[i]);
 
 						if (maxForce < m_allForceSamples[indexData]) {
 							maxForce = m_allForceSamples[indexData];
@@ -1444,8 +1443,7 @@ namespace WELRORA.HeadlessIMU {
 				return 0.0;
 			}
 			else {
-				Int16 tmpForce = SendCommandGetShort(ImuCommands.PASSTHRU_READ_ISA_FORCE_SAMPLE);
-				return tmpForce;
+				return SendCommandGetShort(ImuCommands.PASSTHRU_READ_ISA_FORCE_SAMPLE);
 			}
 		}
 
@@ -1462,34 +1460,29 @@ namespace WELRORA.HeadlessIMU {
 		}
 
 		private int ReadCurrentPositionCoarse() {
-			int tmpSample1 = SendCommandGetShort(ImuCommands.PASSTHRU_READ_POSITION_COARSE);
-			return tmpSample1;
+			return SendCommandGetShort(ImuCommands.PASSTHRU_READ_POSITION_COARSE);
 		}
 
 		private int ReadPositionSinSample() {
 			// voltages are implemented as signed shorts within the systems
-			int sin = SendCommandGetShort(ImuCommands.PASSTHRU_READ_POS_SAMPLE_SIN);
-			return sin;
+			return SendCommandGetShort(ImuCommands.PASSTHRU_READ_POS_SAMPLE_SIN);
 		}
 
 		private int ReadPositionCosSample() {
-			int cos = SendCommandGetShort(ImuCommands.PASSTHRU_READ_POS_SAMPLE_COS);
-			return cos;
+			return SendCommandGetShort(ImuCommands.PASSTHRU_READ_POS_SAMPLE_COS);
 		}
 
 		private int ReadPositionCoarseSample() {
-			int coarse = SendCommandGetShort(ImuCommands.PASSTHRU_READ_POS_SAMPLE_COARSE);
-			return coarse;
+			return SendCommandGetShort(ImuCommands.PASSTHRU_READ_POS_SAMPLE_COARSE);
 		}
 
 		// formule
 		private double CalculatePosition(double calibrationFactor, int numberofpulses, int positionSin, int positionCos) {
-			double position;
-			return CalculatePosition(calibrationFactor, numberofpulses, positionSin, positionCos, out position);
+			double angle;
+			return CalculatePosition(calibrationFactor, numberofpulses, positionSin, positionCos, out angle);
 		}
 
 		private double CalculatePosition(double calibrationFactor, int numberofpulses, int positionSin, int positionCos, out double angle) {
-			double position;
 			// The cosine is negated before Atan2, and π is added afterwards. Both change where the
 			// fraction wraps from 1 back to 0, so touching either one shifts every derived
 			// position.
@@ -1501,8 +1494,7 @@ namespace WELRORA.HeadlessIMU {
 			// position. After the +π shift the angle lies in [0, 2π], so the fraction lies in [0,
 			// 1]. For example, pulses = 10, sin = 0 and cos < 0 give Atan2(0, +|cos|) = 0, so
 			// angle = π, the fraction is 0.5, and position = 9.5 * calibrationFactor.
-			position = calibrationFactor * ((double)numberofpulses - (angle / (2 * Math.PI)));
-			return position;
+			return calibrationFactor * (numberofpulses - (angle / (2 * Math.PI)));
 		}
 
 		private short Position2Pulses(double calibrationFactor, double position) {
@@ -1552,8 +1544,7 @@ namespace WELRORA.HeadlessIMU {
 			// only read if pendulum is mounted
 			Nullable<bool> isipb = IsToolMounted(0);
 			if (isipb.GetValueOrDefault() && isipb.HasValue) {
-				int tmpForce = SendCommandGetShort(ImuCommands.PASSTHRU_READ_MPB_FORCE_VALUE);
-				return forceValueToCalibrated(tmpForce);
+				return forceValueToCalibrated(SendCommandGetShort(ImuCommands.PASSTHRU_READ_MPB_FORCE_VALUE));
 			}
 			return null;
 		}
@@ -1707,8 +1698,7 @@ namespace WELRORA.HeadlessIMU {
 				(byte)(nMax >> 8),
 				(byte)(nMax)
 			};
-			byte[] retrievedBytes = SendCommand(command, true);
-			return retrievedBytes;
+			return SendCommand(command, true);
 		}
 
 		public byte[] GetDebugOutput(DebugOutType type) {
