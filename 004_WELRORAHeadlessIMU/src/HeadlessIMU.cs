@@ -347,15 +347,15 @@ namespace WELRORA.HeadlessIMU
 		/// <returns>Velocity in m/s</returns>
 		public double GetTheoreticalVelocity(double angle)
 		{
-			double pl = this.IMUInfo.mountlen;
+			double pendulumLength = this.IMUInfo.mountlen;
 			if (this.toolProperties != null)
-				pl += this.toolProperties.PendulumLength;
+				pendulumLength += this.toolProperties.PendulumLength;
 
 			// Gives v = √(29.43 · L · (1 − cos θ)) in m/s, where 29.43 is 3 × 9.81 and the angle
 			// in degrees is turned into radians by dividing by 180/π. L is mountlen plus the
 			// pendulum length of the tool on position 1, or mountlen alone when no tool was read.
 			// For example, L = 0.1 m and 60° give √(29.43 · 0.1 · 0.5) ≈ 1.21 m/s.
-			return Math.Sqrt(29.43 * pl * (1 - Math.Cos(angle / (180.0 / Math.PI))));
+			return Math.Sqrt(29.43 * pendulumLength * (1 - Math.Cos(angle / (180.0 / Math.PI))));
 		}
 
 		#endregion
@@ -625,9 +625,9 @@ namespace WELRORA.HeadlessIMU
 
 		public bool FatigueTestFinished()
 		{
-			bool pendleMotorEnabled, clutchEnabled, measurementIsFinished, positioningPendle, positioningSpring,
-				fatigueCyclesReached, homeDetected, firstTimePowerOn;
-			GetState(out measurementIsFinished, out clutchEnabled, out pendleMotorEnabled, out positioningPendle, out positioningSpring, out fatigueCyclesReached, out homeDetected, out firstTimePowerOn);
+			bool pendleMotorEnabled, springMotorEnabled, clutchEnabled, positioningPendle, positioningSpring,
+				measuring, homeDetected, firstTimePowerOn;
+			GetState(out pendleMotorEnabled, out springMotorEnabled, out clutchEnabled, out positioningPendle, out positioningSpring, out measuring, out homeDetected, out firstTimePowerOn);
 
 			if (homeDetected)
 			{
@@ -794,9 +794,9 @@ namespace WELRORA.HeadlessIMU
 			// IMUInfo or its pendle PID values, whatever the call left stays in place.
 			if (this.IMUInfo != null)
 			{
-				PidParameters pendlePidValues2 = IMUInfo.pendlePidValues;
-				if (pendlePidValues2 != null)
-					bareImu.SetPendlePIDGains(pendlePidValues2.pGain, pendlePidValues2.iGain, pendlePidValues2.dGain);
+				PidParameters configuredPendlePidValues = IMUInfo.pendlePidValues;
+				if (configuredPendlePidValues != null)
+					bareImu.SetPendlePIDGains(configuredPendlePidValues.pGain, configuredPendlePidValues.iGain, configuredPendlePidValues.dGain);
 			}
 		}
 
@@ -1286,8 +1286,7 @@ namespace WELRORA.HeadlessIMU
 			double expectedDuration;
 			MovePendleToPositionAngular(pendleAngularPosition, out expectedDuration);
 
-			TimeSpan timeout2 = TimeSpan.FromSeconds(13);
-			TimeSpan slowLogout = timeout2;
+			TimeSpan maxResponseTime = TimeSpan.FromSeconds(13);
 
 			int index = 0;			
 			for (; ; )
@@ -1314,7 +1313,7 @@ namespace WELRORA.HeadlessIMU
 					if (!controlling)
 						break;
 
-					if (elapsed > slowLogout)
+					if (elapsed > maxResponseTime)
 					{
 						timeout = true;
 						break;
@@ -1360,8 +1359,7 @@ namespace WELRORA.HeadlessIMU
 			DateTime startOfAcquisition = DateTime.Now;
 			ApplySpringForce(springForce);
 
-			TimeSpan timeout2 = TimeSpan.FromSeconds(13);
-			TimeSpan slowLogout = timeout2;
+			TimeSpan maxResponseTime = TimeSpan.FromSeconds(13);
 
 			int index = 0;
 			for (; ; )
@@ -1383,7 +1381,7 @@ namespace WELRORA.HeadlessIMU
 					if (!controlling)
 						break;
 
-					if (elapsed > slowLogout)
+					if (elapsed > maxResponseTime)
 					{
 						timeout = true;
 						break;
