@@ -16,7 +16,7 @@ namespace WELRORA.HeadlessIMU
     /// of 2 or fewer entries, or with zero spread, give 0. The result is not clamped in release
     /// builds.
     /// </summary>
-    public static int PositionToIndex<T>(List<T> baseImuResults, double time) where T : BaseImuResults
+    public static int PositionToIndex<T>(List<T> baseImuResults, double position) where T : BaseImuResults
 		{
 			if (baseImuResults.Count > 2)
 			{
@@ -26,7 +26,7 @@ namespace WELRORA.HeadlessIMU
 
 				if (positionIncrement != 0)
 				{
-					var index = (int)Math.Round(time / positionIncrement);
+					var index = (int)Math.Round(position / positionIncrement);
 					Debug.Assert(index < baseImuResults.Count);
 					return index;
 				}
@@ -41,9 +41,9 @@ namespace WELRORA.HeadlessIMU
     {
       if (baseImuResults.Count > 2)
       {
-        var maxPos = baseImuResults[baseImuResults.Count - 1].Time;
-        var minPos = baseImuResults[0].Time;
-        var timeIncrement = (maxPos - minPos) / (baseImuResults.Count - 1);
+        var maxTime = baseImuResults[baseImuResults.Count - 1].Time;
+        var minTime = baseImuResults[0].Time;
+        var timeIncrement = (maxTime - minTime) / (baseImuResults.Count - 1);
 
         if (timeIncrement != 0)
         {

@@ -50,7 +50,7 @@ namespace WELRORA.HeadlessIMU
 			// count gives 0.1º per count.
 			double anglePerCount = imuInfo.calibrationfactorAngle * 360.0 / (2 * Math.PI);
 
-			string d = System.IO.Path.Combine(machineParameters.tmpDir, "welrora_pid_testresults");
+			string resultsDir = System.IO.Path.Combine(machineParameters.tmpDir, "welrora_pid_testresults");
 
 			imu.SetPendlePIDGains(pidParametersToTest);
 
@@ -65,19 +65,19 @@ namespace WELRORA.HeadlessIMU
 				Trace.WriteLine("");
 				bool isCanceled;
 				List<PIDMeasurementData> data = imu.MeasurePositionResponse(targetValue, out isCanceled);
-				PIDMeasurementDataPendlePosition.SaveAsCsv(d, imu.SerialNumber, data, anglePerCount, pidParametersToTest, targetValue, lastTargetValue);
+				PIDMeasurementDataPendlePosition.SaveAsCsv(resultsDir, imu.SerialNumber, data, anglePerCount, pidParametersToTest, targetValue, lastTargetValue);
 
-				bool o, osc;
+				bool overshootAtStart, overshootAtEnd;
 				// Positioning allows 4 overshoots and counts 3 reverses as oscillation. The spring
 				// force check uses 10 and 10.
 				PIDMeasurementDataPendlePosition.AnalyseForOscillation(data, lastTargetValue, targetValue,
 					4			// numbers of overshoots allowed before rejecting
 					, 3			// minimum number of reverses to be judged as oscilating
 					, anglePerCount,
-					out o, out osc, out oscillating, out reject);
+					out overshootAtStart, out overshootAtEnd, out oscillating, out reject);
 				// The first two analysis outputs are merged into a single overshoot flag.
 				// "oscillating" and "reject" are taken as they are from the last analysed step.
-				overshoot = (o || osc);
+				overshoot = (overshootAtStart || overshootAtEnd);
 
 				// On rejection the unit is powered down and the safe gains are restored before the
 				// search continues, so the next test does not start with gains that are known to
@@ -297,9 +297,9 @@ namespace WELRORA.HeadlessIMU
 				return;
 			}
 
-			double cf = imuInfo.calibrationFactorSpringForce;
+			double calibrationFactor = imuInfo.calibrationFactorSpringForce;
 
-			string d = System.IO.Path.Combine(machineParameters.tmpDir, "welrora_pid_testresults");
+			string resultsDir = System.IO.Path.Combine(machineParameters.tmpDir, "welrora_pid_testresults");
 
 			imu.SetSpringPIDGains(pidParametersToTest);
 
@@ -314,15 +314,15 @@ namespace WELRORA.HeadlessIMU
 				Trace.WriteLine("");
 				bool isCanceled;
 				List<PIDMeasurementData> data = imu.MeasureSpringForceResponse(targetValue, out isCanceled);
-				PIDMeasurementDataSpringForce.SaveAsCsv(d, imu.SerialNumber, data, cf, pidParametersToTest, targetValue, lastTargetValue);
+				PIDMeasurementDataSpringForce.SaveAsCsv(resultsDir, imu.SerialNumber, data, calibrationFactor, pidParametersToTest, targetValue, lastTargetValue);
 
-				bool o, osc;
+				bool overshootAtStart, overshootAtEnd;
 				PIDMeasurementDataSpringForce.AnalyseForOscillation(data, lastTargetValue, targetValue,
 					 10	// numbers of overshoots allowed before rejecting i.e. not moving, require 10
 					 , 10	// minimum number of reverses to be judged as oscilating require 10
-					, cf,
-					out o, out osc, out oscillating, out reject);
-				overshoot = (o || osc);
+					, calibrationFactor,
+					out overshootAtStart, out overshootAtEnd, out oscillating, out reject);
+				overshoot = (overshootAtStart || overshootAtEnd);
 
 				if (reject)
 				{

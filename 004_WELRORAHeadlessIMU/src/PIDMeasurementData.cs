@@ -236,9 +236,9 @@ namespace WELRORA.HeadlessIMU
                     // the PID block that the writer adds.
                     for (int i = 0; ; i++)
                     {
-                        string firstLine=reader.ReadLine();
+                        string headerLine=reader.ReadLine();
 
-                        if (firstLine == null)
+                        if (headerLine == null)
                         {
                             return null;
                         }
@@ -247,7 +247,7 @@ namespace WELRORA.HeadlessIMU
                         {
                             case 3:
                                 // "targetValue,..,from,..", written with the invariant culture.
-                                var tokens = firstLine.Split(new char[] {','});
+                                var tokens = headerLine.Split(new char[] {','});
                                 if (tokens.Length == 6)
                                 {
                                     fromValue = Double.Parse(tokens[4], CultureInfo.InvariantCulture);
@@ -256,7 +256,7 @@ namespace WELRORA.HeadlessIMU
                             default:
                                 break;
                         }
-                        if (firstLine.StartsWith("Time [ms]"))
+                        if (headerLine.StartsWith("Time [ms]"))
                             break;
                     }
 
