@@ -352,8 +352,8 @@ namespace WELRORA.HeadlessIMU
 			{
 				double angularPendleTargetPosition = (double) e.Argument;
 
-				double position;
-				imu.MovePendleToPositionAngular(angularPendleTargetPosition, out position);
+				double expectedDuration;
+				imu.MovePendleToPositionAngular(angularPendleTargetPosition, out expectedDuration);
 			}
 			catch (Exception ex)
 			{
@@ -367,17 +367,17 @@ namespace WELRORA.HeadlessIMU
 			{
 				return;
 			}
-			bool positioningPendleFinished, positioningSpringFinished, measuring, firstTimePoweron;
+			bool positioningPendle, positioningSpring, measuring, firstTimePoweron;
 
-			imu.GetState(out m_pendleMotorEnabled, out m_springMotorEnabled, out m_clutchEnabled, out positioningPendleFinished,
-				out positioningSpringFinished, out measuring, out m_homeLatch, out firstTimePoweron);
+			imu.GetState(out m_pendleMotorEnabled, out m_springMotorEnabled, out m_clutchEnabled, out positioningPendle,
+				out positioningSpring, out measuring, out m_homeLatch, out firstTimePoweron);
 
 			cbPendleMotor.IsChecked = m_pendleMotorEnabled;
 			cbSpringMotor.IsChecked = m_springMotorEnabled;
 			cbClutch.IsChecked = m_clutchEnabled;
 
-			ledPositioningPendle.IsOn = positioningPendleFinished;
-			ledPositioningSpring.IsOn = positioningSpringFinished;
+			ledPositioningPendle.IsOn = positioningPendle;
+			ledPositioningSpring.IsOn = positioningSpring;
 			ledMeasuring.IsOn = measuring;
 			ledClutch.IsOn = m_clutchEnabled;
 			ledPendleMotor.IsOn = m_pendleMotorEnabled;
@@ -422,10 +422,10 @@ namespace WELRORA.HeadlessIMU
                     tbCurrentImpactForce.Text = impactForce.Value.ToString("F1", CultureInfo.InvariantCulture);
                 }
 
-                int lastSample;
+                int adCounts;
 
                 double currentSpringForce =
-                    imu.ReadCurrentSpringForce(out lastSample);
+                    imu.ReadCurrentSpringForce(out adCounts);
                 tbCurrentSpringForce.Text = currentSpringForce.ToString("F1", CultureInfo.InvariantCulture);
 
 
@@ -442,15 +442,15 @@ namespace WELRORA.HeadlessIMU
 			        DebugOutType debugOutType = (DebugOutType)settings.FirmwareDebugOutType;
                     gbDebugValues.Visibility = System.Windows.Visibility.Visible;
 
-				    byte[] b = imu.GetDebugOutput(debugOutType);
+				    byte[] debugOutput = imu.GetDebugOutput(debugOutType);
 
-					if(null != b) {
-						short[] shorts = new short[b.Length / 2];
+					if(null != debugOutput) {
+						short[] shorts = new short[debugOutput.Length / 2];
 
 						for(int i = 0; i < shorts.Length; i++) {
 							// The bytes are read as big-endian 16-bit values, high byte first. An
 							// odd trailing byte is ignored.
-							shorts[i] = (short)((b[2 * i] << 8) + b[2 * i + 1]);
+							shorts[i] = (short)((debugOutput[2 * i] << 8) + debugOutput[2 * i + 1]);
 						}
 
 					if(null != shorts) {
@@ -788,7 +788,7 @@ namespace WELRORA.HeadlessIMU
 		{
 			WELRORA.UtilsManaged.Utils.LogFunctionCall(this, MethodBase.GetCurrentMethod().Name);
 
-			Action d =
+			Action AutoTuneSpringForceOffset =
 				() =>
 				{
 					try
@@ -801,7 +801,7 @@ namespace WELRORA.HeadlessIMU
 					}
 				};
 
-			d.BeginInvoke(null, null);
+			AutoTuneSpringForceOffset.BeginInvoke(null, null);
 		}
 
 		private void btnSpringForceOffsetClear_Click(object sender, RoutedEventArgs e)
@@ -991,7 +991,7 @@ namespace WELRORA.HeadlessIMU
 
 					imu.SetPendlePIDGains(testParameters.pidParameters);
 
-					string d = System.IO.Path.Combine(machineParameters.tmpDir, "welrora_pid_testresults");
+					string resultsDir = System.IO.Path.Combine(machineParameters.tmpDir, "welrora_pid_testresults");
 
 
 					double fromValue = 0; // current position equal to zero
@@ -1003,10 +1003,10 @@ namespace WELRORA.HeadlessIMU
 						List<PIDMeasurementData> data = imu.MeasurePositionResponse(toValue, out isCanceled);
 						if (null != data)
 						{
-							PIDMeasurementDataPendlePosition.SaveAsCsv(d, imu.SerialNumber, data, anglePerCount,
+							PIDMeasurementDataPendlePosition.SaveAsCsv(resultsDir, imu.SerialNumber, data, anglePerCount,
 								testParameters.pidParameters, toValue, fromValue);
 
-							List<ChartData> l = new List<ChartData>();
+							List<ChartData> chartData = new List<ChartData>();
 							// The target line is drawn in the same units as the samples. The
 							// factor 4 turns counts into quarter pulses, matching the chart's "pos
 							// [quarterpulse]" axis. For example, 45º at 0.1º per count gives 1800.
@@ -1016,23 +1016,23 @@ namespace WELRORA.HeadlessIMU
                             // needs at least one sample, and null data is skipped above.
                             points.Add(new Point(data[0].sampleTime.TotalMilliseconds, v));
                             points.Add(new Point(data[data.Count - 1].sampleTime.TotalMilliseconds, v));
-							LineChartData linedata = new LineChartData(new ChartValueType { Label = "TargetPosition", Color = System.Windows.Media.Colors.Green }, points);
-							l.Add(linedata);
+							LineChartData targetLine = new LineChartData(new ChartValueType { Label = "TargetPosition", Color = System.Windows.Media.Colors.Green }, points);
+							chartData.Add(targetLine);
 
                             List<Point> prop = new List<Point>();
 							foreach (PIDMeasurementData entry in data)
 							{
                                 prop.Add(new Point(entry.sampleTime.TotalMilliseconds, entry.currentValue));
 							}
-							LineChartData linedata2 = new LineChartData(new ChartValueType { Label = "CurrentPosition", Color = System.Windows.Media.Colors.Red }, prop);
+							LineChartData currentLine = new LineChartData(new ChartValueType { Label = "CurrentPosition", Color = System.Windows.Media.Colors.Red }, prop);
 
-							l.Add(linedata2);
+							chartData.Add(currentLine);
 
 							// store graphics for display
 							list.Add(
 								new ChartHelper2
 								{
-									data = l.ToArray(),
+									data = chartData.ToArray(),
 									title = string.Format(CultureInfo.InvariantCulture,
 									"{0}: Change position from {1}[º] to {2}[º], PID={3}",
 										imu.SerialNumber, fromValue, toValue, testParameters.pidParameters.ToString()
@@ -1045,7 +1045,7 @@ namespace WELRORA.HeadlessIMU
 						// pendle is at 0.
 						fromValue = toValue;
 					}
-					ShowPositioningGraphs(testParameters.pidParameters, list, d);
+					ShowPositioningGraphs(testParameters.pidParameters, list, resultsDir);
 				}
 			}
 			catch (Exception ex)
@@ -1182,7 +1182,7 @@ namespace WELRORA.HeadlessIMU
 						return;
 					}
 
-					double fc = imu_info.calibrationFactorSpringForce;
+					double calibrationFactor = imu_info.calibrationFactorSpringForce;
 
 					PidParameters pidParameters = e.Argument as PidParameters;
 					if (null != pidParameters)
@@ -1190,7 +1190,7 @@ namespace WELRORA.HeadlessIMU
 						imu.SetSpringPIDGains(pidParameters);
 					}
 
-					string d = System.IO.Path.Combine(machineParameters.tmpDir, "welrora_pid_testresults");
+					string resultsDir = System.IO.Path.Combine(machineParameters.tmpDir, "welrora_pid_testresults");
 
 					double[] setPointForces = { 10, 50, 10, 70, 10, 1};
 					double fromForce = 0; // current position equal to zero
@@ -1199,35 +1199,35 @@ namespace WELRORA.HeadlessIMU
 					{
 						bool isCanceled;
 						List<PIDMeasurementData> data = imu.MeasureSpringForceResponse(toForce, out isCanceled);
-						PIDMeasurementDataSpringForce.SaveAsCsv(d, imu.SerialNumber, data, fc, pidParameters, toForce, fromForce);
+						PIDMeasurementDataSpringForce.SaveAsCsv(resultsDir, imu.SerialNumber, data, calibrationFactor, pidParameters, toForce, fromForce);
 
-						List<ChartData> l = new List<ChartData>();
+						List<ChartData> chartData = new List<ChartData>();
 						// Force is converted into raw ADC counts so the target line matches the
 						// "force [ADCounts]" axis. For example, 50 N with a factor of 0.1 gives
 						// 500.
-						double v = toForce/fc;
+						double v = toForce/calibrationFactor;
 						List<Point> p = new List<Point>();
 						// Unlike the positioning graph, there is no null or empty check on the
 						// data here.
 						p.Add(new Point(data[0].sampleTime.TotalMilliseconds, v));
 						p.Add(new Point(data[data.Count-1].sampleTime.TotalMilliseconds, v));
-						LineChartData l1 = new LineChartData(new ChartValueType { Label = "TargetForce", Color = System.Windows.Media.Colors.Green }, p);
-						l.Add(l1);
+						LineChartData targetLine = new LineChartData(new ChartValueType { Label = "TargetForce", Color = System.Windows.Media.Colors.Green }, p);
+						chartData.Add(targetLine);
 
 						List<Point> prop = new List<Point>();
 						foreach (PIDMeasurementData entry in data)
 						{
 							prop.Add(new Point(entry.sampleTime.TotalMilliseconds, entry.currentValue));
 						}
-						LineChartData l2 = new LineChartData(new ChartValueType { Label = "CurrentForce", Color = System.Windows.Media.Colors.Red }, prop);
+						LineChartData currentLine = new LineChartData(new ChartValueType { Label = "CurrentForce", Color = System.Windows.Media.Colors.Red }, prop);
 
-						l.Add(l2);
+						chartData.Add(currentLine);
 
 						// store graphics for display
 						list.Add(
 							new ChartHelper2
 							{
-								data = l.ToArray(),
+								data = chartData.ToArray(),
 								title = string.Format(CultureInfo.InvariantCulture,
 									 "{0}: Change force from {1}[N] to {2}[N], PID={3}",
 									 imu.SerialNumber, fromForce, toForce, pidParameters.ToString())
@@ -1236,7 +1236,7 @@ namespace WELRORA.HeadlessIMU
 
 						fromForce = toForce;
 					}
-					ShowSpringForceGraphs(pidParameters, list, d);
+					ShowSpringForceGraphs(pidParameters, list, resultsDir);
 				}
 			}
 			catch (Exception ex)
