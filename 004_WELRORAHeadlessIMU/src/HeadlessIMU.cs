@@ -583,7 +583,7 @@ namespace WELRORA.HeadlessIMU
 			// The flag is cleared after the move to the start position, so only a home detection
 			// during the fatigue run ends the test.
 			bareImu.ClearHomeLatch();
-			bareImu.WaitSpringForceApplied(10);
+			bareImu.WaitSpringForceApplied(ImuDirectControl.TimeOutSpringForce);
 			Trace.WriteLine("ImuStartMeasuringFatigue ...");
 			bareImu.StartMeasuringFatigue(true, pendleAngularPositionApplyBrake);
 			return true;
@@ -756,7 +756,7 @@ namespace WELRORA.HeadlessIMU
 			}
 			// The spring force and angle are read after the move and the wait, so they report the
 			// state at which the impact starts.
-			bareImu.WaitSpringForceApplied(10);
+			bareImu.WaitSpringForceApplied(ImuDirectControl.TimeOutSpringForce);
 			springForceRealized = bareImu.ReadCurrentSpringForce();
 	
 			double positionLinearValue;  // linear position final
@@ -840,7 +840,7 @@ namespace WELRORA.HeadlessIMU
 				PendleMotorOn(false);
 
 				// wait a bit (otherwise the pendle will be pulled away) !!!
-				bareImu.WaitSpringForceApplied(10);
+				bareImu.WaitSpringForceApplied(ImuDirectControl.TimeOutSpringForce);
 
 				PendleClutchOn(false);
 				bareImu.EnableBrake(false);
@@ -1329,9 +1329,9 @@ namespace WELRORA.HeadlessIMU
 		private PIDMeasurementData GetNextPositionRecord(DateTime recordingStarted, out bool controlling)
 		{
 			byte[] record = GetDebugOutput(DebugOutType.DebugOutTypePosPID);
-			// Position records are parsed with a scale of 1024 and spring force records with
-			// 65536. Each scale belongs to its debug output type.
-			return PIDMeasurementData.RecordFromBytes(record, recordingStarted, 1024L, out controlling);
+			// Position control ends on STATUS_PENDLE_DONE and spring force control on
+			// STATUS_SPARE0. Each flag belongs to its debug output type.
+			return PIDMeasurementData.RecordFromBytes(record, recordingStarted, (long)ImuStatusFlags.STATUS_PENDLE_DONE, out controlling);
 		}
 
 
@@ -1396,7 +1396,7 @@ namespace WELRORA.HeadlessIMU
 		private PIDMeasurementData GetNextSpringForceRecord(DateTime recordingStarted, out bool controlling)
 		{
 			byte[] record = GetDebugOutput(DebugOutType.DebugOutTypeForcePID);
-			return PIDMeasurementData.RecordFromBytes(record, recordingStarted, 65536L, out controlling);
+			return PIDMeasurementData.RecordFromBytes(record, recordingStarted, (long)ImuStatusFlags.STATUS_SPARE0, out controlling);
 		}
 
 		#region varieties
