@@ -24,7 +24,7 @@ namespace WELRORA.HeadlessIMU.Properties
         }
 
         /// <summary>
-        /// Without a USB device, talk to the device stand-in on the named pipe "simimu".
+        /// Without a USB device, talk to the device simulator on the named pipe "simimu".
         /// </summary>
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
