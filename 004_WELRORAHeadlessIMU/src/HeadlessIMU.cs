@@ -347,15 +347,15 @@ namespace WELRORA.HeadlessIMU
 		/// <returns>Velocity in m/s</returns>
 		public double GetTheoreticalVelocity(double angle)
 		{
-			double pl = this.IMUInfo.mountlen;
+			double pendulumLength = this.IMUInfo.mountlen;
 			if (this.toolProperties != null)
-				pl += this.toolProperties.PendulumLength;
+				pendulumLength += this.toolProperties.PendulumLength;
 
 			// Gives v = √(29.43 · L · (1 − cos θ)) in m/s, where 29.43 is 3 × 9.81 and the angle
 			// in degrees is turned into radians by dividing by 180/π. L is mountlen plus the
 			// pendulum length of the tool on position 1, or mountlen alone when no tool was read.
 			// For example, L = 0.1 m and 60° give √(29.43 · 0.1 · 0.5) ≈ 1.21 m/s.
-			return Math.Sqrt(29.43 * pl * (1 - Math.Cos(angle / (180.0 / Math.PI))));
+			return Math.Sqrt(29.43 * pendulumLength * (1 - Math.Cos(angle / (180.0 / Math.PI))));
 		}
 
 		#endregion
@@ -569,7 +569,7 @@ namespace WELRORA.HeadlessIMU
 				 string.Format(CultureInfo.InvariantCulture, " {0}.SingleImpactForFatigueMeasurementStart('{1}')", GetType().Name, Name));
 
 			// The spring force is requested before the move, so it builds up while the pendulum
-			// travels. WaitSpringForceAppplied then waits for it once the pendulum has arrived.
+			// travels. WaitSpringForceApplied then waits for it once the pendulum has arrived.
 			ApplySpringForce(springForceBeforeStartMeasurement);
 
 			Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "Moving to start position ({0:F2} [º]) ...", pendleAngularPositionBeforeStartMeasurement));
@@ -583,7 +583,7 @@ namespace WELRORA.HeadlessIMU
 			// The flag is cleared after the move to the start position, so only a home detection
 			// during the fatigue run ends the test.
 			bareImu.ClearHomeLatch();
-			bareImu.WaitSpringForceAppplied(10);
+			bareImu.WaitSpringForceApplied(ImuDirectControl.TimeOutSpringForce);
 			Trace.WriteLine("ImuStartMeasuringFatigue ...");
 			bareImu.StartMeasuringFatigue(true, pendleAngularPositionApplyBrake);
 			return true;
@@ -625,9 +625,9 @@ namespace WELRORA.HeadlessIMU
 
 		public bool FatigueTestFinished()
 		{
-			bool pendleMotorEnabled, clutchEnabled, measurementIsFinished, positioningPendle, positioningSpring,
-				fatigueCyclesReached, homeDetected, firstTimePowerOn;
-			GetState(out measurementIsFinished, out clutchEnabled, out pendleMotorEnabled, out positioningPendle, out positioningSpring, out fatigueCyclesReached, out homeDetected, out firstTimePowerOn);
+			bool pendleMotorEnabled, springMotorEnabled, clutchEnabled, positioningPendle, positioningSpring,
+				measuring, homeDetected, firstTimePowerOn;
+			GetState(out pendleMotorEnabled, out springMotorEnabled, out clutchEnabled, out positioningPendle, out positioningSpring, out measuring, out homeDetected, out firstTimePowerOn);
 
 			if (homeDetected)
 			{
@@ -756,7 +756,7 @@ namespace WELRORA.HeadlessIMU
 			}
 			// The spring force and angle are read after the move and the wait, so they report the
 			// state at which the impact starts.
-			bareImu.WaitSpringForceAppplied(10);
+			bareImu.WaitSpringForceApplied(ImuDirectControl.TimeOutSpringForce);
 			springForceRealized = bareImu.ReadCurrentSpringForce();
 	
 			double positionLinearValue;  // linear position final
@@ -794,9 +794,9 @@ namespace WELRORA.HeadlessIMU
 			// IMUInfo or its pendle PID values, whatever the call left stays in place.
 			if (this.IMUInfo != null)
 			{
-				PidParameters pendlePidValues2 = IMUInfo.pendlePidValues;
-				if (pendlePidValues2 != null)
-					bareImu.SetPendlePIDGains(pendlePidValues2.pGain, pendlePidValues2.iGain, pendlePidValues2.dGain);
+				PidParameters configuredPendlePidValues = IMUInfo.pendlePidValues;
+				if (configuredPendlePidValues != null)
+					bareImu.SetPendlePIDGains(configuredPendlePidValues.pGain, configuredPendlePidValues.iGain, configuredPendlePidValues.dGain);
 			}
 		}
 
@@ -840,7 +840,7 @@ namespace WELRORA.HeadlessIMU
 				PendleMotorOn(false);
 
 				// wait a bit (otherwise the pendle will be pulled away) !!!
-				bareImu.WaitSpringForceAppplied(10);
+				bareImu.WaitSpringForceApplied(ImuDirectControl.TimeOutSpringForce);
 
 				PendleClutchOn(false);
 				bareImu.EnableBrake(false);
@@ -1026,22 +1026,22 @@ namespace WELRORA.HeadlessIMU
 		/// <param name="pendleMotorEnabled">Pendle motor on.</param>
 		/// <param name="springMotorEnabled">Spring on.</param>
 		/// <param name="clutchEnabled">Clutch on.</param>
-		/// <param name="positoningPendle">Pendle position servo on.</param>
+		/// <param name="positioningPendle">Pendle position servo on.</param>
 		/// <param name="positioningSpring">Spring position servo on.</param>
 		/// <param name="measuring">Impact/velocity/fatigue measurement on.</param>
 		/// <param name="homeLatch">Home flag is detected.</param>
 		/// <param name="firstTimePowerOn">.</param>
-		public void GetState(out bool pendleMotorEnabled, out bool springMotorEnabled, out bool clutchEnabled, out bool positoningPendle,
+		public void GetState(out bool pendleMotorEnabled, out bool springMotorEnabled, out bool clutchEnabled, out bool positioningPendle,
 			out bool positioningSpring, out bool measuring, out bool homeLatch, out bool firstTimePowerOn)
 		{
-			bareImu.GetState(out pendleMotorEnabled, out springMotorEnabled, out clutchEnabled, out positoningPendle, out positioningSpring, out measuring, out homeLatch, out firstTimePowerOn);
+			bareImu.GetState(out pendleMotorEnabled, out springMotorEnabled, out clutchEnabled, out positioningPendle, out positioningSpring, out measuring, out homeLatch, out firstTimePowerOn);
 
 			// State logging runs only when the logCommunicationImu switch is set to verbose.
 			if (ts.TraceVerbose)
 				System.Diagnostics.Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, "pendleMotorEnabled={0}, "
 					+ "springMotorEnabled={1}, clutchEnabled={2}, positoningPendle={3}, positioningSpring={4}, "
 					+ "measuring={5}, homeLatch={6}, firstTimePowerOn={7}",
-					pendleMotorEnabled, springMotorEnabled, clutchEnabled, positoningPendle, positioningSpring,
+					pendleMotorEnabled, springMotorEnabled, clutchEnabled, positioningPendle, positioningSpring,
 					measuring, homeLatch, firstTimePowerOn));
 		}
 
@@ -1286,8 +1286,7 @@ namespace WELRORA.HeadlessIMU
 			double expectedDuration;
 			MovePendleToPositionAngular(pendleAngularPosition, out expectedDuration);
 
-			TimeSpan timeout2 = TimeSpan.FromSeconds(13);
-			TimeSpan slowLogout = timeout2;
+			TimeSpan maxResponseTime = TimeSpan.FromSeconds(13);
 
 			int index = 0;			
 			for (; ; )
@@ -1314,7 +1313,7 @@ namespace WELRORA.HeadlessIMU
 					if (!controlling)
 						break;
 
-					if (elapsed > slowLogout)
+					if (elapsed > maxResponseTime)
 					{
 						timeout = true;
 						break;
@@ -1330,9 +1329,9 @@ namespace WELRORA.HeadlessIMU
 		private PIDMeasurementData GetNextPositionRecord(DateTime recordingStarted, out bool controlling)
 		{
 			byte[] record = GetDebugOutput(DebugOutType.DebugOutTypePosPID);
-			// Position records are parsed with a scale of 1024 and spring force records with
-			// 65536. Each scale belongs to its debug output type.
-			return PIDMeasurementData.RecordFromBytes(record, recordingStarted, 1024L, out controlling);
+			// Position control ends on STATUS_PENDLE_DONE and spring force control on
+			// STATUS_SPARE0. Each flag belongs to its debug output type.
+			return PIDMeasurementData.RecordFromBytes(record, recordingStarted, (long)ImuStatusFlags.STATUS_PENDLE_DONE, out controlling);
 		}
 
 
@@ -1360,8 +1359,7 @@ namespace WELRORA.HeadlessIMU
 			DateTime startOfAcquisition = DateTime.Now;
 			ApplySpringForce(springForce);
 
-			TimeSpan timeout2 = TimeSpan.FromSeconds(13);
-			TimeSpan slowLogout = timeout2;
+			TimeSpan maxResponseTime = TimeSpan.FromSeconds(13);
 
 			int index = 0;
 			for (; ; )
@@ -1383,7 +1381,7 @@ namespace WELRORA.HeadlessIMU
 					if (!controlling)
 						break;
 
-					if (elapsed > slowLogout)
+					if (elapsed > maxResponseTime)
 					{
 						timeout = true;
 						break;
@@ -1398,7 +1396,7 @@ namespace WELRORA.HeadlessIMU
 		private PIDMeasurementData GetNextSpringForceRecord(DateTime recordingStarted, out bool controlling)
 		{
 			byte[] record = GetDebugOutput(DebugOutType.DebugOutTypeForcePID);
-			return PIDMeasurementData.RecordFromBytes(record, recordingStarted, 65536L, out controlling);
+			return PIDMeasurementData.RecordFromBytes(record, recordingStarted, (long)ImuStatusFlags.STATUS_SPARE0, out controlling);
 		}
 
 		#region varieties

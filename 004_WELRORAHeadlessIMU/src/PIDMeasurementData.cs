@@ -69,7 +69,7 @@ namespace WELRORA.HeadlessIMU
         /// four flags come back false. The last record's overshoot flags are what get reported,
         /// since they are overwritten every pass.
         /// </summary>
-        public static void AnalyseForOscilation(ICollection<PIDMeasurementData> records, Int32 startValue, Int32 targetValue, Int32 startMargin, Int32 endMargin, out bool overshootAtStart, out bool overshootAtEnd, out bool oscillating, out bool reject)
+        public static void AnalyseForOscillation(ICollection<PIDMeasurementData> records, Int32 startValue, Int32 targetValue, Int32 startMargin, Int32 endMargin, out bool overshootAtStart, out bool overshootAtEnd, out bool oscillating, out bool reject)
         {
             Trace.WriteLine(String.Format("  Analyzing from {0} to {1}", startValue, targetValue));
 
@@ -236,9 +236,9 @@ namespace WELRORA.HeadlessIMU
                     // the PID block that the writer adds.
                     for (int i = 0; ; i++)
                     {
-                        string firstLine=reader.ReadLine();
+                        string headerLine=reader.ReadLine();
 
-                        if (firstLine == null)
+                        if (headerLine == null)
                         {
                             return null;
                         }
@@ -247,7 +247,7 @@ namespace WELRORA.HeadlessIMU
                         {
                             case 3:
                                 // "targetValue,..,from,..", written with the invariant culture.
-                                var tokens = firstLine.Split(new char[] {','});
+                                var tokens = headerLine.Split(new char[] {','});
                                 if (tokens.Length == 6)
                                 {
                                     fromValue = Double.Parse(tokens[4], CultureInfo.InvariantCulture);
@@ -256,7 +256,7 @@ namespace WELRORA.HeadlessIMU
                             default:
                                 break;
                         }
-                        if (firstLine.StartsWith("Time [ms]"))
+                        if (headerLine.StartsWith("Time [ms]"))
                             break;
                     }
 
