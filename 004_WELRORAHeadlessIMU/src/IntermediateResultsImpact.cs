@@ -58,21 +58,21 @@ namespace WELRORA.HeadlessIMU {
         /// row, so calls can be chained. With no usable force data only a message line is added.
         /// </summary>
         public void Draw(Grid grid, ref int row, bool showAllSteps, MeasurementImpact measurement, IDigitalFilter filter) {
-            Color captionBackground   = Colors.Brown;
-            Color captionForeground   = Colors.White;
+            Color captionForeground   = Colors.Brown;
+            Color captionBackground   = Colors.White;
             Color chartColor          = Colors.Red;
 
             // The title is written only when drawing starts on the first row, so a chained call
             // does not repeat it.
             if (row == 0) {
-                WindowWithGraphsBuilder.AddTextBlock(grid, row++, graphTitle, captionBackground, captionForeground);
+                WindowWithGraphsBuilder.AddTextBlock(grid, row++, graphTitle, captionForeground, captionBackground);
             }
-            WindowWithGraphsBuilder.AddTextBlock(grid, row++, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Sample frequency = {0:F1} [kHz]", sampleFrequency / 1000.0), captionBackground, captionForeground);
+            WindowWithGraphsBuilder.AddTextBlock(grid, row++, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Sample frequency = {0:F1} [kHz]", sampleFrequency / 1000.0), captionForeground, captionBackground);
             // Double.MaxValue means no application width is known, and the line is left out.
             if (applicationWidth!=Double.MaxValue) {
                 // The width is stored in metres; times 1e6 shows micrometres, e.g. 0.000025 m
                 // gives 25 µm.
-                WindowWithGraphsBuilder.AddTextBlock(grid, row++, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Application width = {0} [µm]", applicationWidth*1e6), captionBackground, captionForeground);
+                WindowWithGraphsBuilder.AddTextBlock(grid, row++, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Application width = {0} [µm]", applicationWidth*1e6), captionForeground, captionBackground);
             }
 
             // At least two samples are needed for a chart axis from 0 to Length-1 and for a
@@ -146,13 +146,13 @@ namespace WELRORA.HeadlessIMU {
 
                 //
                 // Output pre/post peak values and total energy
-                WindowWithGraphsBuilder.AddTextBlock(grid, row++, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Total energy = {0:F4} [mJ] (pre peak: {1:F3} [mJ], post peak: {2:F3} [mJ])", 1000.0 * totalEnergy, 1000.0 * prePeakEnergy, 1000.0 * postPeakEnergy), captionBackground, captionForeground);
-                WindowWithGraphsBuilder.AddTextBlock(grid, row++, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Peak Force = {0:F3} [N]", peakForce), captionBackground, captionForeground);
+                WindowWithGraphsBuilder.AddTextBlock(grid, row++, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Total energy = {0:F4} [mJ] (pre peak: {1:F3} [mJ], post peak: {2:F3} [mJ])", 1000.0 * totalEnergy, 1000.0 * prePeakEnergy, 1000.0 * postPeakEnergy), captionForeground, captionBackground);
+                WindowWithGraphsBuilder.AddTextBlock(grid, row++, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Peak Force = {0:F3} [N]", peakForce), captionForeground, captionBackground);
 
                 // Returning here keeps the no-data message only for the empty case.
                 return;
             }
-            WindowWithGraphsBuilder.AddTextBlock(grid, row++, "There is no force data to display", captionBackground, captionForeground);
+            WindowWithGraphsBuilder.AddTextBlock(grid, row++, "There is no force data to display", captionForeground, captionBackground);
         }
 
         //

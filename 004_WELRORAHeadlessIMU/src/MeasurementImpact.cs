@@ -128,14 +128,14 @@ namespace WELRORA.HeadlessIMU
 		var cumulativeEnergy = 0.0;
 		// Holds the running maximum of the cumulative energy, not the energy after the peak; the
 		// post-peak part is found by subtracting at the end.
-		var postPeakenergy = double.MinValue;
+		var maxCumulativeEnergy = double.MinValue;
 		for (int i = indexFirstValue; i < indexLastValue; i++)
 		{
 			// Rectangle rule: the force at the left point times the position step. Offset is
 			// subtracted from the force before the product.
-			var k = forcePosition[i + 1].X - forcePosition[i].X;
-			var an = (forcePosition[i].Y - offset);
-			var deltaEnergy = an * k; // N * m
+			var positionStep = forcePosition[i + 1].X - forcePosition[i].X;
+			var force = (forcePosition[i].Y - offset);
+			var deltaEnergy = force * positionStep; // N * m
 
 			cumulativeEnergy += deltaEnergy;
 
@@ -147,13 +147,13 @@ namespace WELRORA.HeadlessIMU
 			// also leaves it at 0.
 			if (i == indexPeakForce)
 				prePeakEnergy = cumulativeEnergy;
-			if(postPeakenergy < cumulativeEnergy)
-				postPeakenergy = cumulativeEnergy;
+			if(maxCumulativeEnergy < cumulativeEnergy)
+				maxCumulativeEnergy = cumulativeEnergy;
 		}
 
 		// Example: maximum cumulative 5 J and 3 J at the peak gives a post-peak energy of 2 J. If
 		// the range is empty, this subtracts from double.MinValue.
-		postPeakEnergy = postPeakenergy - prePeakEnergy;
+		postPeakEnergy = maxCumulativeEnergy - prePeakEnergy;
 		return energyPositionData;
 	}
 
@@ -485,17 +485,17 @@ namespace WELRORA.HeadlessIMU
 
 			if (ImuPostMeasurementOptimizationParametersVelocity != null)
 			{
-				var f = ImuPostMeasurementOptimizationParametersVelocity;
-				var velocitySamples = f.GetVelocitySamples(this);
-				var positionSamples = f.GetPositionSamples(this);
+				var velocityParameters = ImuPostMeasurementOptimizationParametersVelocity;
+				var velocitySamples = velocityParameters.GetVelocitySamples(this);
+				var positionSamples = velocityParameters.GetPositionSamples(this);
 
 				sb.Append(ExportWorksheetPositionData(SamplingFrequencyPositionSamples, positionSamples, velocitySamples));
 			}
 			if (ImuPostMeasurementOptimizationParametersBase != null)
 			{
-				var b = ImuPostMeasurementOptimizationParametersBase;
-				var forcePositionData = b.GetForcePositionData(this);
-				var energyPositionData = b.GetEnergyPositionData(this);
+				var forceParameters = ImuPostMeasurementOptimizationParametersBase;
+				var forcePositionData = forceParameters.GetForcePositionData(this);
+				var energyPositionData = forceParameters.GetEnergyPositionData(this);
 
 				sb.Append(ExportWorksheetForceData(forcePositionData, energyPositionData));
 			}

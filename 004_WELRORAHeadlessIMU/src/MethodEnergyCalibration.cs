@@ -191,7 +191,7 @@ namespace WELRORA.HeadlessIMU
                 // The theoretical value is worked out from the realized angle, not the requested
                 // one, so both match the same swing. The unit must implement IMUVelocity;
                 // otherwise the null is passed straight on.
-                var correctedAngle =
+                var theoreticalVelocity =
                     GetTheoreticalVelocity(measurementUnit as IMUVelocity, measurement.AngleRealized);
                 ReportProgress(string.Format("Test {0:D3}: ({1:F1}[N], {2:F1}[°]) -> {3:F3} [m/s]", i, measurement.SpringForceRealized, measurement.AngleRealized, measurement.SpeedAtMinPosition));
 
@@ -205,7 +205,7 @@ namespace WELRORA.HeadlessIMU
                     MaxSpeedPosition = measurement.MaxSpeedPosition,
                     SpeedAtMinPosition = measurement.SpeedAtMinPosition,
                     MinPosition = measurement.MinPosition,
-                    TheoreticalVelocity = correctedAngle
+                    TheoreticalVelocity = theoreticalVelocity
                 };
                 return result;
             }

@@ -312,8 +312,8 @@ namespace WELRORA.HeadlessIMU
             string strHeader = Utils.Timestamp + string.Format(CultureInfo.InvariantCulture, " {0}.Exec('{1}')", this.GetType().Name, this.Name);
             Utils.DisplayHeader(strHeader);
 
-            MeasurementImpact me = m as MeasurementImpact;
-            if (me == null)
+            MeasurementImpact measurement = m as MeasurementImpact;
+            if (measurement == null)
                 return false;
             bool finished = true;
 
@@ -384,19 +384,19 @@ namespace WELRORA.HeadlessIMU
                                 out double samplingFrequencyRealized,
                                 out double springForceRealized,
                                 out double angleRealized);
-                            me.SamplingFrequencyPositionSamples = samplingFrequencyRealized;
+                            measurement.SamplingFrequencyPositionSamples = samplingFrequencyRealized;
                             // The force samples run at a quarter of the position sampling rate,
                             // e.g. 100 kHz for 400 kHz.
-                            me.SamplingFrequencyForceSamples = samplingFrequencyRealized / 4; // fixed in firmware
-                            me.SpringForceRealized = springForceRealized;
-                            me.AngleRealized = angleRealized;
+                            measurement.SamplingFrequencyForceSamples = samplingFrequencyRealized / 4; // fixed in firmware
+                            measurement.SpringForceRealized = springForceRealized;
+                            measurement.AngleRealized = angleRealized;
 
                             // Retrieve measurement
-                            if (!methodAbortRequested && !gracefulStopRequested && RetrieveMeasuringResults(simpleTester, imu, me))
+                            if (!methodAbortRequested && !gracefulStopRequested && RetrieveMeasuringResults(simpleTester, imu, measurement))
                             {
-                                me.StartTime = startTime;
-                                me.StopTime = DateTime.Now;
-                                me.ResultCode = new ResultCode() { IndexResultCode = 0, Description = "No Grading" };
+                                measurement.StartTime = startTime;
+                                measurement.StopTime = DateTime.Now;
+                                measurement.ResultCode = new ResultCode() { IndexResultCode = 0, Description = "No Grading" };
                                 finished = true;
                             }
                         }

@@ -59,14 +59,14 @@ namespace WELRORA.HeadlessIMU
           tbFactor2,
           tbFactor3
         };
-        bool isRiadOnly = !userRights.MayEditCalibrationData;
+        bool isReadOnly = !userRights.MayEditCalibrationData;
         foreach (TextBox tb in textBoxes)
         {
-          tb.IsReadOnly = isRiadOnly;
+          tb.IsReadOnly = isReadOnly;
         }
         foreach (UIElement element in textBoxes)
         {
-          element.IsEnabled = !isRiadOnly;
+          element.IsEnabled = !isReadOnly;
         }
       }
     }

@@ -85,8 +85,8 @@ namespace WELRORA.HeadlessIMU
                 
                 if (tool != null)
                 {
-                    Window theAlertWindow = tool.GetWindowEditToolProperties(toolHolder, index, ownerWindow, machineParameters);
-                    theAlertWindow.ShowDialog();
+                    Window editWindow = tool.GetWindowEditToolProperties(toolHolder, index, ownerWindow, machineParameters);
+                    editWindow.ShowDialog();
                 }
                 else
                 {

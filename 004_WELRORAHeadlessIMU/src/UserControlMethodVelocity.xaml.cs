@@ -11,10 +11,10 @@ namespace WELRORA.HeadlessIMU
     public partial class UserControlMethodVelocity : UserControl
     {
 
-        public UserControlMethodVelocity(object dataContect, MachineParameters machineParameters)
+        public UserControlMethodVelocity(object dataContext, MachineParameters machineParameters)
         {
             InitializeComponent();
-            this.DataContext = dataContect;
+            this.DataContext = dataContext;
 
         }
     }

@@ -95,21 +95,21 @@ namespace WELRORA.HeadlessIMU
         {
             // The optimisation parameters of the first measurement are applied to every
             // measurement in the list.
-            MeasurementImpact measurement = measurements[0];
-            ImuPostMeasurementOptimizationParametersBase imuPostMeasurementOptimizationParameters = measurement.ImuPostMeasurementOptimizationParametersBase;
+            MeasurementImpact firstMeasurement = measurements[0];
+            ImuPostMeasurementOptimizationParametersBase imuPostMeasurementOptimizationParameters = firstMeasurement.ImuPostMeasurementOptimizationParametersBase;
 
             List<IntermediateResultsImpact> intermediateResultsImpacts = new List<IntermediateResultsImpact>();
             IntermediateResultsImpact intermediateResult;
-            foreach (MeasurementImpact measurement1 in measurements)
+            foreach (MeasurementImpact measurement in measurements)
             {
-                imuPostMeasurementOptimizationParameters.Calculate(measurement1, out intermediateResult);
+                imuPostMeasurementOptimizationParameters.Calculate(measurement, out intermediateResult);
                 intermediateResultsImpacts.Add(intermediateResult);
             }
 
             List<LineChartData> lineChartDataList = new List<LineChartData>();
               
             int index = 0;
-            foreach (MeasurementImpact measurement1 in measurements)
+            foreach (MeasurementImpact measurement in measurements)
             {
                 Color color = colorArray[index++ % colorArray.Length];
 
@@ -119,7 +119,7 @@ namespace WELRORA.HeadlessIMU
 
                 if (listPoints != null && listPoints.Count > 0)
                 {
-                    string label = measurement1.MeasurementNr.ToString("D2");
+                    string label = measurement.MeasurementNr.ToString("D2");
                     lineChartDataList.Add(new LineChartData(new ChartValueType { Label = label, Color = color }, listPoints));
                 }
             }
@@ -135,16 +135,16 @@ namespace WELRORA.HeadlessIMU
         /// </summary>
         static List<IntermediateResultsImpact> PrepareImpactMeasurements(List<MeasurementImpact> measurements, out double minXposition, out double maxXposition, out bool detectWindowOfImpact, out double timeMultFactorLabel, out int nrOfForceSamples, out int sampleNr)
         {
-            MeasurementImpact measurement = measurements[0];
-            sampleNr = measurement.SampleNr;
+            MeasurementImpact firstMeasurement = measurements[0];
+            sampleNr = firstMeasurement.SampleNr;
 
-            ImuPostMeasurementOptimizationParametersBase imuPostMeasurementOptimizationParameters = measurement.ImuPostMeasurementOptimizationParametersBase;
+            ImuPostMeasurementOptimizationParametersBase imuPostMeasurementOptimizationParameters = firstMeasurement.ImuPostMeasurementOptimizationParametersBase;
             IntermediateResultsImpact intermediateResultsFirst = null;
             List<IntermediateResultsImpact> intermediateResultsImpacts = new List<IntermediateResultsImpact>();
             IntermediateResultsImpact intermediateResult;
-            foreach (MeasurementImpact measurement1 in measurements)
+            foreach (MeasurementImpact measurement in measurements)
             {
-                imuPostMeasurementOptimizationParameters.Calculate(measurement1, out intermediateResult);
+                imuPostMeasurementOptimizationParameters.Calculate(measurement, out intermediateResult);
                 intermediateResultsImpacts.Add(intermediateResult);
                
                 if (intermediateResultsFirst == null)

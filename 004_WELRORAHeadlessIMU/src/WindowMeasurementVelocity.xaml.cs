@@ -119,15 +119,15 @@ namespace WELRORA.HeadlessIMU
             }
             else
             {
-                ChartValueType cosValueType = new ChartValueType() { Label = "", Color = Colors.Red };
-                List<Point> cosSeries = new List<Point>();
+                ChartValueType positionValueType = new ChartValueType() { Label = "", Color = Colors.Red };
+                List<Point> positionSeries = new List<Point>();
                 foreach (ImuPositionDetails pos in positionSamples)
                 {
-                    cosSeries.Add(new Point(pos.Time, pos.Position));
+                    positionSeries.Add(new Point(pos.Time, pos.Position));
                 }
 
                 return new ChartData[] { 
-                    new LineChartData( cosValueType, cosSeries)
+                    new LineChartData( positionValueType, positionSeries)
                 };
             }
         }
