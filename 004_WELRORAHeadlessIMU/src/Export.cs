@@ -98,7 +98,7 @@ namespace WELRORA.HeadlessIMU
 		{
 			SaveFileDialog dlg = new SaveFileDialog();
 			// The file keeps an .xls extension although the class name describes XML content.
-			dlg.Filter = dlg.Filter = "XLS Files(*.xls)|*.xls";
+			dlg.Filter = "XLS Files(*.xls)|*.xls";
 			dlg.InitialDirectory = initialdir;
 			// Only the bare name is preset, so the filter supplies the extension and the folder
 			// comes from InitialDirectory.

@@ -113,8 +113,7 @@ public static class ImageUtils
                 double m2 = Math.Tan( (90 + angle) * Math.PI / 180 );
                 double c2 = midPointY - m2 * midPointX;
 
-                double fIntersectTop = -c2 / m2;
-                double x3 = fIntersectTop;
+                double x3 = -c2 / m2;
                 double y3 = 0;
 
                 // m2 is near zero only when angle is near a multiple of 90, which the early return

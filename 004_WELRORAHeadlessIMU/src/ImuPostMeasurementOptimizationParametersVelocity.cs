@@ -45,8 +45,7 @@ namespace WELRORA.HeadlessIMU
 
         public System.Windows.UIElement GetEditControl(IOptimizationParametersVelocityChanged parametersChanged)
         {
-            UserControlImuPostMeasurementOptimizationParametersVelocity control = new UserControlImuPostMeasurementOptimizationParametersVelocity(this,parametersChanged);
-            return control;
+            return new UserControlImuPostMeasurementOptimizationParametersVelocity(this,parametersChanged);
         }
 
         public void ClearIntermediateResults()
@@ -201,26 +200,24 @@ namespace WELRORA.HeadlessIMU
 
         public static IDigitalFilter[] GetSuitableFilters()
         {
-            IDigitalFilter[] filters = new IDigitalFilter[] 
+            return new IDigitalFilter[] 
             {
                 new NoFilter(),
                 new MovingAverageFilter(){filterSize = 400,lookAheadFactor = 0.5},
                 GetRecommendedFilter()
             };
-            return filters;
         }
         public static BaseDigitalFilter GetRecommendedFilter()
         {
             double defaultCutoffFrequency = 14000;
 
-            LowPassButterworthDirectForm2FiltFilt filter = new LowPassButterworthDirectForm2FiltFilt()
+            return new LowPassButterworthDirectForm2FiltFilt()
             {
                 CutoffFrequency = defaultCutoffFrequency,
                 order = 3,
                 extrapolate = false,
                 averageStartValues = false
             };
-            return filter;
         }
 
         #endregion //private functions

@@ -156,11 +156,10 @@ namespace WELRORA.HeadlessIMU
             }
             const double labelMultFactorY = 1;
             const string labelY = "ampl";
-            var c = ChartUtils.GetChart<UserControlLineDiscrete>(title,
+            return ChartUtils.GetChart<UserControlLineDiscrete>(title,
                 labelMultFactorX, labelX,
                 labelMultFactorY, labelY,
                 indexFirstValueToDisplay, indexLastValueToDisplay);
-            return c;
         }
 
         public static UserControlChart mkChartSpectrum(double[] spectrum, double sampleFrequency, string title, Color color)

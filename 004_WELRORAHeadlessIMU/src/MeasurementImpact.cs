@@ -22,7 +22,7 @@ namespace WELRORA.HeadlessIMU
   public class MeasurementImpact : MeasurementVelocity
   {
     [XmlIgnore]
-    public new const string cPrefix = "Impact";
+    public const string cPrefix = "Impact";
 
     #region Properties
 
@@ -95,7 +95,6 @@ namespace WELRORA.HeadlessIMU
 
 		var forceData = measurement.Forces;
 		Point[] positionTimeData = new Point[forceData.Count];
-		int numOfValues = forceData.Count;
 
 		for (int i = 0; i < forceData.Count; i++)
 		{

@@ -60,7 +60,7 @@ namespace WELRORA.HeadlessIMU {
                 return new WindowMeasurementVelocity(owner, this);
             }
             // A file with no positions has nothing to show, so it gets a warning and no window.
-            Utils            .MessageBoxShow(owner, "file contains no meaningful data",
+            Utils.MessageBoxShow(owner, "file contains no meaningful data",
                               MessageBoxButton.OK, MessageBoxImage.Exclamation,
                               MessageBoxResult.OK);
             return null;

@@ -53,9 +53,9 @@ namespace WELRORA.HeadlessIMU
     /// The example method has offset compensation, window detection and fallback turned off. Its
     /// fallback value is Double.MaxValue, which overrides the default of 5 set in the constructor.
     /// </summary>
-    public new static MethodCalibrateImpactForceSensor GetExampleMethod(string name)
+    public static MethodCalibrateImpactForceSensor GetExampleMethod(string name)
     {
-      MethodCalibrateImpactForceSensor m = new MethodCalibrateImpactForceSensor()
+      return new MethodCalibrateImpactForceSensor()
       {
         Name = name,
         PreferredMeasurementUnits = new List<MeasurementUnitRequirements>() 
@@ -78,11 +78,7 @@ namespace WELRORA.HeadlessIMU
 
         ImuPostMeasurementOptimizationParametersVelocity = MethodVelocity.GetRecommendedImuPostMeasurementOptimizationParametersVelocity()
 
-      }
-
-
-      ;
-      return m;
+      };
     }
 
     public override UserControl GetUserControlMethod(Window ownerWindow, MachineParameters machineParameters)

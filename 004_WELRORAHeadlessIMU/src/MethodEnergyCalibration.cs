@@ -195,7 +195,7 @@ namespace WELRORA.HeadlessIMU
                     GetTheoreticalVelocity(measurementUnit as IMUVelocity, measurement.AngleRealized);
                 ReportProgress(string.Format("Test {0:D3}: ({1:F1}[N], {2:F1}[°]) -> {3:F3} [m/s]", i, measurement.SpringForceRealized, measurement.AngleRealized, measurement.SpeedAtMinPosition));
 
-                var result = new ImuImpactSpeedCalibrationData
+                return new ImuImpactSpeedCalibrationData
                 {
                     SpringForceRequested = springForce,
                     AngleRequested = angle,
@@ -207,7 +207,6 @@ namespace WELRORA.HeadlessIMU
                     MinPosition = measurement.MinPosition,
                     TheoreticalVelocity = theoreticalVelocity
                 };
-                return result;
             }
             catch (TimeoutApplyingSpringForceException exc)
             {
@@ -228,7 +227,7 @@ namespace WELRORA.HeadlessIMU
 
         private static MethodEnergyCalibration GetExampleMethod(string name)
         {
-            var method = new MethodEnergyCalibration
+            return new MethodEnergyCalibration
                 {
                     Name = name,
                     PreferredMeasurementUnits = new List<MeasurementUnitRequirements>
@@ -236,7 +235,6 @@ namespace WELRORA.HeadlessIMU
                             new MeasurementUnitRequirements { MuType = MeasurementUnitType.IMU_Velocity}
                         }
                 };
-            return method;
         }
     }
 }

@@ -169,7 +169,7 @@ namespace WELRORA.HeadlessIMU
         /// </summary>
         public static MethodImpact GetExampleMethod(string name)
         {
-            var m = new MethodImpact()
+            return new MethodImpact()
             {
                 Name = name,
                 NamesUserTables = new List<string>() { "Bond", "Substrate" },   // the substrate and the bond (most simple sample)
@@ -195,7 +195,6 @@ namespace WELRORA.HeadlessIMU
                     FilterVelocityPosition = ImuPostMeasurementOptimizationParametersVelocity.GetRecommendedFilter()
                 }
             };
-            return m;
         }
 
         /// <summary>

@@ -106,7 +106,7 @@ namespace WELRORA.HeadlessIMU
                             "Ratio {0}/{1} = {2} should be integer!",
                             nrOfPositionSamples,
                             nrOfForceSamples,
-                            (double) nrOfPositionSamples/(double) nrOfForceSamples));
+                            (double) nrOfPositionSamples/nrOfForceSamples));
                 }
             }
             else

@@ -64,8 +64,7 @@ namespace WELRORA.HeadlessIMU
 
 		public static MethodImpactFatigue GetExampleMethod(string name)
 		{
-			MethodImpactFatigue method = null;
-			method = new MethodImpactFatigue();
+			MethodImpactFatigue method = new MethodImpactFatigue();
 			method.Name = name;
 
 			List<string> names = new List<string>();

@@ -221,32 +221,32 @@ namespace WELRORA.HeadlessIMU
                 NrOfMeasurements = BitConverter.ToUInt32(blob, readAddress);
                 readAddress += 4;
 
-                PendulumLength = 1.0e-6 * (double)BitConverter.ToSingle(blob, readAddress);
+                PendulumLength = 1.0e-6 * BitConverter.ToSingle(blob, readAddress);
                 readAddress += 4;
-                Mass = 0.001 * (double)BitConverter.ToSingle(blob, readAddress);
+                Mass = 0.001 * BitConverter.ToSingle(blob, readAddress);
                 readAddress += 4;
 
                 // Dumps older than 258 end after Mass. Inertia, CenterOfGravity and both PID sets
                 // keep their defaults.
                 if (toolHeader.version >= 258)
                 {
-                    Inertia = (double)BitConverter.ToSingle(blob, readAddress);
+                    Inertia = BitConverter.ToSingle(blob, readAddress);
                     readAddress += 4;
-                    CenterOfGravity = (double)BitConverter.ToSingle(blob, readAddress);
+                    CenterOfGravity = BitConverter.ToSingle(blob, readAddress);
                     readAddress += 4;
 
-                    PidValuesPendleAccurate.pGain = (double)BitConverter.ToInt16(blob, readAddress) / PidFactor;
+                    PidValuesPendleAccurate.pGain = BitConverter.ToInt16(blob, readAddress) / PidFactor;
                     readAddress += 2;
-                    PidValuesPendleAccurate.iGain = (double)BitConverter.ToInt16(blob, readAddress) / PidFactor;
+                    PidValuesPendleAccurate.iGain = BitConverter.ToInt16(blob, readAddress) / PidFactor;
                     readAddress += 2;
-                    PidValuesPendleAccurate.dGain = (double)BitConverter.ToInt16(blob, readAddress) / PidFactor;
+                    PidValuesPendleAccurate.dGain = BitConverter.ToInt16(blob, readAddress) / PidFactor;
                     readAddress += 2;
 
-                    PidValuesPendleFast.pGain = (double)BitConverter.ToInt16(blob, readAddress) / PidFactor;
+                    PidValuesPendleFast.pGain = BitConverter.ToInt16(blob, readAddress) / PidFactor;
                     readAddress += 2;
-                    PidValuesPendleFast.iGain = (double)BitConverter.ToInt16(blob, readAddress) / PidFactor;
+                    PidValuesPendleFast.iGain = BitConverter.ToInt16(blob, readAddress) / PidFactor;
                     readAddress += 2;
-                    PidValuesPendleFast.dGain = (double)BitConverter.ToInt16(blob, readAddress) / PidFactor;
+                    PidValuesPendleFast.dGain = BitConverter.ToInt16(blob, readAddress) / PidFactor;
                     readAddress += 2;
                 }
             }

@@ -158,16 +158,13 @@ namespace WELRORA.HeadlessIMU
             BaseMeasurement m = this.listViewMeasurements.SelectedItem as BaseMeasurement;
             if(m != null)
             {
-                if (m != null)
+                Window measurementEditDialog = m.GetMeasurementEditDialog(owner);
+                if (measurementEditDialog != null)
                 {
-                    Window measurementEditDialog = m.GetMeasurementEditDialog(owner);
-                    if (measurementEditDialog != null)
-                    {
-                        measurementEditDialog.ShowDialog();
-
-                    }
+                    measurementEditDialog.ShowDialog();
 
                 }
+
             }
                     
             
