@@ -119,7 +119,7 @@ namespace WELRORA.HeadlessIMU
 			
 			// this should only include the generic impacts fatigue files
 			// but not __SampleImpactFatigue or xxxImpacFatigue...
-            string[] filenames = MeasurementImpactFatigue.GetFilenames(dir, "ImpactFatigue", SampleNr);
+            string[] filenames = MeasurementImpactFatigue.GetFilenames(dir, MeasurementImpactFatigue.cPrefix, SampleNr);
             // When no file list comes back, the existing statistics and measurements are left
             // untouched rather than cleared.
             if (filenames != null)

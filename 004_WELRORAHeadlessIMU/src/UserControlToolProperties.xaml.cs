@@ -143,7 +143,7 @@ public partial class UserControlToolProperties : UserControl
             {
                 //this can only be, from the "Machine #x" button in the "Manual control" tab, no firmware flashing etc
                 //thus this should always be filled
-                byte[] eepromData = Utils.ReadAllBytes( dlg.FileName, 512 );
+                byte[] eepromData = Utils.ReadAllBytes( dlg.FileName, ToolProperties.MaxSizeDumpFile );
 
                 if ( deviceInfoSaver != null )
                 {
