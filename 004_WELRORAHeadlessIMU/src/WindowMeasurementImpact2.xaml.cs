@@ -87,7 +87,7 @@ namespace WELRORA.HeadlessIMU
                                    };
         }
 
-        private void DrawGraphs()
+        private void ShowOverlayedGraphs()
         {
             // The current measurement is always first in the list, ahead of the other measurements
             // of the same sample.
@@ -331,7 +331,7 @@ namespace WELRORA.HeadlessIMU
 
             try
             {
-                DrawGraphs();
+                ShowOverlayedGraphs();
             }
             catch (Exception exception)
             {
