@@ -286,7 +286,7 @@ namespace WELRORA.HeadlessIMU
 				if (m.SamplingFrequencyPositionSamples == 0)
 					m.SamplingFrequencyPositionSamples = m.SamplingFrequency;
 				if (m.SamplingFrequencyForceSamples == 0)
-					m.SamplingFrequencyForceSamples = m.SamplingFrequency / 4;
+					m.SamplingFrequencyForceSamples = m.SamplingFrequency / ImuDirectControl.c_ratioImpactForceSamples;
 
 				// Update runs last, after PathName and the sampling rates are set, because it may
 				// recalculate results from them.

@@ -153,7 +153,7 @@ namespace WELRORA.HeadlessIMU
               measurement.SamplingFrequencyPositionSamples = samplingFrequencyRealized;
               // The force channel is recorded at a quarter of the position rate. For example,
               // 400000 Hz position sampling gives 100000 Hz force sampling.
-              measurement.SamplingFrequencyForceSamples = samplingFrequencyRealized / 4.0;
+              measurement.SamplingFrequencyForceSamples = samplingFrequencyRealized / ImuDirectControl.c_ratioImpactForceSamples;
               measurement.SpringForceRealized = springForceRealized;
               measurement.AngleRealized = angleRealized;
 

@@ -386,7 +386,7 @@ namespace WELRORA.HeadlessIMU
                             measurement.SamplingFrequencyPositionSamples = samplingFrequencyRealized;
                             // The force samples run at a quarter of the position sampling rate,
                             // e.g. 100 kHz for 400 kHz.
-                            measurement.SamplingFrequencyForceSamples = samplingFrequencyRealized / 4; // fixed in firmware
+                            measurement.SamplingFrequencyForceSamples = samplingFrequencyRealized / ImuDirectControl.c_ratioImpactForceSamples; // fixed in firmware
                             measurement.SpringForceRealized = springForceRealized;
                             measurement.AngleRealized = angleRealized;
 
