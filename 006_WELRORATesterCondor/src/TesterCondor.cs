@@ -1305,8 +1305,8 @@ namespace WELRORA.TesterCondor
                 if (calibrationInfo != null)
                 {
                     if (!expectedForceRange.HasValue)
-                        expectedForceRange = ((Lib.CalibrationInfoBase)calibrationInfo).nominalValue;
-                    iAdc.InitializeADCForMeasurement(si, (Lib.CalibrationInfoBase)si.calibrationInfo, si.adcSettings, sampleFrequency, out realizedSampleFrequency, expectedForceRange.Value, sizeMovingAverageFilter, nullADCBeforeTest);
+                        expectedForceRange = calibrationInfo.nominalValue;
+                    iAdc.InitializeADCForMeasurement(si, si.calibrationInfo, si.adcSettings, sampleFrequency, out realizedSampleFrequency, expectedForceRange.Value, sizeMovingAverageFilter, nullADCBeforeTest);
                 }
             }
         }

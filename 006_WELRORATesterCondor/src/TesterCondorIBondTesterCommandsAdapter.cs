@@ -149,10 +149,8 @@ namespace WELRORA.TesterCondor
 			// read below.
 			UpdateTesterState();
 
-            bool isTesterBusy = IsPositioning() || TesterStateStruct.Homing || TesterStateStruct.Initializing
+			return IsPositioning() || TesterStateStruct.Homing || TesterStateStruct.Initializing
                 || TesterStateStruct.Testing;
-
-			return isTesterBusy;
 		}
 
 		/// <summary>
