@@ -353,7 +353,7 @@ namespace WELRORA.TesterCondor
 
         #region Initialization
 
-        private List<CondorControllerBoard> InitializeCommunicationBoards1(
+        private List<CondorControllerBoard> InitializeCommunicationBoardsFirstPass(
             List<CondorControllerBoard> boards)
         {
             List<CondorControllerBoard> relics = new List<CondorControllerBoard>();
@@ -386,7 +386,7 @@ namespace WELRORA.TesterCondor
         /// Second pass, run only over the relics of the first pass. Boards still not Ok after it
         /// are returned, and the caller may drop them from the configuration.
         /// </summary>
-        private List<CondorControllerBoard> InitializeCommunicationBoards2(
+        private List<CondorControllerBoard> InitializeCommunicationBoardsSecondPass(
             List<CondorControllerBoard> boards)
         {
             //
@@ -426,9 +426,9 @@ namespace WELRORA.TesterCondor
         /// </summary>
         private void RemoveBoardsNotResponding(bool adviseUpdateConfigFile)
         {
-            List<CondorControllerBoard> relics = InitializeCommunicationBoards1(controllerBoardsIncludingGateway);
+            List<CondorControllerBoard> relics = InitializeCommunicationBoardsFirstPass(controllerBoardsIncludingGateway);
 
-            relics = InitializeCommunicationBoards2(relics);
+            relics = InitializeCommunicationBoardsSecondPass(relics);
 
             if (adviseUpdateConfigFile)
             {
@@ -526,8 +526,8 @@ namespace WELRORA.TesterCondor
 
                         // The adjusted type depends on iDualStageT, which is only known after
                         // ResolveGenericBoardsToSpecificBoards.
-                        var condorType1 = GetCondorTypeForV3xAxConfigData(_condorType);
-                        AddV3xAxConfigData(_condorId, condorType1);
+                        var v3xCondorType = GetCondorTypeForV3xAxConfigData(_condorType);
+                        AddV3xAxConfigData(_condorId, v3xCondorType);
 
                         SaveConfig();
                     }
@@ -550,11 +550,11 @@ namespace WELRORA.TesterCondor
         {
             if (!String.IsNullOrEmpty(configFile))
             {
-                var json = new StaticTesterData
+                var configData = new StaticTesterData
                 {
                     controllerBoards = controllerBoardsExcludingGateway
                 };
-                UtilsManaged.Utils.XmlWrite(configFile, json, null /*overrides*/, "Configuration Data WELRORA Bond Tester");
+                UtilsManaged.Utils.XmlWrite(configFile, configData, null /*overrides*/, "Configuration Data WELRORA Bond Tester");
             }
         }
 
@@ -1529,9 +1529,9 @@ namespace WELRORA.TesterCondor
             {
                 foreach (CondorControllerBoard b in controllerBoardsExcludingGateway)
                 {
-                    var dispoableBoard = b as IDisposable;
-                    if (dispoableBoard != null)
-                        dispoableBoard.Dispose();
+                    var disposableBoard = b as IDisposable;
+                    if (disposableBoard != null)
+                        disposableBoard.Dispose();
                 }
             }
             IDisposable disposableCondorCommunicationChannel = m_channel as IDisposable;
@@ -2031,10 +2031,10 @@ namespace WELRORA.TesterCondor
 
             ReportProgressChange(0, "Moving away from surface");
 
-            double velocityMovingFromSurfaceBeforeTouchdownInMicrometer = touchdownParameters.distanceToMoveAwayFromSurfacePriorToTouchdown;
+            double distanceMovingFromSurfaceBeforeTouchdown = touchdownParameters.distanceToMoveAwayFromSurfacePriorToTouchdown;
             // Z grows downwards here, so moving away from the surface subtracts. Example: ZPos
             // 2.0e-3 m with a 100e-6 m retract gives 1.9e-3 m.
-            double zPosMovingFromSurfaceBeforeTouchdown = ZPos - velocityMovingFromSurfaceBeforeTouchdownInMicrometer;
+            double zPosMovingFromSurfaceBeforeTouchdown = ZPos - distanceMovingFromSurfaceBeforeTouchdown;
             if (zPosMovingFromSurfaceBeforeTouchdown < 0) zPosMovingFromSurfaceBeforeTouchdown = 0;
             Trace.WriteLine(String.Format(CultureInfo.InvariantCulture, "Z-Pos prior to TouchDown = {0:F1} [µm]", 1e6 * zPosMovingFromSurfaceBeforeTouchdown));
 

@@ -1208,10 +1208,10 @@ namespace WELRORA.TesterCondor
 
 								if(si != null)
 								{
-									string serial2 = si.SerialNumber;
-									if(!string.IsNullOrEmpty(serial2))
+									string sensorSerial = si.SerialNumber;
+									if(!string.IsNullOrEmpty(sensorSerial))
 									{
-										if(string.Compare(serial, serial2, true) == 0)
+										if(string.Compare(serial, sensorSerial, true) == 0)
 										{
 											return i;
 										}
