@@ -456,7 +456,7 @@ namespace WELRORA.TesterCondor
                 // The gateway is always the first entry of controllerBoardsIncludingGateway, and
                 // it is never part of controllerBoardsExcludingGateway. That second list is the
                 // one written to the config file.
-                gateway = new CondorControllerBoardGateway(m_channel, BusAddress.Bus1, 0, "XYZGWAY");
+                gateway = new CondorControllerBoardGateway(m_channel, BusAddress.Bus1, (byte)EnDefaultNodeAddresses.Gateway, ControllerHardwareTypesBase.XYZGWAY);
                 controllerBoardsIncludingGateway = new List<CondorControllerBoard>();
                 controllerBoardsIncludingGateway.Add(gateway);
                 int _condorId, _condorType;
@@ -821,15 +821,15 @@ namespace WELRORA.TesterCondor
                         iHidCondorControllerBoardJoystickABCD = controllerBoard as CondorControllerBoardJoystick;
                         break;
                     case WELRORA.CondorCommunicationShared.ControllerHardwareTypesBase.XYZSTP:
-                        switch (controllerBoard.NodeAddress)
+                        switch ((EnDefaultNodeAddresses)controllerBoard.NodeAddress)
                         {
-                            case 0x30:
+                            case EnDefaultNodeAddresses.DualStageXY:
                                 iDualStageXY = controllerBoard as CondorControllerBoardDualStage;
                                 break;
-                            case 0x31:
+                            case EnDefaultNodeAddresses.DualStageZP:
                                 iDualStageZP = controllerBoard as CondorControllerBoardDualStage;
                                 break;
-                            case 0x32:
+                            case EnDefaultNodeAddresses.DualStageT:
                                 iDualStageT = controllerBoard as CondorControllerBoardDualStage;
                                 break;
                             default:
@@ -867,15 +867,15 @@ namespace WELRORA.TesterCondor
         /// </summary>
         private List<CondorControllerBoard> mkInitialConfiguration()
         {
-            var joystick = new CondorControllerBoardJoystick(BusAddress.Bus1, 0x20);
+            var joystick = new CondorControllerBoardJoystick(BusAddress.Bus1, (byte)EnDefaultNodeAddresses.Joystick);
 
-            var stage0 = new CondorControllerBoardDualStage(BusAddress.Bus1, 0x30);
-            var stage1 = new CondorControllerBoardDualStage(BusAddress.Bus1, 0x31);
-            var stage2 = new CondorControllerBoardDualStage(BusAddress.Bus1, 0x32);
+            var stage0 = new CondorControllerBoardDualStage(BusAddress.Bus1, (byte)EnDefaultNodeAddresses.DualStageXY);
+            var stage1 = new CondorControllerBoardDualStage(BusAddress.Bus1, (byte)EnDefaultNodeAddresses.DualStageZP);
+            var stage2 = new CondorControllerBoardDualStage(BusAddress.Bus1, (byte)EnDefaultNodeAddresses.DualStageT);
 
-            var analogToDigital = new CondorControllerBoardAdc(BusAddress.Bus2, 0x50);
+            var analogToDigital = new CondorControllerBoardAdc(BusAddress.Bus2, (byte)EnDefaultNodeAddresses.Adc);
 
-            var head = new CondorControllerBoardHead(BusAddress.Bus1, 0x60);
+            var head = new CondorControllerBoardHead(BusAddress.Bus1, (byte)EnDefaultNodeAddresses.Head);
 
             var gatewayBoards = new List<CondorControllerBoard>
                                    {

@@ -367,7 +367,7 @@ namespace WELRORA.TesterCondor
 		public void SetRotationalPosition(EnRotationalAxis axis, double position)
 		{
 			// Angle is given in radians and shown in degrees, e.g. π/2 is shown as "90.0 [º]".
-			SetTextualState(string.Format(CultureInfo.InvariantCulture, "SetRotationalPosition({0}, {1:F1} [º])", axis, 180.0 * position / Math.PI));
+			SetTextualState(string.Format(CultureInfo.InvariantCulture, "SetRotationalPosition({0}, {1:F1} [º])", axis, radiansToDegree * position));
 
 #pragma warning disable 162
 			WELRORA.TesterCondor.Properties.Settings settings = WELRORA.TesterCondor.Properties.Settings.Default;
