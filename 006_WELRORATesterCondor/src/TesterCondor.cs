@@ -111,10 +111,10 @@ namespace WELRORA.TesterCondor
         private const int maxSizeHistoryBuffer = 10;
         internal class HistoryBufferEntry
         {
-            public double SpeedValue0;
-            public double SpeedValue1;
-            public double SpeedValue2;
-            public double SpeedValue3;
+            public double J0Right;
+            public double J0Up;
+            public double J1Right;
+            public double J1Up;
         }
         // e.g. History of the last up to 'maxSizeHistoryBuffer' joystick cursor positions
         //  keep last at the end
@@ -1069,17 +1069,17 @@ namespace WELRORA.TesterCondor
                         iHidSelected.GetValues(out v0r, out v0u, out v1r, out v1u);
                         if (!TesterStateStruct.ToolProtectionError)
                         {
-                            var motionKindToImplement =
+                            var joystickMoved =
                                 ((v0r != 0) || (v0u != 0) || (v1r != 0) || (v1u != 0));
 
                             lock (historyBuffer)
                             {
-                                if (motionKindToImplement)
+                                if (joystickMoved)
                                 {
                                     // Nonzero joystick samples are appended, and only the newest 10
                                     // are kept. At 20 Hz this covers about the last half second of
                                     // motion, which is what PlaybackHistoryBuffer reverses.
-                                    historyBuffer.Add(new HistoryBufferEntry { SpeedValue0 = v0r, SpeedValue1 = v0u, SpeedValue2 = v1r, SpeedValue3 = v1u });
+                                    historyBuffer.Add(new HistoryBufferEntry { J0Right = v0r, J0Up = v0u, J1Right = v1r, J1Up = v1u });
                                     if (historyBuffer.Count > maxSizeHistoryBuffer) historyBuffer.RemoveAt(0);
                                 }
                                 else
@@ -1093,7 +1093,7 @@ namespace WELRORA.TesterCondor
                             // error. An error of this kind is not deduplicated by ErrorMayBeAdded.
                             if (axesAlreadyEnabled)
                                 MoveAxes(v0r, v0u, v1r, v1u);
-                            else if (motionKindToImplement)
+                            else if (joystickMoved)
                                 AddError("The axes have not yet been homed");
                         }
                         else
@@ -1891,7 +1891,7 @@ namespace WELRORA.TesterCondor
                         Trace.WriteLine(string.Format("Playing back entry no {0}", historyBuffer.Count - 1));
                         // Example: a recorded entry (0.5, 0, 0, -0.2) is played as (-0.5, 0, 0,
                         // 0.2).
-                        MoveAxesWithLogging(-jse.SpeedValue0, -jse.SpeedValue1, -jse.SpeedValue2, -jse.SpeedValue3);
+                        MoveAxesWithLogging(-jse.J0Right, -jse.J0Up, -jse.J1Right, -jse.J1Up);
                         historyBuffer.RemoveAt(historyBuffer.Count - 1);
 
                         // Dit hoeft niet op elke 1/4 seconde, maar elke 50 ms is snel genoeg
