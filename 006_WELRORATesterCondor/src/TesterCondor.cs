@@ -1968,8 +1968,7 @@ namespace WELRORA.TesterCondor
             if (theAxis != null)
             {
                 double pos = theAxis.PositionLinear;
-                double pos2 = pos + backupDistance;
-                theAxis.SetAbsPositionLinear(pos2, backupVelocity);
+                theAxis.SetAbsPositionLinear(pos + backupDistance, backupVelocity);
             }
             if (iAdc != null)
             {
@@ -2465,7 +2464,6 @@ namespace WELRORA.TesterCondor
             if (axisZ != null)
             {
                 ReportProgressChange(0, ("Stepping back"));
-                double currentZPos = axisZ.PositionLinear;
                 if (iAdc != null)
                 {
                     iAdc.InsertCheckmarkInMeasurementData(Checkmark.CheckmarkStartMovingUp);
