@@ -111,10 +111,10 @@ namespace WELRORA.TesterCondor
         private const int maxSizeHistoryBuffer = 10;
         internal class HistoryBufferEntry
         {
-            public double SpeedValue0;
-            public double SpeedValue1;
-            public double SpeedValue2;
-            public double SpeedValue3;
+            public double J0Right;
+            public double J0Up;
+            public double J1Right;
+            public double J1Up;
         }
         // e.g. History of the last up to 'maxSizeHistoryBuffer' joystick cursor positions
         //  keep last at the end
@@ -353,7 +353,7 @@ namespace WELRORA.TesterCondor
 
         #region Initialization
 
-        private List<CondorControllerBoard> InitializeCommunicationBoards1(
+        private List<CondorControllerBoard> InitializeCommunicationBoardsFirstPass(
             List<CondorControllerBoard> boards)
         {
             List<CondorControllerBoard> relics = new List<CondorControllerBoard>();
@@ -386,7 +386,7 @@ namespace WELRORA.TesterCondor
         /// Second pass, run only over the relics of the first pass. Boards still not Ok after it
         /// are returned, and the caller may drop them from the configuration.
         /// </summary>
-        private List<CondorControllerBoard> InitializeCommunicationBoards2(
+        private List<CondorControllerBoard> InitializeCommunicationBoardsSecondPass(
             List<CondorControllerBoard> boards)
         {
             //
@@ -426,9 +426,9 @@ namespace WELRORA.TesterCondor
         /// </summary>
         private void RemoveBoardsNotResponding(bool adviseUpdateConfigFile)
         {
-            List<CondorControllerBoard> relics = InitializeCommunicationBoards1(controllerBoardsIncludingGateway);
+            List<CondorControllerBoard> relics = InitializeCommunicationBoardsFirstPass(controllerBoardsIncludingGateway);
 
-            relics = InitializeCommunicationBoards2(relics);
+            relics = InitializeCommunicationBoardsSecondPass(relics);
 
             if (adviseUpdateConfigFile)
             {
@@ -456,7 +456,7 @@ namespace WELRORA.TesterCondor
                 // The gateway is always the first entry of controllerBoardsIncludingGateway, and
                 // it is never part of controllerBoardsExcludingGateway. That second list is the
                 // one written to the config file.
-                gateway = new CondorControllerBoardGateway(m_channel, BusAddress.Bus1, 0, "XYZGWAY");
+                gateway = new CondorControllerBoardGateway(m_channel, BusAddress.Bus1, (byte)EnDefaultNodeAddresses.Gateway, ControllerHardwareTypesBase.XYZGWAY);
                 controllerBoardsIncludingGateway = new List<CondorControllerBoard>();
                 controllerBoardsIncludingGateway.Add(gateway);
                 int _condorId, _condorType;
@@ -526,8 +526,8 @@ namespace WELRORA.TesterCondor
 
                         // The adjusted type depends on iDualStageT, which is only known after
                         // ResolveGenericBoardsToSpecificBoards.
-                        var condorType1 = GetCondorTypeForV3xAxConfigData(_condorType);
-                        AddV3xAxConfigData(_condorId, condorType1);
+                        var v3xCondorType = GetCondorTypeForV3xAxConfigData(_condorType);
+                        AddV3xAxConfigData(_condorId, v3xCondorType);
 
                         SaveConfig();
                     }
@@ -550,11 +550,11 @@ namespace WELRORA.TesterCondor
         {
             if (!String.IsNullOrEmpty(configFile))
             {
-                var json = new StaticTesterData
+                var configData = new StaticTesterData
                 {
                     controllerBoards = controllerBoardsExcludingGateway
                 };
-                UtilsManaged.Utils.XmlWrite(configFile, json, null /*overrides*/, "Configuration Data WELRORA Bond Tester");
+                UtilsManaged.Utils.XmlWrite(configFile, configData, null /*overrides*/, "Configuration Data WELRORA Bond Tester");
             }
         }
 
@@ -821,15 +821,15 @@ namespace WELRORA.TesterCondor
                         iHidCondorControllerBoardJoystickABCD = controllerBoard as CondorControllerBoardJoystick;
                         break;
                     case WELRORA.CondorCommunicationShared.ControllerHardwareTypesBase.XYZSTP:
-                        switch (controllerBoard.NodeAddress)
+                        switch ((EnDefaultNodeAddresses)controllerBoard.NodeAddress)
                         {
-                            case 0x30:
+                            case EnDefaultNodeAddresses.DualStageXY:
                                 iDualStageXY = controllerBoard as CondorControllerBoardDualStage;
                                 break;
-                            case 0x31:
+                            case EnDefaultNodeAddresses.DualStageZP:
                                 iDualStageZP = controllerBoard as CondorControllerBoardDualStage;
                                 break;
-                            case 0x32:
+                            case EnDefaultNodeAddresses.DualStageT:
                                 iDualStageT = controllerBoard as CondorControllerBoardDualStage;
                                 break;
                             default:
@@ -867,15 +867,15 @@ namespace WELRORA.TesterCondor
         /// </summary>
         private List<CondorControllerBoard> mkInitialConfiguration()
         {
-            var joystick = new CondorControllerBoardJoystick(BusAddress.Bus1, 0x20);
+            var joystick = new CondorControllerBoardJoystick(BusAddress.Bus1, (byte)EnDefaultNodeAddresses.Joystick);
 
-            var stage0 = new CondorControllerBoardDualStage(BusAddress.Bus1, 0x30);
-            var stage1 = new CondorControllerBoardDualStage(BusAddress.Bus1, 0x31);
-            var stage2 = new CondorControllerBoardDualStage(BusAddress.Bus1, 0x32);
+            var stage0 = new CondorControllerBoardDualStage(BusAddress.Bus1, (byte)EnDefaultNodeAddresses.DualStageXY);
+            var stage1 = new CondorControllerBoardDualStage(BusAddress.Bus1, (byte)EnDefaultNodeAddresses.DualStageZP);
+            var stage2 = new CondorControllerBoardDualStage(BusAddress.Bus1, (byte)EnDefaultNodeAddresses.DualStageT);
 
-            var analogToDigital = new CondorControllerBoardAdc(BusAddress.Bus2, 0x50);
+            var analogToDigital = new CondorControllerBoardAdc(BusAddress.Bus2, (byte)EnDefaultNodeAddresses.Adc);
 
-            var head = new CondorControllerBoardHead(BusAddress.Bus1, 0x60);
+            var head = new CondorControllerBoardHead(BusAddress.Bus1, (byte)EnDefaultNodeAddresses.Head);
 
             var gatewayBoards = new List<CondorControllerBoard>
                                    {
@@ -1069,17 +1069,17 @@ namespace WELRORA.TesterCondor
                         iHidSelected.GetValues(out v0r, out v0u, out v1r, out v1u);
                         if (!TesterStateStruct.ToolProtectionError)
                         {
-                            var motionKindToImplement =
+                            var joystickMoved =
                                 ((v0r != 0) || (v0u != 0) || (v1r != 0) || (v1u != 0));
 
                             lock (historyBuffer)
                             {
-                                if (motionKindToImplement)
+                                if (joystickMoved)
                                 {
                                     // Nonzero joystick samples are appended, and only the newest 10
                                     // are kept. At 20 Hz this covers about the last half second of
                                     // motion, which is what PlaybackHistoryBuffer reverses.
-                                    historyBuffer.Add(new HistoryBufferEntry { SpeedValue0 = v0r, SpeedValue1 = v0u, SpeedValue2 = v1r, SpeedValue3 = v1u });
+                                    historyBuffer.Add(new HistoryBufferEntry { J0Right = v0r, J0Up = v0u, J1Right = v1r, J1Up = v1u });
                                     if (historyBuffer.Count > maxSizeHistoryBuffer) historyBuffer.RemoveAt(0);
                                 }
                                 else
@@ -1093,7 +1093,7 @@ namespace WELRORA.TesterCondor
                             // error. An error of this kind is not deduplicated by ErrorMayBeAdded.
                             if (axesAlreadyEnabled)
                                 MoveAxes(v0r, v0u, v1r, v1u);
-                            else if (motionKindToImplement)
+                            else if (joystickMoved)
                                 AddError("The axes have not yet been homed");
                         }
                         else
@@ -1305,8 +1305,8 @@ namespace WELRORA.TesterCondor
                 if (calibrationInfo != null)
                 {
                     if (!expectedForceRange.HasValue)
-                        expectedForceRange = ((Lib.CalibrationInfoBase)calibrationInfo).nominalValue;
-                    iAdc.InitializeADCForMeasurement(si, (Lib.CalibrationInfoBase)si.calibrationInfo, si.adcSettings, sampleFrequency, out realizedSampleFrequency, expectedForceRange.Value, sizeMovingAverageFilter, nullADCBeforeTest);
+                        expectedForceRange = calibrationInfo.nominalValue;
+                    iAdc.InitializeADCForMeasurement(si, si.calibrationInfo, si.adcSettings, sampleFrequency, out realizedSampleFrequency, expectedForceRange.Value, sizeMovingAverageFilter, nullADCBeforeTest);
                 }
             }
         }
@@ -1529,9 +1529,9 @@ namespace WELRORA.TesterCondor
             {
                 foreach (CondorControllerBoard b in controllerBoardsExcludingGateway)
                 {
-                    var dispoableBoard = b as IDisposable;
-                    if (dispoableBoard != null)
-                        dispoableBoard.Dispose();
+                    var disposableBoard = b as IDisposable;
+                    if (disposableBoard != null)
+                        disposableBoard.Dispose();
                 }
             }
             IDisposable disposableCondorCommunicationChannel = m_channel as IDisposable;
@@ -1891,7 +1891,7 @@ namespace WELRORA.TesterCondor
                         Trace.WriteLine(string.Format("Playing back entry no {0}", historyBuffer.Count - 1));
                         // Example: a recorded entry (0.5, 0, 0, -0.2) is played as (-0.5, 0, 0,
                         // 0.2).
-                        MoveAxesWithLogging(-jse.SpeedValue0, -jse.SpeedValue1, -jse.SpeedValue2, -jse.SpeedValue3);
+                        MoveAxesWithLogging(-jse.J0Right, -jse.J0Up, -jse.J1Right, -jse.J1Up);
                         historyBuffer.RemoveAt(historyBuffer.Count - 1);
 
                         // Dit hoeft niet op elke 1/4 seconde, maar elke 50 ms is snel genoeg
@@ -1968,8 +1968,7 @@ namespace WELRORA.TesterCondor
             if (theAxis != null)
             {
                 double pos = theAxis.PositionLinear;
-                double pos2 = pos + backupDistance;
-                theAxis.SetAbsPositionLinear(pos2, backupVelocity);
+                theAxis.SetAbsPositionLinear(pos + backupDistance, backupVelocity);
             }
             if (iAdc != null)
             {
@@ -2031,10 +2030,10 @@ namespace WELRORA.TesterCondor
 
             ReportProgressChange(0, "Moving away from surface");
 
-            double velocityMovingFromSurfaceBeforeTouchdownInMicrometer = touchdownParameters.distanceToMoveAwayFromSurfacePriorToTouchdown;
+            double distanceMovingFromSurfaceBeforeTouchdown = touchdownParameters.distanceToMoveAwayFromSurfacePriorToTouchdown;
             // Z grows downwards here, so moving away from the surface subtracts. Example: ZPos
             // 2.0e-3 m with a 100e-6 m retract gives 1.9e-3 m.
-            double zPosMovingFromSurfaceBeforeTouchdown = ZPos - velocityMovingFromSurfaceBeforeTouchdownInMicrometer;
+            double zPosMovingFromSurfaceBeforeTouchdown = ZPos - distanceMovingFromSurfaceBeforeTouchdown;
             if (zPosMovingFromSurfaceBeforeTouchdown < 0) zPosMovingFromSurfaceBeforeTouchdown = 0;
             Trace.WriteLine(String.Format(CultureInfo.InvariantCulture, "Z-Pos prior to TouchDown = {0:F1} [µm]", 1e6 * zPosMovingFromSurfaceBeforeTouchdown));
 
@@ -2465,7 +2464,6 @@ namespace WELRORA.TesterCondor
             if (axisZ != null)
             {
                 ReportProgressChange(0, ("Stepping back"));
-                double currentZPos = axisZ.PositionLinear;
                 if (iAdc != null)
                 {
                     iAdc.InsertCheckmarkInMeasurementData(Checkmark.CheckmarkStartMovingUp);

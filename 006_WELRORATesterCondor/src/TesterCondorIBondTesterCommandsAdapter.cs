@@ -149,10 +149,8 @@ namespace WELRORA.TesterCondor
 			// read below.
 			UpdateTesterState();
 
-            bool isTesterBusy = IsPositioning() || TesterStateStruct.Homing || TesterStateStruct.Initializing
+			return IsPositioning() || TesterStateStruct.Homing || TesterStateStruct.Initializing
                 || TesterStateStruct.Testing;
-
-			return isTesterBusy;
 		}
 
 		/// <summary>
@@ -369,7 +367,7 @@ namespace WELRORA.TesterCondor
 		public void SetRotationalPosition(EnRotationalAxis axis, double position)
 		{
 			// Angle is given in radians and shown in degrees, e.g. π/2 is shown as "90.0 [º]".
-			SetTextualState(string.Format(CultureInfo.InvariantCulture, "SetRotationalPosition({0}, {1:F1} [º])", axis, 180.0 * position / Math.PI));
+			SetTextualState(string.Format(CultureInfo.InvariantCulture, "SetRotationalPosition({0}, {1:F1} [º])", axis, radiansToDegree * position));
 
 #pragma warning disable 162
 			WELRORA.TesterCondor.Properties.Settings settings = WELRORA.TesterCondor.Properties.Settings.Default;
@@ -1210,10 +1208,10 @@ namespace WELRORA.TesterCondor
 
 								if(si != null)
 								{
-									string serial2 = si.SerialNumber;
-									if(!string.IsNullOrEmpty(serial2))
+									string sensorSerial = si.SerialNumber;
+									if(!string.IsNullOrEmpty(sensorSerial))
 									{
-										if(string.Compare(serial, serial2, true) == 0)
+										if(string.Compare(serial, sensorSerial, true) == 0)
 										{
 											return i;
 										}
