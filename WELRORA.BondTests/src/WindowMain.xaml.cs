@@ -94,9 +94,9 @@ namespace WELRORA.BondTests
                 dynamicConfig = DynamicConfig.fromFile( configfileDynamicConfig );
 
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -122,9 +122,9 @@ namespace WELRORA.BondTests
                 // also started again from the retry prompt in AnalyzeErrors.
                 InitializeAsync();
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -253,9 +253,9 @@ namespace WELRORA.BondTests
                 // is.
                 if ( dynamicConfig != null ) { dynamicConfig.Write( configfileDynamicConfig ); }
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -329,9 +329,9 @@ namespace WELRORA.BondTests
             {
                 Trace.WriteLine( Utils.DescribeExpectedException( x ) );
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -385,9 +385,9 @@ namespace WELRORA.BondTests
                     tester.StartMonitorTesterThread(); // Monitors Condor - nothing to do with measurement information
                 }
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -550,9 +550,9 @@ namespace WELRORA.BondTests
                 {
                     tester.ViewConfig( this );
                 }
-                catch ( Exception a )
+                catch ( Exception ex )
                 {
-                    Utils.HandleException( a );
+                    Utils.HandleException( ex );
                 }
             }
         }
@@ -715,9 +715,9 @@ namespace WELRORA.BondTests
                     }
                 }
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -768,9 +768,9 @@ namespace WELRORA.BondTests
                             mu.PowerDown();
                         }
                     }
-                    catch ( Exception a )
+                    catch ( Exception ex )
                     {
-                        Utils.HandleException( a );
+                        Utils.HandleException( ex );
                     }
                     finally
                     {
@@ -846,9 +846,9 @@ namespace WELRORA.BondTests
                 }
                 #endregion
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -884,9 +884,9 @@ namespace WELRORA.BondTests
                         );
                     w.ShowDialog();
                 }
-                catch ( Exception a )
+                catch ( Exception ex )
                 {
-                    Utils.HandleException( a );
+                    Utils.HandleException( ex );
                 }
                 EvaluateControls( false );
             }
@@ -901,9 +901,9 @@ namespace WELRORA.BondTests
                 Window w = new WindowFreeRun( tester as TesterCondorWithUI, machineParameters, null );
                 w.ShowDialog();
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -922,9 +922,9 @@ namespace WELRORA.BondTests
                     }
                 }
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -1041,10 +1041,10 @@ namespace WELRORA.BondTests
                     tester.AddError( x.ErrorMsg );
                 }
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
                 EvaluateControls( false );
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -1143,9 +1143,9 @@ namespace WELRORA.BondTests
                     tester.AddError( x.Message ); // ex. 'cannot attach mu'
                 }
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -1244,9 +1244,9 @@ namespace WELRORA.BondTests
                     }
                 }
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
@@ -1273,9 +1273,9 @@ namespace WELRORA.BondTests
             {
                 Utils.ViewAllLogfiles();
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Trace.WriteLine( Utils.DescribeException( a ) );
+                Trace.WriteLine( Utils.DescribeException( ex ) );
             }
         }
 
@@ -1288,9 +1288,9 @@ namespace WELRORA.BondTests
                 Window w = new WindowMaintainResultCodes( this, machineParameters );
                 w.ShowDialog();
             }
-            catch ( Exception a )
+            catch ( Exception ex )
             {
-                Utils.HandleException( a );
+                Utils.HandleException( ex );
             }
         }
 
