@@ -1041,8 +1041,8 @@ namespace WELRORA.HeadlessIMU {
 
 		public int GetNumberOfForceSamples() {
 			Trace.WriteLineIf(ts.TraceInfo, "GetNumberOfForceSamples");
-			Nullable<bool> isipb = IsToolMounted(0);
-			if (isipb.GetValueOrDefault() && isipb.HasValue) {
+			Nullable<bool> pendulumMounted = IsToolMounted(0);
+			if (pendulumMounted.GetValueOrDefault() && pendulumMounted.HasValue) {
 				// The force count is derived from the position count at a 4 : 1 ratio, for example
 				// 4096 position samples give 1024 force samples. It is zero when tool 0 is not
 				// known to be mounted.
@@ -1542,8 +1542,8 @@ namespace WELRORA.HeadlessIMU {
 
 		private Nullable<double> ReadCurrentImpactForce() {
 			// only read if pendulum is mounted
-			Nullable<bool> isipb = IsToolMounted(0);
-			if (isipb.GetValueOrDefault() && isipb.HasValue) {
+			Nullable<bool> pendulumMounted = IsToolMounted(0);
+			if (pendulumMounted.GetValueOrDefault() && pendulumMounted.HasValue) {
 				return forceValueToCalibrated(SendCommandGetShort(ImuCommands.PASSTHRU_READ_MPB_FORCE_VALUE));
 			}
 			return null;
