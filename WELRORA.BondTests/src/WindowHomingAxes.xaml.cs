@@ -90,7 +90,7 @@ namespace WELRORA.BondTests
             // Called on the homing thread, so controls are only touched through the queued action.
             Action action = () =>
             {
-                this.progressBarMainWindow.Value = e.ProgressPercentage;
+                this.progressBar.Value = e.ProgressPercentage;
                 // UserState is optional; without a string the last status text stays.
                 string txt = e.UserState as string;
                 if (txt != null)
