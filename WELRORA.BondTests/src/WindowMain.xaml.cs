@@ -1175,14 +1175,14 @@ namespace WELRORA.BondTests
             {
                 Trace.WriteLine( string.Format( CultureInfo.InvariantCulture, "Saving sample users in '{0}'", directory ) );
 
-                List<User> u = FactoriesTesterCondor.GenerateExampleUsers();
-                foreach ( User us in u )
+                List<User> users = FactoriesTesterCondor.GenerateExampleUsers();
+                foreach ( User user in users )
                 {
                     // Each file is named after the user with invalid file name characters
                     // replaced, so two users whose names map to the same file would overwrite each
                     // other.
-                    string path = Path.Combine( directory, Path.ChangeExtension( string.Format( "{0}", Utils.mkValidFileName( us.Name ) ), ".xml" ) );
-                    Utils.XmlWrite( path, us, null, "User" );
+                    string path = Path.Combine( directory, Path.ChangeExtension( string.Format( "{0}", Utils.mkValidFileName( user.Name ) ), ".xml" ) );
+                    Utils.XmlWrite( path, user, null, "User" );
                 }
             }
         }
@@ -1192,15 +1192,15 @@ namespace WELRORA.BondTests
             string[] filesXml = Directory.GetFiles( directory, "*.xml" );
             if ( filesXml != null )
             {
-                List<User> u = new List<User>();
+                List<User> users = new List<User>();
                 foreach ( string fileName in filesXml )
                 {
                     // Every XML file in the directory is read as a user, and no file is skipped on
                     // failure.
-                    User us = XmlUtils.XmlRead<User>( fileName, null );
-                    u.Add( us );
+                    User user = XmlUtils.XmlRead<User>( fileName, null );
+                    users.Add( user );
                 }
-                return u;
+                return users;
             }
             return null;
         }
