@@ -128,7 +128,7 @@ namespace WELRORA.BondTests.Properties {
         }
         
         /// <summary>
-        /// When set, the impact measurement unit (own USB link, or its stand-in) is started besides the head's units.
+        /// When set, the impact measurement unit (own USB link, or its simulator) is started besides the head's units.
         /// </summary>
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
