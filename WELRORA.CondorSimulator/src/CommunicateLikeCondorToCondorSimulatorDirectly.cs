@@ -139,14 +139,14 @@ namespace WELRORA.CondorSimulator
                 {
                     cmds.Add(data[i]);
                 }
-                for (; i < 8; i++)
+                for (; i < BaseCondorCommunication.NrOfDataBytes; i++)
                 {
                     cmds.Add(0);
                 }
             }
             else
             {
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < BaseCondorCommunication.NrOfDataBytes; i++)
                 {
                     cmds.Add(0);
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 
+using WELRORA.CondorCommunicationShared;
 using WELRORA.CondorDevices;
 using WELRORA.UtilsManaged;
 
@@ -138,7 +139,7 @@ namespace WELRORA.CondorSimulator
                 // The sub-node is only written to the trace. It does not affect routing.
                 byte subNode = bytes[index++];
                 byte command = bytes[index++];
-                byte[] data = new byte[8];
+                byte[] data = new byte[BaseCondorCommunication.NrOfDataBytes];
                 for (int i = 0; i < data.Length; i++, index++)
                 {
                     data[i] = bytes[index];

@@ -30,7 +30,7 @@ namespace WELRORA.CondorSimulator
         /// </summary>
         protected byte[] SendString(string s)
         {
-            byte[] byteArray = new byte[8];
+            byte[] byteArray = new byte[BaseCondorCommunication.NrOfDataBytes];
             Utils.string2bytes(byteArray, 0, byteArray.Length, s, 0x20);
             return byteArray;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using WELRORA.CondorCommunicationShared;
 using WELRORA.CondorDevices;
 using CommandsAdc = WELRORA.CondorDevices.CondorControllerBoardAdc.CommandsAdc;
 using StateBits = WELRORA.CondorDevices.CondorControllerBoardAdc.StateBits;
@@ -194,7 +195,7 @@ namespace WELRORA.CondorSimulator
 
         public override byte[] Parse(byte command, byte[] data)
         {
-            var reply = new byte[8];
+            var reply = new byte[BaseCondorCommunication.NrOfDataBytes];
             int value0 = BitConverter.ToInt32(data, 0);
             int value1 = BitConverter.ToInt32(data, 4);
             switch ((CommandsAdc)command)

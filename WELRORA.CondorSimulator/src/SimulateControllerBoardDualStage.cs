@@ -1,4 +1,5 @@
 using System;
+using WELRORA.CondorCommunicationShared;
 using WELRORA.CondorDevices;
 using CommandsDualStage = WELRORA.CondorDevices.CondorControllerBoardDualStage.CommandsDualStage;
 using StatusBits = WELRORA.CondorDevices.CondorControllerBoardDualStage.StatusBits;
@@ -41,7 +42,7 @@ namespace WELRORA.CondorSimulator
 
         public override byte[] Parse(byte command, byte[] data)
         {
-            var reply = new byte[8];
+            var reply = new byte[BaseCondorCommunication.NrOfDataBytes];
             int axis = data[0];
             int value = BitConverter.ToInt32(data, 1);
             switch ((CommandsDualStage)command)

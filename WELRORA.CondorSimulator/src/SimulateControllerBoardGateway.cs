@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using WELRORA.UtilsManaged;
 
+using WELRORA.CondorCommunicationShared;
 using WELRORA.CondorDevices;
 
 namespace WELRORA.CondorSimulator
@@ -24,7 +25,7 @@ namespace WELRORA.CondorSimulator
 		public override byte[] Parse(byte command, byte[] data)
 		{
 			// 8 bytes commands as a return  <= so it is always defined
-			byte[] reply = new byte[8];
+			byte[] reply = new byte[BaseCondorCommunication.NrOfDataBytes];
 			int index;
 			
 		    for(index=0; index<reply.Length; index++)

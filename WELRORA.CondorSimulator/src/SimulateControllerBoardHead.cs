@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using WELRORA.CondorCommunicationShared;
 using WELRORA.CondorDevices;
 using WELRORA.Lib;
 using CommandsHead = WELRORA.CondorDevices.CondorControllerBoardHead.CommandsHead;
@@ -75,7 +76,7 @@ namespace WELRORA.CondorSimulator
 
         public override byte[] Parse(byte command, byte[] data)
         {
-            var reply = new byte[8];
+            var reply = new byte[BaseCondorCommunication.NrOfDataBytes];
             switch ((CommandsHead)command)
             {
                 case CommandsHead.GetState:

@@ -1,4 +1,5 @@
 using System;
+using WELRORA.CondorCommunicationShared;
 using WELRORA.CondorDevices;
 
 namespace WELRORA.CondorSimulator
@@ -26,7 +27,7 @@ namespace WELRORA.CondorSimulator
         {
             if ((CondorControllerBoardJoystick.CommandsJoystick)command != CondorControllerBoardJoystick.CommandsJoystick.GetValues)
                 return base.Parse(command, data);
-            var reply = new byte[8];
+            var reply = new byte[BaseCondorCommunication.NrOfDataBytes];
             double[] values = { J0Right, J0Up, J1Right, J1Up };
             for (int i = 0; i < values.Length; i++)
             {
