@@ -22,7 +22,7 @@ namespace WELRORA.ResultCodes
             // Groups 0 and 1 set no ResultCodes, so that property keeps whatever default
             // ResultCodeGroup gives it. Code that walks ResultCodes has to cope with these two
             // groups.
-            data.Add(new ResultCodeGroup() { IndexResultCodeGroup = 0, Description = "None" });
+            data.Add(new ResultCodeGroup() { IndexResultCodeGroup = ResultCodeGroup.IndexResultCodeGroupNone, Description = "None" });
 
             data.Add(new ResultCodeGroup() { IndexResultCodeGroup = 1, Description = "No Grading" });
 
