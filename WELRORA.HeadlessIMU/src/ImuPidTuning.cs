@@ -63,8 +63,8 @@ namespace WELRORA.HeadlessIMU
 			{
 				double targetValue = setPointToPosition;
 				Trace.WriteLine("");
-				bool isCanceled;
-				List<PIDMeasurementData> data = imu.MeasurePositionResponse(targetValue, out isCanceled);
+				bool timeout;
+				List<PIDMeasurementData> data = imu.MeasurePositionResponse(targetValue, out timeout);
 				PIDMeasurementDataPendlePosition.SaveAsCsv(resultsDir, imu.SerialNumber, data, anglePerCount, pidParametersToTest, targetValue, lastTargetValue);
 
 				bool overshootAtStart, overshootAtEnd;
@@ -312,8 +312,8 @@ namespace WELRORA.HeadlessIMU
 			{
 				double targetValue = setPointForce;
 				Trace.WriteLine("");
-				bool isCanceled;
-				List<PIDMeasurementData> data = imu.MeasureSpringForceResponse(targetValue, out isCanceled);
+				bool timeout;
+				List<PIDMeasurementData> data = imu.MeasureSpringForceResponse(targetValue, out timeout);
 				PIDMeasurementDataSpringForce.SaveAsCsv(resultsDir, imu.SerialNumber, data, calibrationFactor, pidParametersToTest, targetValue, lastTargetValue);
 
 				bool overshootAtStart, overshootAtEnd;

@@ -999,8 +999,8 @@ namespace WELRORA.HeadlessIMU
 					foreach (double setPointPosition in testParameters.setPoints)
 					{
 						double toValue = setPointPosition;
-						bool isCanceled;
-						List<PIDMeasurementData> data = imu.MeasurePositionResponse(toValue, out isCanceled);
+						bool timeout;
+						List<PIDMeasurementData> data = imu.MeasurePositionResponse(toValue, out timeout);
 						if (null != data)
 						{
 							PIDMeasurementDataPendlePosition.SaveAsCsv(resultsDir, imu.SerialNumber, data, anglePerCount,
@@ -1197,8 +1197,8 @@ namespace WELRORA.HeadlessIMU
 					List<ChartHelper2> list = new List<ChartHelper2>();
 					foreach (double toForce in setPointForces)
 					{
-						bool isCanceled;
-						List<PIDMeasurementData> data = imu.MeasureSpringForceResponse(toForce, out isCanceled);
+						bool timeout;
+						List<PIDMeasurementData> data = imu.MeasureSpringForceResponse(toForce, out timeout);
 						PIDMeasurementDataSpringForce.SaveAsCsv(resultsDir, imu.SerialNumber, data, calibrationFactor, pidParameters, toForce, fromForce);
 
 						List<ChartData> chartData = new List<ChartData>();
