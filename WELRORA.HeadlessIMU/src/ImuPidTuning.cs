@@ -59,9 +59,8 @@ namespace WELRORA.HeadlessIMU
 			// set targetvalue to current value
 			double lastTargetValue = startValue;
 
-			foreach (double setPointToPosition in setPoints)
+			foreach (double targetValue in setPoints)
 			{
-				double targetValue = setPointToPosition;
 				Trace.WriteLine("");
 				bool timeout;
 				List<PIDMeasurementData> data = imu.MeasurePositionResponse(targetValue, out timeout);
@@ -308,9 +307,8 @@ namespace WELRORA.HeadlessIMU
 			// set targetvalue to current value
 			double lastTargetValue = startForce;
 
-			foreach (double setPointForce in setForces)
+			foreach (double targetValue in setForces)
 			{
-				double targetValue = setPointForce;
 				Trace.WriteLine("");
 				bool timeout;
 				List<PIDMeasurementData> data = imu.MeasureSpringForceResponse(targetValue, out timeout);

@@ -996,9 +996,8 @@ namespace WELRORA.HeadlessIMU
 
 					double fromValue = 0; // current position equal to zero
 					List<ChartHelper2> list = new List<ChartHelper2>();
-					foreach (double setPointPosition in testParameters.setPoints)
+					foreach (double toValue in testParameters.setPoints)
 					{
-						double toValue = setPointPosition;
 						bool timeout;
 						List<PIDMeasurementData> data = imu.MeasurePositionResponse(toValue, out timeout);
 						if (null != data)
