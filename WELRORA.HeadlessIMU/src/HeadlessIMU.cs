@@ -1455,13 +1455,9 @@ namespace WELRORA.HeadlessIMU
 		private ToolProperties ReadPendulumInformation(int index)
 		{		
 			OnProgressChanged(string.Format("ReadPendulumInformation({0})", index));
-			ToolProperties toolProperties = null;
 			try
 			{
-				toolProperties = null;
-				
-				toolProperties = RetrieveToolPropertiesEx(index);
-				return toolProperties;
+				return RetrieveToolPropertiesEx(index);
 			}
 			catch (ToolHeaderReadException ex)
 			{

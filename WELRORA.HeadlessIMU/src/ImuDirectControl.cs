@@ -852,7 +852,7 @@ namespace WELRORA.HeadlessIMU {
 			// The measuring state clears itself the first time the device reports
 			// MEA_TRIGGER_POS_READ after a start. It is never set from the device status.
 			if (m_bMeasuring) {
-				bool measureDone = (((byte)mea & (byte)ImuMeasurementStatus.MEA_TRIGGER_POS_READ) != 0);
+				bool measureDone = ((mea & ImuMeasurementStatus.MEA_TRIGGER_POS_READ) != 0);
 				if (measureDone) {
 					m_bMeasuring = false;
 				}

@@ -59,8 +59,7 @@ namespace WELRORA.HeadlessIMU
         {
             int address = startAddress;
 
-            UInt16 sensorType = BitConverter.ToUInt16(blob, address); address += 2;
-            V3xSensorType = sensorType;
+            V3xSensorType = BitConverter.ToUInt16(blob, address); address += 2;
 
             address += calibrationDataImpactForce.BytesToCalibrationData(blob, address, version);
             return address - startAddress;
