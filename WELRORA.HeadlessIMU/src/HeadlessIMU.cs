@@ -103,10 +103,10 @@ namespace WELRORA.HeadlessIMU
 			{
 				// Every read asks the device for its version info, so this needs communication,
 				// and two reads query it twice.
-				string versionFirmware, versionFPGA, versionCommunication;
-				bareImu.GetVersionInfo(out versionFirmware, out versionFPGA, out versionCommunication);
+				string versionFirmware, versionFPGA, serialNumber;
+				bareImu.GetVersionInfo(out versionFirmware, out versionFPGA, out serialNumber);
 				
-				return versionCommunication;
+				return serialNumber;
 			}
 		}
 		
@@ -1403,8 +1403,8 @@ namespace WELRORA.HeadlessIMU
 
 		public void GetVersionInfo(out string versionFirmware, out string versionFpga)
 		{
-			string versionCommunication;
-			bareImu.GetVersionInfo(out versionFirmware, out versionFpga, out versionCommunication);
+			string serialNumber;
+			bareImu.GetVersionInfo(out versionFirmware, out versionFpga, out serialNumber);
 		}
 
 		private bool StoreVerifyBlobInPendulum(int index, byte[] bytes)
