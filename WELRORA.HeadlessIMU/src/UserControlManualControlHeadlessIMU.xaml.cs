@@ -1010,20 +1010,20 @@ namespace WELRORA.HeadlessIMU
 							// factor 4 turns counts into quarter pulses, matching the chart's "pos
 							// [quarterpulse]" axis. For example, 45º at 0.1º per count gives 1800.
 							double v = 4 * toValue / anglePerCount;
-                            List<Point> points = new List<Point>();
+                            List<Point> targetPoints = new List<Point>();
                             // The target line spans from the first to the last sample time. This
                             // needs at least one sample, and null data is skipped above.
-                            points.Add(new Point(data[0].sampleTime.TotalMilliseconds, v));
-                            points.Add(new Point(data[data.Count - 1].sampleTime.TotalMilliseconds, v));
-							LineChartData targetLine = new LineChartData(new ChartValueType { Label = "TargetPosition", Color = System.Windows.Media.Colors.Green }, points);
+                            targetPoints.Add(new Point(data[0].sampleTime.TotalMilliseconds, v));
+                            targetPoints.Add(new Point(data[data.Count - 1].sampleTime.TotalMilliseconds, v));
+							LineChartData targetLine = new LineChartData(new ChartValueType { Label = "TargetPosition", Color = System.Windows.Media.Colors.Green }, targetPoints);
 							chartData.Add(targetLine);
 
-                            List<Point> prop = new List<Point>();
+                            List<Point> currentPoints = new List<Point>();
 							foreach (PIDMeasurementData entry in data)
 							{
-                                prop.Add(new Point(entry.sampleTime.TotalMilliseconds, entry.currentValue));
+                                currentPoints.Add(new Point(entry.sampleTime.TotalMilliseconds, entry.currentValue));
 							}
-							LineChartData currentLine = new LineChartData(new ChartValueType { Label = "CurrentPosition", Color = System.Windows.Media.Colors.Red }, prop);
+							LineChartData currentLine = new LineChartData(new ChartValueType { Label = "CurrentPosition", Color = System.Windows.Media.Colors.Red }, currentPoints);
 
 							chartData.Add(currentLine);
 
@@ -1205,20 +1205,20 @@ namespace WELRORA.HeadlessIMU
 						// "force [ADCounts]" axis. For example, 50 N with a factor of 0.1 gives
 						// 500.
 						double v = toForce/calibrationFactor;
-						List<Point> p = new List<Point>();
+						List<Point> targetPoints = new List<Point>();
 						// Unlike the positioning graph, there is no null or empty check on the
 						// data here.
-						p.Add(new Point(data[0].sampleTime.TotalMilliseconds, v));
-						p.Add(new Point(data[data.Count-1].sampleTime.TotalMilliseconds, v));
-						LineChartData targetLine = new LineChartData(new ChartValueType { Label = "TargetForce", Color = System.Windows.Media.Colors.Green }, p);
+						targetPoints.Add(new Point(data[0].sampleTime.TotalMilliseconds, v));
+						targetPoints.Add(new Point(data[data.Count-1].sampleTime.TotalMilliseconds, v));
+						LineChartData targetLine = new LineChartData(new ChartValueType { Label = "TargetForce", Color = System.Windows.Media.Colors.Green }, targetPoints);
 						chartData.Add(targetLine);
 
-						List<Point> prop = new List<Point>();
+						List<Point> currentPoints = new List<Point>();
 						foreach (PIDMeasurementData entry in data)
 						{
-							prop.Add(new Point(entry.sampleTime.TotalMilliseconds, entry.currentValue));
+							currentPoints.Add(new Point(entry.sampleTime.TotalMilliseconds, entry.currentValue));
 						}
-						LineChartData currentLine = new LineChartData(new ChartValueType { Label = "CurrentForce", Color = System.Windows.Media.Colors.Red }, prop);
+						LineChartData currentLine = new LineChartData(new ChartValueType { Label = "CurrentForce", Color = System.Windows.Media.Colors.Red }, currentPoints);
 
 						chartData.Add(currentLine);
 
