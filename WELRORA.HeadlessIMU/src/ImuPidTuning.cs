@@ -59,12 +59,11 @@ namespace WELRORA.HeadlessIMU
 			// set targetvalue to current value
 			double lastTargetValue = startValue;
 
-			foreach (double setPointToPosition in setPoints)
+			foreach (double targetValue in setPoints)
 			{
-				double targetValue = setPointToPosition;
 				Trace.WriteLine("");
-				bool isCanceled;
-				List<PIDMeasurementData> data = imu.MeasurePositionResponse(targetValue, out isCanceled);
+				bool timeout;
+				List<PIDMeasurementData> data = imu.MeasurePositionResponse(targetValue, out timeout);
 				PIDMeasurementDataPendlePosition.SaveAsCsv(resultsDir, imu.SerialNumber, data, anglePerCount, pidParametersToTest, targetValue, lastTargetValue);
 
 				bool overshootAtStart, overshootAtEnd;
@@ -308,12 +307,11 @@ namespace WELRORA.HeadlessIMU
 			// set targetvalue to current value
 			double lastTargetValue = startForce;
 
-			foreach (double setPointForce in setForces)
+			foreach (double targetValue in setForces)
 			{
-				double targetValue = setPointForce;
 				Trace.WriteLine("");
-				bool isCanceled;
-				List<PIDMeasurementData> data = imu.MeasureSpringForceResponse(targetValue, out isCanceled);
+				bool timeout;
+				List<PIDMeasurementData> data = imu.MeasureSpringForceResponse(targetValue, out timeout);
 				PIDMeasurementDataSpringForce.SaveAsCsv(resultsDir, imu.SerialNumber, data, calibrationFactor, pidParametersToTest, targetValue, lastTargetValue);
 
 				bool overshootAtStart, overshootAtEnd;
