@@ -158,25 +158,25 @@ public partial class UserControlToolProperties : UserControl
                 }
             }
         }
-        catch ( FlashEepromMaybeWriteProtectedException e2 )
+        catch ( FlashEepromMaybeWriteProtectedException exc )
         {
-            ErrorMsgExtended errorMsgExtended = e2.ErrorMsg;
+            ErrorMsgExtended errorMsgExtended = exc.ErrorMsg;
             if ( errorMsgExtended != null )
             {
                 Utils.MessageBoxFail( ownerWindow, errorMsgExtended.ErrorString + " (Maybe the eeprom is write protected?)" );
             }
         }
-        catch ( FlashEepromException e3 )
+        catch ( FlashEepromException exc )
         {
-            ErrorMsgExtended errorMsgExtended = e3.ErrorMsg;
+            ErrorMsgExtended errorMsgExtended = exc.ErrorMsg;
             if ( errorMsgExtended != null )
             {
                 Utils.MessageBoxFail( ownerWindow, errorMsgExtended.ErrorString );
             }
         }
-        catch ( ExceptionForUI e4 )
+        catch ( ExceptionForUI exc )
         {
-            e4.ErrorMsg?.MessageBoxShow( ownerWindow );
+            exc.ErrorMsg?.MessageBoxShow( ownerWindow );
         }
         catch ( Exception exc )
         {
@@ -193,25 +193,25 @@ public partial class UserControlToolProperties : UserControl
 
         if ( deviceInfoSaver != null )
         {
-            ToolProperties td = DataContext as ToolProperties;
+            ToolProperties toolProperties = DataContext as ToolProperties;
             try
             {
-                deviceInfoSaver.StoreVerifyToolProperties( index, td );
+                deviceInfoSaver.StoreVerifyToolProperties( index, toolProperties );
 
                 Utils.MessageBoxShow( ownerWindow, "Ready flashing eeprom, verification OK", MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK );
             }
 #pragma warning disable CA1031 // Do not catch general exception types
-            catch ( FlashEepromMaybeWriteProtectedException e2 )
+            catch ( FlashEepromMaybeWriteProtectedException exc )
             {
-                ErrorMsgExtended errorMsgExtended = e2.ErrorMsg;
+                ErrorMsgExtended errorMsgExtended = exc.ErrorMsg;
                 if ( errorMsgExtended != null )
                 {
                     Utils.MessageBoxFail( ownerWindow, errorMsgExtended.ErrorString + " (Maybe the eeprom is write protected?)" );
                 }
             }
-            catch ( ExceptionForUI e2 )
+            catch ( ExceptionForUI exc )
             {
-                ErrorMsgExtended errorMsgExtended = e2.ErrorMsg;
+                ErrorMsgExtended errorMsgExtended = exc.ErrorMsg;
                 errorMsgExtended?.MessageBoxShow( ownerWindow );
             }
             catch ( Exception exc )
