@@ -94,20 +94,20 @@ namespace WELRORA.HeadlessIMU
 		maxX = double.MinValue;
 
 		var forceData = measurement.Forces;
-		Point[] positionTimeData = new Point[forceData.Count];
+		Point[] forcePositionData = new Point[forceData.Count];
 
 		for (int i = 0; i < forceData.Count; i++)
 		{
-			positionTimeData[i].X = forceData[i].Position;
-			positionTimeData[i].Y = forceData[i].Force;
+			forcePositionData[i].X = forceData[i].Position;
+			forcePositionData[i].Y = forceData[i].Force;
 
-			if (minX > positionTimeData[i].X)
-				minX = positionTimeData[i].X;
+			if (minX > forcePositionData[i].X)
+				minX = forcePositionData[i].X;
 
-			if (maxX < positionTimeData[i].X)
-				maxX = positionTimeData[i].X;
+			if (maxX < forcePositionData[i].X)
+				maxX = forcePositionData[i].X;
 		}
-		return positionTimeData;
+		return forcePositionData;
 	}
 
 	/// <summary>
