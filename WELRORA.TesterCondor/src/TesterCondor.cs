@@ -1477,7 +1477,7 @@ namespace WELRORA.TesterCondor
                 {
                     if (!justHadAnExceptionOfThisKind)
                     {
-                        AddError((Exception)ex);
+                        AddError(ex);
                         justHadAnExceptionOfThisKind = true;
                     }
                 }
@@ -1823,7 +1823,7 @@ namespace WELRORA.TesterCondor
                         TesterStateStruct.CommunicationError = true; // cascade through the GUI.
                         throw;
                     }
-                    AddError((Exception)ex);
+                    AddError(ex);
                 }
                 catch (ExceptionForUI ex)
                 {
