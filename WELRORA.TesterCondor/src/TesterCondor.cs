@@ -1942,7 +1942,7 @@ namespace WELRORA.TesterCondor
         /// with the limit raised one level during the move. The sign of backupDistance decides the
         /// direction. P and T are not handled, so no axis moves for them.
         /// </summary>
-        public void RecoverFromToolProtectionError(EnLinearAxis _axis, double backupDistance, double backupVelocity)
+        public void RecoverFromToolProtectionError(EnLinearAxis axis, double backupDistance, double backupVelocity)
         {
             if (iAdc != null)
             {
@@ -1950,7 +1950,7 @@ namespace WELRORA.TesterCondor
             }
             DualStagesRecoverFromToolProtectionError();
             IAxisLinear theAxis = null;
-            switch (_axis)
+            switch (axis)
             {
                 case EnLinearAxis.X:
                     theAxis = iAxisX;
