@@ -1249,8 +1249,7 @@ namespace WELRORA.TesterCondor
 		/// </summary>
 		public long GetInterfaceVersionTimeStamp()
 		{
-			DateTime st = new DateTime(2009, 5, 12);
-			return st.Ticks;
+			return new DateTime(2009, 5, 12).Ticks;
 		}
 
 		/// <summary>
