@@ -1887,11 +1887,11 @@ namespace WELRORA.TesterCondor
                                 dualStage.RecoverFromToolProtectionError();
                         }
 
-                        HistoryBufferEntry jse = historyBuffer[historyBuffer.Count - 1];
+                        HistoryBufferEntry entry = historyBuffer[historyBuffer.Count - 1];
                         Trace.WriteLine(string.Format("Playing back entry no {0}", historyBuffer.Count - 1));
                         // Example: a recorded entry (0.5, 0, 0, -0.2) is played as (-0.5, 0, 0,
                         // 0.2).
-                        MoveAxesWithLogging(-jse.J0Right, -jse.J0Up, -jse.J1Right, -jse.J1Up);
+                        MoveAxesWithLogging(-entry.J0Right, -entry.J0Up, -entry.J1Right, -entry.J1Up);
                         historyBuffer.RemoveAt(historyBuffer.Count - 1);
 
                         // Dit hoeft niet op elke 1/4 seconde, maar elke 50 ms is snel genoeg
