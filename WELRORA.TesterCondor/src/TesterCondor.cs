@@ -1477,7 +1477,7 @@ namespace WELRORA.TesterCondor
                 {
                     if (!justHadAnExceptionOfThisKind)
                     {
-                        AddError((Exception)ex);
+                        AddError(ex);
                         justHadAnExceptionOfThisKind = true;
                     }
                 }
@@ -1823,7 +1823,7 @@ namespace WELRORA.TesterCondor
                         TesterStateStruct.CommunicationError = true; // cascade through the GUI.
                         throw;
                     }
-                    AddError((Exception)ex);
+                    AddError(ex);
                 }
                 catch (ExceptionForUI ex)
                 {
@@ -1887,11 +1887,11 @@ namespace WELRORA.TesterCondor
                                 dualStage.RecoverFromToolProtectionError();
                         }
 
-                        HistoryBufferEntry jse = historyBuffer[historyBuffer.Count - 1];
+                        HistoryBufferEntry entry = historyBuffer[historyBuffer.Count - 1];
                         Trace.WriteLine(string.Format("Playing back entry no {0}", historyBuffer.Count - 1));
                         // Example: a recorded entry (0.5, 0, 0, -0.2) is played as (-0.5, 0, 0,
                         // 0.2).
-                        MoveAxesWithLogging(-jse.J0Right, -jse.J0Up, -jse.J1Right, -jse.J1Up);
+                        MoveAxesWithLogging(-entry.J0Right, -entry.J0Up, -entry.J1Right, -entry.J1Up);
                         historyBuffer.RemoveAt(historyBuffer.Count - 1);
 
                         // Dit hoeft niet op elke 1/4 seconde, maar elke 50 ms is snel genoeg
@@ -1942,7 +1942,7 @@ namespace WELRORA.TesterCondor
         /// with the limit raised one level during the move. The sign of backupDistance decides the
         /// direction. P and T are not handled, so no axis moves for them.
         /// </summary>
-        public void RecoverFromToolProtectionError(EnLinearAxis _axis, double backupDistance, double backupVelocity)
+        public void RecoverFromToolProtectionError(EnLinearAxis axis, double backupDistance, double backupVelocity)
         {
             if (iAdc != null)
             {
@@ -1950,7 +1950,7 @@ namespace WELRORA.TesterCondor
             }
             DualStagesRecoverFromToolProtectionError();
             IAxisLinear theAxis = null;
-            switch (_axis)
+            switch (axis)
             {
                 case EnLinearAxis.X:
                     theAxis = iAxisX;
