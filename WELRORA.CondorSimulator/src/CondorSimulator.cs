@@ -69,25 +69,25 @@ namespace WELRORA.CondorSimulator
         /// </summary>
         public void InitBoards(string imageFile)
         {
-            boardStageXY = new SimulateControllerBoardDualStage((int)EnDefaultNodeAddresses.DualStageXY, "XYZSTP", "v1.25", "29012007", serialnr);
-            boardStageZP = new SimulateControllerBoardDualStage((int)EnDefaultNodeAddresses.DualStageZP, "XYZSTP", "v1.25", "29012007", serialnr);
+            boardStageXY = new SimulateControllerBoardDualStage((int)EnDefaultNodeAddresses.DualStageXY, ControllerHardwareTypesBase.XYZSTP, "v1.25", "29012007", serialnr);
+            boardStageZP = new SimulateControllerBoardDualStage((int)EnDefaultNodeAddresses.DualStageZP, ControllerHardwareTypesBase.XYZSTP, "v1.25", "29012007", serialnr);
             // Without T-axis simulation boardStageT stays null. Its slot in the array below is
             // then null and Parse skips it.
             if (Properties.Settings.Default.simulateTAxis)
             {
-                boardStageT = new SimulateControllerBoardDualStage((int)EnDefaultNodeAddresses.DualStageT, "XYZSTP", "v1.25", "29012007", serialnr);
+                boardStageT = new SimulateControllerBoardDualStage((int)EnDefaultNodeAddresses.DualStageT, ControllerHardwareTypesBase.XYZSTP, "v1.25", "29012007", serialnr);
             }
-            boardHead = new SimulateControllerBoardHead((int)EnDefaultNodeAddresses.Head, "XYZDHEAD", "v1.23", "03082004", serialnr);
+            boardHead = new SimulateControllerBoardHead((int)EnDefaultNodeAddresses.Head, ControllerHardwareTypesBase.XYZDHEAD, "v1.23", "03082004", serialnr);
             boardHead.ImageFile = imageFile;
-            boardJoystick = new SimulateControllerBoardJoystick((int)EnDefaultNodeAddresses.Joystick, "XYZJOYST", "v1.22", "02082004", serialnr);
-            boardAdc = new SimulateControllerBoardAdc((int)EnDefaultNodeAddresses.Adc, "XYZAD", "v1.28", "12122007", serialnr);
+            boardJoystick = new SimulateControllerBoardJoystick((int)EnDefaultNodeAddresses.Joystick, ControllerHardwareTypesBase.XYZJOYST, "v1.22", "02082004", serialnr);
+            boardAdc = new SimulateControllerBoardAdc((int)EnDefaultNodeAddresses.Adc, ControllerHardwareTypesBase.XYZAD, "v1.28", "12122007", serialnr);
             boardAdc.StageZP = boardStageZP;
             boardAdc.StageXY = boardStageXY;
             // Parse uses the first board whose node address matches, so node addresses must stay
             // distinct.
             controllerBoardSimulators = new SimulateControllerBoard[]
             {
-                new SimulateControllerBoardGateway((int)EnDefaultNodeAddresses.Gateway, "XYZGWAY", "v1.21", "02082004", serialnr, condorId, condorType),
+                new SimulateControllerBoardGateway((int)EnDefaultNodeAddresses.Gateway, ControllerHardwareTypesBase.XYZGWAY, "v1.21", "02082004", serialnr, condorId, condorType),
                 boardJoystick,
                 boardStageXY,
                 boardStageZP,
